@@ -1,0 +1,11 @@
+/// <summary>
+/// Progress of user authentication.
+/// </summary>
+internal enum AuthenticationState
+{
+    NotStarted,
+
+    InProgress,
+
+    Completed
+}

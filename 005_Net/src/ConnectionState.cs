@@ -1,0 +1,11 @@
+/// <summary>
+/// Lifecycle of the connection, in order from Disconnected to Connected.
+/// </summary>
+internal enum ConnectionState
+{
+    Disconnected,
+
+    Connecting,
+
+    Connected
+}

@@ -1,0 +1,11 @@
+/// <summary>
+/// Kind of forwarding request being handled.
+/// </summary>
+internal enum ForwardingType
+{
+    General,
+
+    TcpForwardWithPort,
+
+    TcpForwardWithoutPort
+}

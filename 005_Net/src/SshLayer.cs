@@ -1,0 +1,9 @@
+/// <summary>
+/// Protocol layer an operation or error belongs to.
+/// </summary>
+internal enum SshLayer
+{
+    Transport,
+
+    Authentication
+}
