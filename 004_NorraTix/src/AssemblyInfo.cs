@@ -13,7 +13,6 @@ using System.Runtime.InteropServices;
 [assembly: AssemblyTrademark("")]
 [assembly: AssemblyCulture("")]
 [assembly: AssemblyDefaultAlias("UltimateMail.NET")]
-[assembly: AssemblyKeyFile(@"..\common\UltimateKeys.snk")]
 [assembly: AssemblyDelaySign(false)]
 
 // Setting ComVisible to false makes the types in this assembly not visible 
