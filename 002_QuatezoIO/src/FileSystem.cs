@@ -224,7 +224,15 @@ namespace Quatezo.IO
 
         internal static string ValidateMethods()
         {
-            return MethodsValidator.Validate(typeof(FileSystemAsyncHelper));
+            return MethodsValidator.Validate(typeof(FileSystemMethods));
+        }
+
+        /// <summary>
+        /// Returns true when the name matches the wildcard mask ('*' and '?').
+        /// </summary>
+        internal static bool IsWildcardMatch(string mask, string name, bool ignoreCase)
+        {
+            return FileSystemPath.MaskToRegex(mask, !ignoreCase).IsMatch(name);
         }
         #endregion
 
@@ -264,7 +272,7 @@ namespace Quatezo.IO
         public IAsyncResult BeginGetDirectorySize(string path, bool recursive, SearchCondition searchConditions, AsyncCallback callback, object state)
         {
             FileSystemPath.ValidateRemotePathCanBeEmpty(path, "path");
-            return this.BeginMethod(callback, state, FileSystemAsyncHelper.GetDirectorySizeInfo, path, recursive, searchConditions);
+            return this.BeginMethod(callback, state, FileSystemMethods.GetDirectorySizeMethod, path, recursive, searchConditions);
         }
 
         /// <summary>
@@ -299,7 +307,7 @@ namespace Quatezo.IO
         /// <returns>The total length in bytes of the specified directory.</returns>
         public long EndGetDirectorySize(IAsyncResult asyncResult)
         {
-            return (long)this.EndMethod(asyncResult, FileSystemAsyncHelper.GetDirectorySizeInfo);
+            return (long)this.EndMethod(asyncResult, FileSystemMethods.GetDirectorySizeMethod);
         }
         #endregion.
 
@@ -337,7 +345,7 @@ namespace Quatezo.IO
         public IAsyncResult BeginDeleteDirectory(string path, bool recursive, SearchCondition searchConditions, AsyncCallback callback, object state)
         {
             FileSystemPath.ValidateRemotePath(path, "path");
-            return this.BeginMethod(callback, state, FileSystemAsyncHelper.DeleteDirectoryInfo, path, recursive, searchConditions);
+            return this.BeginMethod(callback, state, FileSystemMethods.DeleteDirectoryMethod, path, recursive, searchConditions);
         }
 
         /// <summary>
@@ -376,7 +384,7 @@ namespace Quatezo.IO
         public IAsyncResult BeginDeleteDirectory(string path, bool recursive, AsyncCallback callback, object state)
         {
             FileSystemPath.ValidateRemotePath(path, "path");
-            return this.BeginMethod(callback, state, FileSystemAsyncHelper.DeleteDirectoryInfo, path, recursive, null);
+            return this.BeginMethod(callback, state, FileSystemMethods.DeleteDirectoryMethod, path, recursive, null);
         }
 
         /// <summary>
@@ -412,7 +420,7 @@ namespace Quatezo.IO
         public IAsyncResult BeginDeleteDirectory(string remotePath, AsyncCallback callback, object state)
         {
             FileSystemPath.ValidateRemotePath(remotePath, "remotePath");
-            return this.BeginMethod(callback, state, FileSystemAsyncHelper.DeleteDirectoryInfo, remotePath, false, null);
+            return this.BeginMethod(callback, state, FileSystemMethods.DeleteDirectoryMethod, remotePath, false, null);
         }
 
         /// <summary>
@@ -442,7 +450,7 @@ namespace Quatezo.IO
         /// <param name="asyncResult">An object used to represent the status of an asynchronous operation.</param>
         public void EndDeleteDirectory(IAsyncResult asyncResult)
         {
-            this.EndMethod(asyncResult, FileSystemAsyncHelper.DeleteDirectoryInfo);
+            this.EndMethod(asyncResult, FileSystemMethods.DeleteDirectoryMethod);
         }
         #endregion.
 
@@ -478,7 +486,7 @@ namespace Quatezo.IO
         public IAsyncResult BeginCreateDirectory(string remotePath, AsyncCallback callback, object state)
         {
             FileSystemPath.ValidateRemotePath(remotePath, "remotePath");
-            return this.BeginMethod(callback, state, FileSystemAsyncHelper.CreateDirectoryInfo, remotePath);
+            return this.BeginMethod(callback, state, FileSystemMethods.CreateDirectoryMethod, remotePath);
         }
 
         /// <summary>
@@ -508,7 +516,7 @@ namespace Quatezo.IO
         /// <param name="asyncResult">An object used to represent the status of an asynchronous operation.</param>
         public void EndCreateDirectory(IAsyncResult asyncResult)
         {
-            this.EndMethod(asyncResult, FileSystemAsyncHelper.CreateDirectoryInfo);
+            this.EndMethod(asyncResult, FileSystemMethods.CreateDirectoryMethod);
         }
         #endregion
 
@@ -544,7 +552,7 @@ namespace Quatezo.IO
         public IAsyncResult BeginSetCurrentDirectory(string remotePath, AsyncCallback callback, object state)
         {
             FileSystemPath.ValidateRemotePathCanBeEmpty(remotePath, "remotePath");
-            return this.BeginMethod(callback, state, FileSystemAsyncHelper.SetCurrentDirectoryInfo, remotePath);
+            return this.BeginMethod(callback, state, FileSystemMethods.SetCurrentDirectoryMethod, remotePath);
         }
 
         /// <summary>
@@ -574,7 +582,7 @@ namespace Quatezo.IO
         /// <param name="asyncResult">An object used to represent the status of an asynchronous operation.</param>
         public void EndSetCurrentDirectory(IAsyncResult asyncResult)
         {
-            this.EndMethod(asyncResult, FileSystemAsyncHelper.SetCurrentDirectoryInfo);
+            this.EndMethod(asyncResult, FileSystemMethods.SetCurrentDirectoryMethod);
         }
         #endregion
 
@@ -610,7 +618,7 @@ namespace Quatezo.IO
         public IAsyncResult BeginDeleteFile(string remotePath, AsyncCallback callback, object state)
         {
             FileSystemPath.ValidateRemotePath(remotePath, "remotePath");
-            return this.BeginMethod(callback, state, FileSystemAsyncHelper.DeleteFileInfo, remotePath);
+            return this.BeginMethod(callback, state, FileSystemMethods.DeleteFileMethod, remotePath);
         }
 
         /// <summary>
@@ -640,7 +648,7 @@ namespace Quatezo.IO
         /// <param name="asyncResult">An object used to represent the status of an asynchronous operation.</param>
         public void EndDeleteFile(IAsyncResult asyncResult)
         {
-            this.EndMethod(asyncResult, FileSystemAsyncHelper.DeleteFileInfo);
+            this.EndMethod(asyncResult, FileSystemMethods.DeleteFileMethod);
         }
         #endregion
 
@@ -676,7 +684,7 @@ namespace Quatezo.IO
         public IAsyncResult BeginDirectoryExists(string remotePath, AsyncCallback callback, object state)
         {
             FileSystemPath.ValidateRemotePath(remotePath, "remotePath");
-            return this.BeginMethod(callback, state, FileSystemAsyncHelper.DirectoryExistsInfo, remotePath);
+            return this.BeginMethod(callback, state, FileSystemMethods.DirectoryExistsMethod, remotePath);
         }
 
         /// <summary>
@@ -707,7 +715,7 @@ namespace Quatezo.IO
         /// <returns>true if the directory exists; otherwise false.</returns>
         public bool EndDirectoryExists(IAsyncResult asyncResult)
         {
-            return (bool)this.EndMethod(asyncResult, FileSystemAsyncHelper.DirectoryExistsInfo);
+            return (bool)this.EndMethod(asyncResult, FileSystemMethods.DirectoryExistsMethod);
         }
         #endregion
 
@@ -743,7 +751,7 @@ namespace Quatezo.IO
         public IAsyncResult BeginFileExists(string remotePath, AsyncCallback callback, object state)
         {
             FileSystemPath.ValidateRemotePath(remotePath, "remotePath");
-            return this.BeginMethod(callback, state, FileSystemAsyncHelper.FileExistsInfo, remotePath);
+            return this.BeginMethod(callback, state, FileSystemMethods.FileExistsMethod, remotePath);
         }
 
         /// <summary>
@@ -774,7 +782,7 @@ namespace Quatezo.IO
         /// <returns>true if the file exists; otherwise false.</returns>
         public bool EndFileExists(IAsyncResult asyncResult)
         {
-            return (bool)this.EndMethod(asyncResult, FileSystemAsyncHelper.FileExistsInfo);
+            return (bool)this.EndMethod(asyncResult, FileSystemMethods.FileExistsMethod);
         }
         #endregion
 
@@ -810,7 +818,7 @@ namespace Quatezo.IO
         public IAsyncResult BeginGetLastWriteTime(string remotePath, AsyncCallback callback, object state)
         {
             FileSystemPath.ValidateRemotePath(remotePath, "remotePath");
-            return this.BeginMethod(callback, state, FileSystemAsyncHelper.GetLastWriteTimeInfo, remotePath);
+            return this.BeginMethod(callback, state, FileSystemMethods.GetLastWriteTimeMethod, remotePath);
         }
 
         /// <summary>
@@ -841,7 +849,7 @@ namespace Quatezo.IO
         /// <returns>The last write time of the file.</returns>
         public DateTime EndGetLastWriteTime(IAsyncResult asyncResult)
         {
-            return (DateTime)this.EndMethod(asyncResult, FileSystemAsyncHelper.GetLastWriteTimeInfo);
+            return (DateTime)this.EndMethod(asyncResult, FileSystemMethods.GetLastWriteTimeMethod);
         }
         #endregion
 
@@ -877,7 +885,7 @@ namespace Quatezo.IO
         public IAsyncResult BeginGetFileLength(string remotePath, AsyncCallback callback, object state)
         {
             FileSystemPath.ValidateRemotePath(remotePath, "remotePath");
-            return this.BeginMethod(callback, state, FileSystemAsyncHelper.GetFileLengthInfo, remotePath);
+            return this.BeginMethod(callback, state, FileSystemMethods.GetFileLengthMethod, remotePath);
         }
 
         /// <summary>
@@ -908,7 +916,7 @@ namespace Quatezo.IO
         /// <returns>The length of the file in bytes.</returns>
         public long EndGetFileLength(IAsyncResult asyncResult)
         {
-            return (long)this.EndMethod(asyncResult, FileSystemAsyncHelper.GetFileLengthInfo);
+            return (long)this.EndMethod(asyncResult, FileSystemMethods.GetFileLengthMethod);
         }
         #endregion
 
@@ -944,7 +952,7 @@ namespace Quatezo.IO
         public IAsyncResult BeginGetFileInfo(string remotePath, AsyncCallback callback, object state)
         {
             FileSystemPath.ValidateRemotePath(remotePath, "remotePath");
-            return this.BeginMethod(callback, state, FileSystemAsyncHelper.GetFileInfoInfo, remotePath);
+            return this.BeginMethod(callback, state, FileSystemMethods.GetFileInfoMethod, remotePath);
         }
 
         /// <summary>
@@ -975,7 +983,7 @@ namespace Quatezo.IO
         /// <returns>The file information object.</returns>
         public IFileInfo EndGetFileInfo(IAsyncResult asyncResult)
         {
-            return (IFileInfo)this.EndMethod(asyncResult, FileSystemAsyncHelper.GetFileInfoInfo);
+            return (IFileInfo)this.EndMethod(asyncResult, FileSystemMethods.GetFileInfoMethod);
         }
         #endregion
 
@@ -1010,7 +1018,7 @@ namespace Quatezo.IO
         /// <returns>An object used to represent the status of an asynchronous operation.</returns>
         public IAsyncResult BeginListDirectory(string path, AsyncCallback callback, object state)
         {
-            return this.BeginMethod(callback, state, FileSystemAsyncHelper.ListDirectoryInfo, path, null, false);
+            return this.BeginMethod(callback, state, FileSystemMethods.ListDirectoryMethod, path, null, false);
         }
 
         /// <summary>
@@ -1060,7 +1068,7 @@ namespace Quatezo.IO
         /// <returns>The collection of file information objects.</returns>
         public IFileInfoCollection EndListDirectory(IAsyncResult asyncResult)
         {
-            return (IFileInfoCollection)this.EndMethod(asyncResult, FileSystemAsyncHelper.ListDirectoryInfo);
+            return (IFileInfoCollection)this.EndMethod(asyncResult, FileSystemMethods.ListDirectoryMethod);
         }
         #endregion
 
@@ -1095,7 +1103,7 @@ namespace Quatezo.IO
         /// <returns>An object used to represent the status of an asynchronous operation.</returns>
         public IAsyncResult BeginListName(string path, AsyncCallback callback, object state)
         {
-            return this.BeginMethod(callback, state, FileSystemAsyncHelper.ListNameInfo, path);
+            return this.BeginMethod(callback, state, FileSystemMethods.ListNameMethod, path);
         }
 
         /// <summary>
@@ -1126,7 +1134,7 @@ namespace Quatezo.IO
         /// <returns>The list of names.</returns>
         public string[] EndListName(IAsyncResult asyncResult)
         {
-            return (string[])this.EndMethod(asyncResult, FileSystemAsyncHelper.ListNameInfo);
+            return (string[])this.EndMethod(asyncResult, FileSystemMethods.ListNameMethod);
         }
         #endregion
 
@@ -1161,7 +1169,7 @@ namespace Quatezo.IO
         /// <returns>An object used to represent the status of an asynchronous operation.</returns>
         public IAsyncResult BeginListRawName(string path, AsyncCallback callback, object state)
         {
-            return this.BeginMethod(callback, state, FileSystemAsyncHelper.ListRawNameInfo, path);
+            return this.BeginMethod(callback, state, FileSystemMethods.ListRawNameMethod, path);
         }
 
         /// <summary>
@@ -1192,7 +1200,7 @@ namespace Quatezo.IO
         /// <returns>The list of raw names.</returns>
         public string[] EndListRawName(IAsyncResult asyncResult)
         {
-            return (string[])this.EndMethod(asyncResult, FileSystemAsyncHelper.ListRawNameInfo);
+            return (string[])this.EndMethod(asyncResult, FileSystemMethods.ListRawNameMethod);
         }
         #endregion
 
@@ -1230,7 +1238,7 @@ namespace Quatezo.IO
         {
             FileSystemPath.ValidateRemotePath(fromPath, "fromPath");
             FileSystemPath.ValidateRemotePath(toPath, "toPath");
-            return this.BeginMethod(callback, state, FileSystemAsyncHelper.RenameInfo, fromPath, toPath);
+            return this.BeginMethod(callback, state, FileSystemMethods.RenameMethod, fromPath, toPath);
         }
 
         /// <summary>
@@ -1262,7 +1270,7 @@ namespace Quatezo.IO
         /// <param name="asyncResult">An object used to represent the status of an asynchronous operation.</param>
         public void EndRename(IAsyncResult asyncResult)
         {
-            this.EndMethod(asyncResult, FileSystemAsyncHelper.RenameInfo);
+            this.EndMethod(asyncResult, FileSystemMethods.RenameMethod);
         }
         #endregion
 
@@ -1299,7 +1307,7 @@ namespace Quatezo.IO
         public IAsyncResult BeginSetLastWriteTime(string remotePath, DateTime newDateTime, AsyncCallback callback, object state)
         {
             FileSystemPath.ValidateRemotePath(remotePath, "remotePath");
-            return this.BeginMethod(callback, state, FileSystemAsyncHelper.SetLastWriteTimeInfo, remotePath, newDateTime);
+            return this.BeginMethod(callback, state, FileSystemMethods.SetLastWriteTimeMethod, remotePath, newDateTime);
         }
 
         /// <summary>
@@ -1331,7 +1339,7 @@ namespace Quatezo.IO
         /// <param name="asyncResult">An object used to represent the status of an asynchronous operation.</param>
         public void EndSetLastWriteTime(IAsyncResult asyncResult)
         {
-            this.EndMethod(asyncResult, FileSystemAsyncHelper.SetLastWriteTimeInfo);
+            this.EndMethod(asyncResult, FileSystemMethods.SetLastWriteTimeMethod);
         }
         #endregion
 
@@ -3407,9 +3415,9 @@ namespace Quatezo.IO
                             // through the sync change events.
                             TransferOptions transferOptions = new TransferOptions(false, true, true, options.SearchConditions, FileExistsResolveAction.OverwriteAll, SymlinksResolveAction.Skip, options.SyncFileDateTime);
                             transferOptions.UseTwoFileSystemsDirectoryStructure = true;
-                            FileSystem.TransferFiles(sourceFileSystem, srcFile.FullName, null, destinationFileSystem, destinationItemName, transferOptions);
+                            FileSystem.TransferFiles(sourceFileSystem, srcFile.FullName, (IFileInfo[])null, destinationFileSystem, destinationItemName, transferOptions);
                         }
-                        if (srcFile.IsFile && options.ApplyFileDateTime)
+                        if (srcFile.IsFile && options.SyncFileDateTime)
                         {
                             try
                             {
@@ -3422,7 +3430,7 @@ namespace Quatezo.IO
                             {
                                 // A time update that fails once turns the option off for the rest
                                 // of the sync.
-                                options.ApplyFileDateTime = false;
+                                options.SyncFileDateTime = false;
                             }
                         }
                         if (createApplyChange)
@@ -3481,7 +3489,7 @@ namespace Quatezo.IO
                                     sourceFileSystem.CopyTo(srcFileForTransfer, srcFilePathForTransfer, srcFile.Length, destinationFileSystem, destFilePathForTransfer, destFile.Length, destFile.Length);
                                     break;
                             }
-                            if (srcFile.IsFile && options.ApplyFileDateTime)
+                            if (srcFile.IsFile && options.SyncFileDateTime)
                             {
                                 try
                                 {
@@ -3492,7 +3500,7 @@ namespace Quatezo.IO
                                 }
                                 catch
                                 {
-                                    options.ApplyFileDateTime = false;
+                                    options.SyncFileDateTime = false;
                                 }
                             }
                             FileSystem.OnSyncAppliedChange(syncChange, sourceFileSystem, destinationFileSystem, srcFile, destFile);
@@ -3738,7 +3746,7 @@ namespace Quatezo.IO
         /// <returns>An object used to represent the status of an asynchronous operation.</returns>
         public IAsyncResult BeginSynchronize(FileSystem destination, string sourceDirectory, string destDirectory, bool sourceIsMaster, SyncOptions syncOptions, AsyncCallback callback, object state)
         {
-            return this.BeginMethod(callback, state, FileSystemAsyncHelper.SynchronizeInfo, destination, sourceDirectory, destDirectory, sourceIsMaster, syncOptions);
+            return this.BeginMethod(callback, state, FileSystemMethods.SynchronizeMethod, destination, sourceDirectory, destDirectory, sourceIsMaster, syncOptions);
         }
 
         /// <summary>
@@ -3776,7 +3784,7 @@ namespace Quatezo.IO
         /// <param name="asyncResult">An object used to represent the status of an asynchronous operation.</param>
         public void EndSynchronize(IAsyncResult asyncResult)
         {
-            this.EndMethod(asyncResult, FileSystemAsyncHelper.SynchronizeInfo);
+            this.EndMethod(asyncResult, FileSystemMethods.SynchronizeMethod);
         }
         #endregion.
         #endregion Synchronize
@@ -3879,6 +3887,20 @@ namespace Quatezo.IO
     }
 
     /// <summary>
+    /// Transfers the named files from the specified directory on the specified source file system to the specified destination file system, using the specified file transfer options.
+    /// </summary>
+    /// <param name="sourceFileSystem">The source file system to read from.</param>
+    /// <param name="sourceDirectoryPath">Specifies the source directory to read from.</param>
+    /// <param name="sourceFilesToTransfer">Names or paths of specific files on the source file system to transfer, or null to transfer all files that match the search conditions.</param>
+    /// <param name="destinationFileSystem">The destination file system to transfer to.</param>
+    /// <param name="destinationDirectoryPath">Specifies the destination directory to transfer to.</param>
+    /// <param name="options">TransferOptions object that indicates what to transfer.</param>
+    public static void TransferFiles(FileSystem sourceFileSystem, string sourceDirectoryPath, string[] sourceFilesToTransfer, FileSystem destinationFileSystem, string destinationDirectoryPath, TransferOptions options)
+    {
+        FileSystem.TransferFiles(sourceFileSystem, sourceDirectoryPath, sourceFilesToTransfer, destinationFileSystem, destinationDirectoryPath, options, 0, false);
+    }
+
+    /// <summary>
     /// Transfers files from the specified directory on the specified source file system to the specified destination file system, using the specified file transfer options and using one or more threads to transfer files.
     /// </summary>
     /// <param name="sourceFileSystem">The source file system to read from.</param>
@@ -3914,7 +3936,7 @@ namespace Quatezo.IO
 
     private static void PreprocessSourceDirectoryPath(ref string sdpath, TransferOptions options)
     {
-        if (sdpath.IndexOfAny(FileSystemPath.WildCards) != -1)
+        if (sdpath.IndexOfAny(FileSystemPath.SearchConditionChars) != -1)
         {
             string path, name;
             FileSystemPath.SplitPath(sdpath, out path, out name);
@@ -3960,7 +3982,7 @@ namespace Quatezo.IO
 	     // rename is possible only when no filter other than a pure wildcard applies.
 	     options.UseSameFileSystemDirectoryStructureOptimization = object.ReferenceEquals(sourceFileSystem, destinationFileSystem) && options.MoveFiles;
        NameSearchCondition ns;
-       options.UseSameFileSystemDirectoryStructure = options.UseSameFileSystemDirectoryStructureOptimization && (options.SearchCondition == null || ((ns = options.SearchCondition as NameSearchCondition) != null && ns.IsWildcardOnly()));
+       options.UseSameFileSystemDirectoryStructure = options.UseSameFileSystemDirectoryStructureOptimization && (options.SearchCondition == null || ((ns = options.SearchCondition as NameSearchCondition) != null && ns.CheckIfHasOnlyStarCharacter()));
 
         {
             DiskFileSystem dfsSrc = sourceFileSystem as DiskFileSystem;

@@ -27,7 +27,7 @@ namespace Quatezo.IO
 		{
 			// After MakeConditions there must be at least two conditions; one or none throws
 			// ArgumentOutOfRangeException at construction.
-			this.conditions = MakeConditions(conditions);		
+			this.conditions = ConvertToConditionArray(conditions);		
 			if (this.conditions.Length < 2)
 			{
 				throw new System.ArgumentOutOfRangeException(

@@ -14,6 +14,12 @@ namespace Quatezo.IO
 	    internal bool orderedByDate;
 	    internal bool orderedFirstByName;
 
+	    // Set by TransferFiles: a move within one file system (renames instead of copies), a
+	    // whole-tree rename, and a transfer run by Synchronize (raises the Sync events).
+	    internal bool UseSameFileSystemDirectoryStructureOptimization;
+	    internal bool UseSameFileSystemDirectoryStructure;
+	    internal bool UseTwoFileSystemsDirectoryStructure;
+
 		/// <summary>
 		/// Indicates whether a directory tree should be created for the entire transfer
 		/// operation before effectively transferring the files.
@@ -164,8 +170,32 @@ namespace Quatezo.IO
 		/// destination dates unchanged. The fields that are not constructor parameters keep their
 		/// declared defaults.
 		/// </summary>
-		public TransferOptions() : this(true, true, true, null, 
+		public TransferOptions() : this(true, true, true, (SearchCondition)null, 
 			FileExistsResolveAction.OverwriteAll, SymlinksResolveAction.Skip, null, false)
+		{}
+
+		/// <summary>
+		/// Same defaults as the parameterless constructor, with the files filtered by a search pattern.
+		/// </summary>
+		public TransferOptions(string searchPattern) : this(true, true, true, new NameSearchCondition(searchPattern),
+			FileExistsResolveAction.OverwriteAll, SymlinksResolveAction.Skip, null, false)
+		{}
+
+		/// <summary>
+		/// Same defaults as the parameterless constructor, with the tree building and the recursion given.
+		/// </summary>
+		public TransferOptions(bool buildTree, bool recursive) : this(buildTree, recursive, true, (SearchCondition)null,
+			FileExistsResolveAction.OverwriteAll, SymlinksResolveAction.Skip, null, false)
+		{}
+
+		/// <summary>
+		/// No custom comparer, leave destination dates unchanged.
+		/// </summary>
+		public TransferOptions(bool buildTree, bool recursive,
+			bool createEmptyDirectory, SearchCondition searchCondition,
+			FileExistsResolveAction fileExistsResolveAction, SymlinksResolveAction symlinksResolveAction) :
+			this(buildTree, recursive, createEmptyDirectory,
+			searchCondition, fileExistsResolveAction, symlinksResolveAction, null, false)
 		{}
 
 		/// <summary>
