@@ -1506,6 +1506,7 @@ namespace Quatezo.IO
 					try { this.SetCurrentDirectory(currentDirectory); }
 					catch { }
 				}
+				throw;
 			}
 			finally
 			{
