@@ -9,7 +9,7 @@ public class SftpAsyncTests(SshdFixture server)
     public void BeginUploadFile_CompletesAndEndReturnsTheLength()
     {
         string dir = server.NewRemoteDir();
-        string local = Path.Combine(Directory.CreateTempSubdirectory("quatezo-sftp-").FullName, "a.txt");
+        string local = Path.Combine(server.NewLocalDir(), "a.txt");
         File.WriteAllText(local, "async!");
         using var sftp = server.Connect();
         long length = -1;

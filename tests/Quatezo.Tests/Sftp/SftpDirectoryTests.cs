@@ -12,8 +12,11 @@ public class SftpDirectoryTests(SshdFixture server)
         string dir = server.NewRemoteDir();
         server.ServerFile(Path.Combine(dir, "old.txt"), "x");
         using var sftp = server.Connect();
+        var log = new List<string>();
+        sftp.CommandResponse += (s, e) => log.Add(e.Command ?? e.Response);
 
         sftp.CreateDirectory(dir + "/made");
+        Assert.Equal(new[] { "SSH_FXP_MKDIR " + dir + "/made", "SSH_FX_OK" }, log);
         Assert.True(Directory.Exists(dir + "/made"));
         sftp.Rename(dir + "/old.txt", dir + "/made/new.txt");
         Assert.Equal("x", File.ReadAllText(dir + "/made/new.txt"));

@@ -67,6 +67,18 @@ public class SftpInfoTests(SshdFixture server)
         sftp.SetFileAttributes(file, attributes);
         Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.GroupRead, File.GetUnixFileMode(file));
         Assert.Equal(when, File.GetLastWriteTimeUtc(file));
+
+        // Recursive form: only matching entries change, subdirectories are entered.
+        string deep = server.ServerFile(Path.Combine(dir, "sub", "deep.txt"), "d");
+        string other = server.ServerFile(Path.Combine(dir, "sub", "other.log"), "o");
+        var executable = new Quatezo.Net.SftpFileAttributes();
+        executable.FilePermissions = SftpFilePermissions.OwnerRead | SftpFilePermissions.OwnerWrite | SftpFilePermissions.OwnerExecute;
+        sftp.SetMultipleFilesAttributes(dir, executable, true, new NameSearchCondition("*.txt"));
+        Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute, File.GetUnixFileMode(deep));
+        Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.GroupRead | UnixFileMode.OtherRead, File.GetUnixFileMode(other));
+
+        // Server and test share one clock.
+        Assert.InRange(sftp.GetServerTimeDifference().TotalSeconds, -3, 3);
     }
 
     [Fact]

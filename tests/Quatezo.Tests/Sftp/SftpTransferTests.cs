@@ -6,9 +6,9 @@ namespace Quatezo.Tests.Sftp;
 [Collection("sshd")]
 public class SftpTransferTests(SshdFixture server)
 {
-    private static string Local(string name, string content)
+    private string Local(string name, string content)
     {
-        string path = Path.Combine(Directory.CreateTempSubdirectory("quatezo-sftp-").FullName, name);
+        string path = Path.Combine(server.NewLocalDir(), name);
         if (content != null)
             File.WriteAllText(path, content);
         return path;

@@ -6,7 +6,7 @@ namespace Quatezo.Tests.Sftp;
 [Collection("sshd")]
 public class SftpTreeTests(SshdFixture server)
 {
-    private static string LocalDir() => Directory.CreateTempSubdirectory("quatezo-sftp-").FullName;
+    private string LocalDir() => server.NewLocalDir();
 
     [Fact]
     public void DownloadDirectory_CopiesTheTreeAndFollowsLinks()

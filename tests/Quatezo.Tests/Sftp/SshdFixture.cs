@@ -97,6 +97,9 @@ public sealed class SshdFixture : IDisposable
         return dir;
     }
 
+    /// <summary>A fresh local directory, removed with the fixture.</summary>
+    public string NewLocalDir() => Directory.CreateDirectory(Path.Combine(Dir, "local-" + Guid.NewGuid().ToString("N")[..8])).FullName;
+
     /// <summary>Writes a file on the server's disk that the test user owns.</summary>
     public string ServerFile(string path, string content)
     {
