@@ -78,7 +78,6 @@ namespace Quatezo.IO
 					ended = true;
 				}
 				waitHandle.WaitOne();
-				waitHandle.Close();
 				return result;
 			}
 

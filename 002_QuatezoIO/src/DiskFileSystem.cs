@@ -7,7 +7,7 @@ namespace Quatezo.IO
 {
 	/// <summary>
 	/// The local disk as a <see cref="FileSystem"/>. Relative paths are resolved against the
-	/// current directory of the instance (not the process).
+	/// current directory of the process, as TransferFiles does for disk paths.
 	/// </summary>
 	[ToolboxItem(false)]
 	public class DiskFileSystem : FileSystem, IDiskCompatibleFileSystem
@@ -16,7 +16,6 @@ namespace Quatezo.IO
 
 		private static readonly DiskFileSystem defaultFileSystem = new DiskFileSystem();
 
-		private string currentDirectory;
 		private bool changeDirectoryBeforeListing;
 		private bool changeDirectoryBeforeFileOperation;
 
@@ -28,19 +27,11 @@ namespace Quatezo.IO
 			get { return defaultFileSystem; }
 		}
 
-		/// <summary>
-		/// Initializes a new instance whose current directory is the current directory of the process.
-		/// </summary>
-		public DiskFileSystem()
-		{
-			currentDirectory = Directory.GetCurrentDirectory();
-		}
-
-		private string GetFullPath(string path)
+		private static string GetFullPath(string path)
 		{
 			if (string.IsNullOrEmpty(path))
-				return currentDirectory;
-			return Path.GetFullPath(path, currentDirectory);
+				return Directory.GetCurrentDirectory();
+			return Path.GetFullPath(path);
 		}
 
 		#region Properties
@@ -102,17 +93,14 @@ namespace Quatezo.IO
 		/// <inheritdoc/>
 		public override string GetCurrentDirectory()
 		{
-			return currentDirectory;
+			return Directory.GetCurrentDirectory();
 		}
 
 		/// <inheritdoc/>
 		public override void SetCurrentDirectory(string path)
 		{
 			FileSystemPath.ValidateLocalPath(path, "path");
-			string full = GetFullPath(path);
-			if (!Directory.Exists(full))
-				throw new DirectoryNotFoundException(string.Format(StringsNoLoc.FileOrDirectoryNotFound, path));
-			currentDirectory = full;
+			Directory.SetCurrentDirectory(GetFullPath(path));
 		}
 
 		/// <inheritdoc/>
@@ -457,12 +445,11 @@ namespace Quatezo.IO
 		#endregion
 
 		/// <summary>
-		/// Returns a new instance with the same current directory, options and event handlers.
+		/// Returns a new instance with the same options and event handlers.
 		/// </summary>
 		public override IFileSystem Clone()
 		{
 			DiskFileSystem clone = new DiskFileSystem();
-			clone.currentDirectory = currentDirectory;
 			clone.changeDirectoryBeforeListing = changeDirectoryBeforeListing;
 			clone.changeDirectoryBeforeFileOperation = changeDirectoryBeforeFileOperation;
 			CopyMembersToOtherSystem(clone);
