@@ -46,6 +46,10 @@ namespace NorraTix.Net.Mime {
             get { return Eof ? "" : _text.Substring(_position); }
         }
 
+        internal string Substring(int start, int length) {
+            return _text.Substring(start, length);
+        }
+
         public char ReadChar() {
             if (Eof) {
                 throw Error("Unexpected end of header value.");
