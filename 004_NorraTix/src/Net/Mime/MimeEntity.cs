@@ -820,6 +820,18 @@ namespace NorraTix.Net.Mime {
             throw new MimeException("The private key of the signer certificate was not found.", MimeExceptionStatus.OperationError);
         }
 
+        /// <summary>
+        /// The content as a part, without the line break the writer puts after a body: that one
+        /// belongs to the boundary (or the end) that follows.
+        /// </summary>
+        private static byte[] CmsContent(MimeEntity content) {
+            byte[] bytes = content.ToBytes(false);
+            if (bytes.Length >= 2 && bytes[bytes.Length - 2] == 13 && bytes[bytes.Length - 1] == 10) {
+                Array.Resize(ref bytes, bytes.Length - 2);
+            }
+            return bytes;
+        }
+
         public void PrepareSignedContent(MimeEntity content, MimeSignedContentType kind, HashAlgorithmType digest, X509Certificate[] signers) {
             _pendingContent = content;
             _pendingKind = kind;
@@ -842,7 +854,7 @@ namespace NorraTix.Net.Mime {
                 throw new MimeException("No content has been prepared for signing.", MimeExceptionStatus.OperationError);
             }
             MimeEntity content = _pendingContent;
-            byte[] bytes = content.ToBytes(false);
+            byte[] bytes = CmsContent(content);
             bool detached = _pendingKind == MimeSignedContentType.Detached;
             SignedCms cms = new SignedCms(new ContentInfo(bytes), detached);
             foreach (X509Certificate certificate in _pendingCertificates) {
@@ -887,7 +899,7 @@ namespace NorraTix.Net.Mime {
             if (_pendingContent == null || _pendingOid == null) {
                 throw new MimeException("No content has been prepared for encryption.", MimeExceptionStatus.OperationError);
             }
-            byte[] bytes = _pendingContent.ToBytes(false);
+            byte[] bytes = CmsContent(_pendingContent);
             EnvelopedCms cms = new EnvelopedCms(new ContentInfo(bytes), new AlgorithmIdentifier(new Oid(_pendingOid)));
             CmsRecipientCollection recipients = new CmsRecipientCollection();
             X509Certificate2Collection known = new X509Certificate2Collection();
