@@ -119,11 +119,15 @@ namespace NorraTix.Net.Mime {
         }
 
         /// <summary>
-        /// True for a multipart entity whose parts are listed in Entities; a parsed multipart/signed
-        /// entity is Signed instead and shows its content through ContentMessage.
+        /// True for a multipart entity whose parts are listed in Entities, parsed or being built.
+        /// A parsed multipart/signed entity is Signed instead and shows its content through
+        /// ContentMessage; a multipart body left unparsed (or without boundary) is no multipart.
         /// </summary>
         public bool IsMultipart {
-            get { return _type == MimeEntityType.Multipart || _type == MimeEntityType.Body && ContentType.MediaType.StartsWith("multipart/", StringComparison.Ordinal); }
+            get {
+                return _type == MimeEntityType.Multipart || _type == MimeEntityType.Body && _rawBody == null && _body == null
+                    && ContentType.MediaType.StartsWith("multipart/", StringComparison.Ordinal);
+            }
         }
 
         /// <summary>

@@ -100,13 +100,16 @@ namespace NorraTix.Net.Mime {
 
         /// <summary>
         /// Returns the list value of a header; a missing one is added empty, so that changes made
-        /// to the returned list are kept (empty lists are not written).
+        /// to the returned list are kept (empty lists are not written). An unparsable header that
+        /// is ignored stays as it is and reads as an empty list.
         /// </summary>
         private T GetList<T>(string name) where T : MailHeaderValueCollection, new() {
             T list = GetHeaderValue(name) as T;
             if (list == null) {
                 list = new T();
-                Headers[name] = new MailHeader(name, list);
+                if (Headers[name] == null) {
+                    Headers[name] = new MailHeader(name, list);
+                }
             }
             return list;
         }
