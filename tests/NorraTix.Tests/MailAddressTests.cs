@@ -45,6 +45,13 @@ namespace NorraTix.Tests {
             var b = new MailAddress("=?utf-8?B?SsO2cmcgTcO8bGxlcg==?= <j@x.org>");
             Assert.Equal("Jörg Müller", b.DisplayName);
             Assert.Equal("=?utf-8?B?SsO2cmcgTcO8bGxlcg==?= <j@x.org>", Encode(new MailAddress("j@x.org", "Jörg Müller")));
+            // An encoded-word next to a plain word keeps the space; an unknown charset stays raw.
+            Assert.Equal("a plain", new MailAddress("=?utf-8?Q?a?= plain <a@b.c>").DisplayName);
+            Assert.Equal("=?x-unknown?Q?abc?=", new MailAddress("=?x-unknown?Q?abc?= <a@b.c>").DisplayName);
+            // Escaped quotes are unescaped when read and escaped again when written.
+            var escaped = new MailAddress("\"A \\\"B\\\" C\" <a@b.c>");
+            Assert.Equal("A \"B\" C", escaped.DisplayName);
+            Assert.Equal("\"A \\\"B\\\" C\" <a@b.c>", Encode(escaped));
         }
 
         [Fact]
@@ -61,6 +68,9 @@ namespace NorraTix.Tests {
             Assert.Equal("c@d", twice.Address);
             Assert.Equal("a@b", twice.DisplayName);
             Assert.Equal("user@127.0.0.1", new MailAddress("user@[127.0.0.1]").Address);
+            // Nested comments and a source route.
+            Assert.Equal("John (the) Boss", new MailAddress("a@b.c (John (the) Boss)").DisplayName);
+            Assert.Equal("user@example.com", new MailAddress("<@route.example:user@example.com>").Address);
         }
 
         [Fact]

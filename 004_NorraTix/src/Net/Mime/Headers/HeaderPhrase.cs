@@ -264,7 +264,9 @@ namespace NorraTix.Net.Mime.Headers {
             }
             IHeaderWriter hw = writer as IHeaderWriter;
             Encoding encoding = hw == null || hw.DefaultEncoding == null ? Encoding.UTF8 : hw.DefaultEncoding;
-            if (!encoding.IsSingleByte && encoding.CodePage != Encoding.UTF8.CodePage) {
+            // Multi-byte charsets other than UTF-8 cannot be cut into words safely, and a charset
+            // that cannot carry the text would lose characters.
+            if (!encoding.IsSingleByte && encoding.CodePage != Encoding.UTF8.CodePage || encoding.GetString(encoding.GetBytes(text)) != text) {
                 encoding = Encoding.UTF8;
             }
             string prefix = "=?" + encoding.WebName + "?B?";
