@@ -519,7 +519,7 @@ namespace NorraTix.Net.Mime {
                         }
                     }
                     if (partStart < 0) {
-                        if (before > start) {
+                        if (pos > start) {
                             _preamble = Encoding.Latin1.GetString(data, start, before - start);
                         }
                     } else {
