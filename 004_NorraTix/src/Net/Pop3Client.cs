@@ -1,12 +1,7 @@
 using System;
-using System.DirectoryServices;
 using System.Net.Sockets;
 using System.Security;
 using System.Security.Cryptography;
-using NorraTix.Net.Mime;
-using NorraTix.Net.Sspi;
-using NorraTix.Net.Sspi.GssApi;
-using NorraTix.Security.Cryptography;
 
 namespace NorraTix.Net {
     internal static class Pop3Messages {

@@ -8,7 +8,6 @@ namespace NorraTix.Net.Mail
     using System.Text;
     using NorraTix.Net.Mime;
     using NorraTix.Net.Mime.Headers;
-    using NorraTix.Net.Sockets;
     using NorraTix.Net.Sspi;
 
     public partial class ImapClient : Component

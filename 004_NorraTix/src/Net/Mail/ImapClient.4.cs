@@ -833,7 +833,7 @@ namespace NorraTix.Net.Mail
             try
             {
                 ImapUpdateEventHandler handler;
-                handler = at;
+                handler = _notificationReceived;
                 if (null != handler)
                 {
                     while (0 < _queueNoti.Count)

@@ -7,7 +7,6 @@ using System.Runtime.CompilerServices;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.Sockets;
 using NorraTix.Security;
-using NorraTix.Collections.Generic;
 
 namespace NorraTix.Net.Mail
 {
@@ -313,73 +312,73 @@ namespace NorraTix.Net.Mail
 		public event CommandResponseEventHandler CommandResponse
 		{
 			[MethodImpl(MethodImplOptions.Synchronized)]
-			add { ar += value; }
+			add { _commandResponse += value; }
 			[MethodImpl(MethodImplOptions.Synchronized)]
-			remove { ar -= value; }
+			remove { _commandResponse -= value; }
 		}
 		/// <summary>Occurs when a notification message is received.</summary>
 		[Description("Occurs when a notification message is received.")]
 		public event ImapUpdateEventHandler Update
 		{
 			[MethodImpl(MethodImplOptions.Synchronized)]
-			add { at += value; }
+			add { _notificationReceived += value; }
 			[MethodImpl(MethodImplOptions.Synchronized)]
-			remove { at -= value; }
+			remove { _notificationReceived -= value; }
 		}
 		/// <summary>Occurs when the state of the ImapClient object is changed.</summary>
 		[Description("Occurs when the state of the ImapClient object is changed.")]
 		public event MailClientStateChangedEventHandler StateChanged
 		{
 			[MethodImpl(MethodImplOptions.Synchronized)]
-			add { au += value; }
+			add { _stateChanged += value; }
 			[MethodImpl(MethodImplOptions.Synchronized)]
-			remove { au -= value; }
+			remove { _stateChanged -= value; }
 		}
 		/// <summary>Raises the CommandResponse event.</summary>
 		/// <param name="e">A CommandResponseEventArgs that contains the event data.</param>
 		protected virtual void OnCommandResponse(CommandResponseEventArgs e)
 		{
-			if(this.ar != null)
-				this.ar(this, e);
+			if(this._commandResponse != null)
+				this._commandResponse(this, e);
 		}
 		/// <summary>Raises the StateChanged event.</summary>
 		/// <param name="e">A MailClientStateChangedEventArgs that contains the event data.</param>
 		protected virtual void OnStateChanged(MailClientStateChangedEventArgs e)
 		{
-			if(au != null)
-				au(this, e);
+			if(_stateChanged != null)
+				_stateChanged(this, e);
 		}
 		/// <summary>Occurs when a block of data is sent or received.</summary>
 		[Description("Occurs when a block of data is sent or received.")]
 		public event ImapProgressEventHandler Progress
 		{
 			[MethodImpl(MethodImplOptions.Synchronized)]
-			add { av += value; }
+			add { _progress += value; }
 			[MethodImpl(MethodImplOptions.Synchronized)]
-			remove { av -= value; }
+			remove { _progress -= value; }
 		}
 		/// <summary>Raises the Progress event.</summary>
 		/// <param name="e">A ImapProgressEventArgs that contains the event data.</param>
 		protected virtual void OnProgress(ImapProgressEventArgs e)
 		{
-			if(av != null)
-				av(this, e);
+			if(_progress != null)
+				_progress(this, e);
 		}
 		/// <summary>Occurs when a response line from the IMAP server is processed.</summary>
 		[Description("Occurs when a response line from the IMAP server is processed.")]
 		public event ImapListProcessingEventHandler ListProcessing
 		{
 			[MethodImpl(MethodImplOptions.Synchronized)]
-			add { aw += value; }
+			add { _listProcessing += value; }
 			[MethodImpl(MethodImplOptions.Synchronized)]
-			remove { aw -= value; }
+			remove { _listProcessing -= value; }
 		}
 		/// <summary>Raises the ListProcessing event.</summary>
 		/// <param name="e">A ImapListProcessingEventArgs that contains the event data.</param>
 		protected virtual void OnListProcessing(ImapListProcessingEventArgs e)
 		{
-			if(aw != null)
-				aw(this, e);
+			if(_listProcessing != null)
+				_listProcessing(this, e);
 		}
 
 		/// <summary>Occurs when an IMAP server's certificate was received and verified.</summary>
@@ -387,16 +386,16 @@ namespace NorraTix.Net.Mail
 		public event CertificateReceivedEventHandler CertificateReceived
 		{
 			[MethodImpl(MethodImplOptions.Synchronized)]
-			add { ax += value; }
+			add { _certificateReceived += value; }
 			[MethodImpl(MethodImplOptions.Synchronized)]
-			remove { ax -= value; }
+			remove { _certificateReceived -= value; }
 		}
 		/// <summary>Raised when an IMAP server's certificate was received and verified.</summary>
 		/// <param name="e">A CertificateReceivedEventArgs that contains the event data.</param>
 		protected virtual void OnCertificateReceived(object sender, CertificateReceivedEventArgs e)
 		{
-			if(ax != null)
-				ax(this, e);
+			if(_certificateReceived != null)
+				_certificateReceived(this, e);
 			else
 				e.Accept = true;
 		}
@@ -406,16 +405,16 @@ namespace NorraTix.Net.Mail
 		public event CertificateRequiredEventHandler CertificateRequired
 		{
 			[MethodImpl(MethodImplOptions.Synchronized)]
-			add { ay += value; }
+			add { _certificateRequired += value; }
 			[MethodImpl(MethodImplOptions.Synchronized)]
-			remove { ay -= value; }
+			remove { _certificateRequired -= value; }
 		}
 		/// <summary>Raised when a client certificate is required by the IMAP server, or the one provided was not accepted.</summary>
 		/// <param name="e">A CertificateRequiredEventArgs that contains the event data.</param>
 		protected virtual void OnCertificateRequired(object sender, CertificateRequiredEventArgs e)
 		{
-			if(ay != null)
-				ay(this, e);
+			if(_certificateRequired != null)
+				_certificateRequired(this, e);
 		}
 		#endregion
 

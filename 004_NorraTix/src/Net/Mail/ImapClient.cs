@@ -436,7 +436,7 @@ namespace NorraTix.Net.Mail {
 					// Connect to the server.
 					string proxyStr = _networkFactory == null ? "NONE" : _networkFactory.ToString();
 					TraceLog(
-						System.Diagnostics.TraceEventType.Information, LogCategory.UltimateMail,
+						System.Diagnostics.TraceEventType.Information, LogCategory.Info,
 						"Connecting to {0}:{1} through proxy {4} [{2} v{3} (Evaluation Version)].",
 	                    serverName, serverPort, "UltimateMail", GetType().Assembly.GetName().Version, proxyStr
 					);
@@ -1079,7 +1079,7 @@ namespace NorraTix.Net.Mail {
 				} else {
 					// XLIST is used only when both sides allow it; it answers with XLIST lines, so
 					// the result filter below matches the command name.
-					if ((_serverSupportedExts & _clientEnabledExts & ImapExtensions.XList) != 0) {
+					if ((_serverSupportedExts & _clientEnabledExts & ImapExtensions.Xlist) != 0) {
 						cmd = "XLIST";
 					} else {
 						cmd = "LIST";

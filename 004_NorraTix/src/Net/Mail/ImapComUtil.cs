@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 
-using NorraTix.Net.Toolbox;
 
 namespace NorraTix.Net.Mail {
     /// <summary>

@@ -4,7 +4,6 @@ using System.Security;
 using System.Security.Cryptography;
 using NorraTix.Net.Mime;
 using NorraTix.Net.Sspi;
-using NorraTix.Net.Sspi.GssApi;
 using NorraTix.Security.Cryptography;
 
 namespace NorraTix.Net.Mail {
@@ -66,7 +65,7 @@ namespace NorraTix.Net.Mail {
 	/// was never assigned reads as Empty rather than as either identifier.
 	/// </summary>
 	internal enum ImapIdentificationMethod {
-		Empty,
+		None,
 		SequenceNumber,
 		MessageId
 	}
@@ -169,6 +168,9 @@ namespace NorraTix.Net.Mail {
 		/// Fast essentials.
 		/// </summary>
 		Fast = 0x01 + 0x02 + 0x04 + 0x08 + 0x10,
+		TextBody = 0x1000,
+		HtmlBody = 0x2000,
+		All = Envelope | FullHeaders | Body | AttachmentInfo | TextBody | HtmlBody,
 	}
 
 	/// <summary>
@@ -303,6 +305,7 @@ namespace NorraTix.Net.Mail {
 		[UltimateEntityAttribute()]
 		Available = 2,
 		[UltimateEntityAttribute()]
-		CommandOrContinuation = 3
+		CommandOrContinuation = 3,
+		Unknown = -1
 	}
 }

@@ -3,7 +3,6 @@ using System.Net.Sockets;
 using System.Runtime.Serialization;
 using System.Security.Permissions;
 
-using NorraTix.Net.Toolbox;
 
 namespace NorraTix.Net.Mail {
     /// <summary>

@@ -136,7 +136,9 @@ namespace NorraTix.Net.Mail {
         None = 0,
         Downloading = 1,
         Uploading = 2,
-        Sending = 3
+        Sending = 3,
+        Ready = 4,
+        Completed = 5
     }
 
     /// <summary>

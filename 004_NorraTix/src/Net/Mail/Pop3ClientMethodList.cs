@@ -2,8 +2,6 @@ using System;
 using System.IO;
 using System.Reflection;
 
-using NorraTix.Net.Mail.Response;
-using NorraTix.Net.Mail.Request;
 
 namespace NorraTix.Net.Mail
 {

@@ -4,7 +4,6 @@ using System.Security.Permissions;
 using System.Net.Sockets;
 
 using NorraTix.Net.Mime;
-using NorraTix.Net.Mime.Core;
 
 namespace NorraTix.Net.Mail
 {

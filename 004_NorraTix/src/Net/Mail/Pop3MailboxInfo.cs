@@ -1,5 +1,4 @@
 using NorraTix.Net.Mime;
-using NorraTix.Net.Mime.Core;
 
 namespace NorraTix.Net.Mail
 {

@@ -1,7 +1,6 @@
 using System;
 
 using NorraTix.Net.Mime;
-using NorraTix.Net.Mime.Core;
 
 namespace NorraTix.Net.Mail
 {
