@@ -3,7 +3,7 @@ namespace NorraTix.Security.Cryptography {
     /// Values equal the Windows SSPI ISC_REQ_* constants, so they must keep these numbers. Combine
     /// them with bitwise OR.
     /// </summary>
-    internal enum ContextReq {
+    internal enum SspiSecurityContextRequirements {
         NONE = 0,
         ALLOCATE_MEMORY = 0x100,
         CALL_LEVEL = 0x1000,
@@ -26,7 +26,10 @@ namespace NorraTix.Security.Cryptography {
         STREAM = 0x8000,
         USE_DCE_STYLE = 0x200,
         USE_SESSION_KEY = 0x20,
-        USE_SUPPLIED_CREDS = 0x80
+        USE_SUPPLIED_CREDS = 0x80,
+        None = NONE,
+        Connection = CONNECTION,
+        Integrity = INTEGRITY
     }
 
     /// <summary>
