@@ -139,18 +139,14 @@ namespace NorraTix.Net.Mail
             SslClientAuthenticationOptions options = new SslClientAuthenticationOptions();
             options.TargetHost = settings.CommonName ?? "";
             options.CertificateRevocationCheckMode = X509RevocationMode.NoCheck;
-            options.RemoteCertificateValidationCallback = delegate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors errors)
+            if (settings.CertificateValidator != null)
             {
-                if (settings.CertificateValidator != null)
-                {
-                    return settings.CertificateValidator.Validate(certificate, chain, errors);
-                }
-                return errors == SslPolicyErrors.None;
-            };
-            options.LocalCertificateSelectionCallback = delegate(object sender, string targetHost, X509CertificateCollection localCertificates, X509Certificate remoteCertificate, string[] acceptableIssuers)
+                options.RemoteCertificateValidationCallback = settings.CertificateValidator.Validate;
+            }
+            if (settings.CertificateProvider != null)
             {
-                return settings.CertificateProvider != null ? settings.CertificateProvider.Select(acceptableIssuers) : null;
-            };
+                options.LocalCertificateSelectionCallback = settings.CertificateProvider.Select;
+            }
 
             _ssl = new SslStream(_stream, true);
             _stream.Timeout = _timeout;
