@@ -7,6 +7,7 @@ namespace NorraTix.Net.Mail {
 	/// </summary>
 	[Flags]
 	internal enum SignatureStatus {
+		OK = 0,
 		CertificateNotAvailable = 2,
 		CertificateNotValid = 1,
 		MissingSender = 8,
