@@ -6,7 +6,6 @@ using System.Reflection;
 using System.ComponentModel;
 using NorraTix.Net.Sspi;
 using NorraTix.Net.Mime;
-using NorraTix.Net.Sspi.GssApi;
 using NorraTix.Security.Cryptography;
 
 namespace NorraTix.Net.Mail {
