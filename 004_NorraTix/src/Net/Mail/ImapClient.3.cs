@@ -822,8 +822,8 @@ namespace NorraTix.Net.Mail
                 }
                 catch (SocketException ex)
                 {
-                    int code = ex.NativeErrorCode;
-                    if (code != (int)SocketError.WouldBlock)
+                    SocketError code = ex.SocketErrorCode;
+                    if (code != SocketError.WouldBlock)
                     {
                         CloseConn();
                         return ex;

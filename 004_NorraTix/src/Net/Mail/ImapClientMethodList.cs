@@ -243,7 +243,7 @@ namespace NorraTix.Net.Mail {
         /// The three Login handles all bind to Authenticate and differ by parameter list.
         /// </summary>
         public static readonly MethodInfo Login =
-            typeof (ImapClient).GetMethod ("Authenticate", new[] {typeof (string), typeof (string)});
+            typeof (ImapClient).GetMethod ("Authenticate", new[] {typeof (string), typeof (string), typeof (MailClientAuthenticationMethod)});
 
         public static readonly MethodInfo Login1 = typeof (ImapClient).GetMethod ("Authenticate",
                                                                                   new[] {

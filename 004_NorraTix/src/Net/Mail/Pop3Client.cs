@@ -1363,8 +1363,8 @@ namespace NorraTix.Net.Mail
 						socket.Blocking = false;
 						socket.Send(new byte[1], 0, SocketFlags.None);
 					} catch (SocketException e) {
-						switch (e.NativeErrorCode) {
-						case 10035: /* WSAEWOULDBLOCK */
+						switch (e.SocketErrorCode) {
+						case SocketError.WouldBlock: /* WSAEWOULDBLOCK */
 							// The send would block, which means the connection is still alive.
 							break;
 						default:
