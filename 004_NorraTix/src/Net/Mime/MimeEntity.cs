@@ -858,9 +858,14 @@ namespace NorraTix.Net.Mime {
             bool detached = _pendingKind == MimeSignedContentType.Detached;
             SignedCms cms = new SignedCms(new ContentInfo(bytes), detached);
             foreach (X509Certificate certificate in _pendingCertificates) {
-                CmsSigner signer = new CmsSigner(SubjectIdentifierType.IssuerAndSerialNumber, FindPrivateKey(certificate));
+                X509Certificate2 key = FindPrivateKey(certificate);
+                if ((_settings & MimeEntitySettings.SkipCertificateUsageCheck) == 0 && !SmimeSignedAttributes.IsValidForSigning(key)) {
+                    throw new MimeException("The signer certificate is not valid for signing e-mail.", MimeExceptionStatus.OperationError);
+                }
+                CmsSigner signer = new CmsSigner(SubjectIdentifierType.IssuerAndSerialNumber, key);
                 signer.DigestAlgorithm = new Oid(CmsPkcsSignerInfo.ToOid(_pendingDigest));
                 signer.IncludeOption = X509IncludeOption.EndCertOnly;
+                SmimeSignedAttributes.Add(signer, key, (_settings & MimeEntitySettings.DisableSMimeCapabilitiesAttribute) == 0, (_settings & MimeEntitySettings.DisableEncryptionKeyPreference) == 0);
                 cms.ComputeSignature(signer, _silent);
             }
             byte[] signature = cms.Encode();
