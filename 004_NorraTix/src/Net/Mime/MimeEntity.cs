@@ -119,11 +119,15 @@ namespace NorraTix.Net.Mime {
         }
 
         /// <summary>
-        /// True for a multipart entity whose parts are listed in Entities; a parsed multipart/signed
-        /// entity is Signed instead and shows its content through ContentMessage.
+        /// True for a multipart entity whose parts are listed in Entities, parsed or being built.
+        /// A parsed multipart/signed entity is Signed instead and shows its content through
+        /// ContentMessage; a multipart body left unparsed (or without boundary) is no multipart.
         /// </summary>
         public bool IsMultipart {
-            get { return _type == MimeEntityType.Multipart || _type == MimeEntityType.Body && ContentType.MediaType.StartsWith("multipart/", StringComparison.Ordinal); }
+            get {
+                return _type == MimeEntityType.Multipart || _type == MimeEntityType.Body && _rawBody == null && _body == null
+                    && ContentType.MediaType.StartsWith("multipart/", StringComparison.Ordinal);
+            }
         }
 
         /// <summary>
@@ -515,7 +519,7 @@ namespace NorraTix.Net.Mime {
                         }
                     }
                     if (partStart < 0) {
-                        if (before > start) {
+                        if (pos > start) {
                             _preamble = Encoding.Latin1.GetString(data, start, before - start);
                         }
                     } else {
@@ -820,6 +824,18 @@ namespace NorraTix.Net.Mime {
             throw new MimeException("The private key of the signer certificate was not found.", MimeExceptionStatus.OperationError);
         }
 
+        /// <summary>
+        /// The content as a part, without the line break the writer puts after a body: that one
+        /// belongs to the boundary (or the end) that follows.
+        /// </summary>
+        private static byte[] CmsContent(MimeEntity content) {
+            byte[] bytes = content.ToBytes(false);
+            if (bytes.Length >= 2 && bytes[bytes.Length - 2] == 13 && bytes[bytes.Length - 1] == 10) {
+                Array.Resize(ref bytes, bytes.Length - 2);
+            }
+            return bytes;
+        }
+
         public void PrepareSignedContent(MimeEntity content, MimeSignedContentType kind, HashAlgorithmType digest, X509Certificate[] signers) {
             _pendingContent = content;
             _pendingKind = kind;
@@ -842,7 +858,7 @@ namespace NorraTix.Net.Mime {
                 throw new MimeException("No content has been prepared for signing.", MimeExceptionStatus.OperationError);
             }
             MimeEntity content = _pendingContent;
-            byte[] bytes = content.ToBytes(false);
+            byte[] bytes = CmsContent(content);
             bool detached = _pendingKind == MimeSignedContentType.Detached;
             SignedCms cms = new SignedCms(new ContentInfo(bytes), detached);
             foreach (X509Certificate certificate in _pendingCertificates) {
@@ -887,7 +903,7 @@ namespace NorraTix.Net.Mime {
             if (_pendingContent == null || _pendingOid == null) {
                 throw new MimeException("No content has been prepared for encryption.", MimeExceptionStatus.OperationError);
             }
-            byte[] bytes = _pendingContent.ToBytes(false);
+            byte[] bytes = CmsContent(_pendingContent);
             EnvelopedCms cms = new EnvelopedCms(new ContentInfo(bytes), new AlgorithmIdentifier(new Oid(_pendingOid)));
             CmsRecipientCollection recipients = new CmsRecipientCollection();
             X509Certificate2Collection known = new X509Certificate2Collection();
