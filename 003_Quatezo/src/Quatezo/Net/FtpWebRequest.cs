@@ -69,7 +69,7 @@ namespace Quatezo.Net
 				if(asyncResult != null || ftp != null)
 					throw new InvalidOperationException("Previous operation has not finished yet.");
 
-				if(method != RequestMethod.Upload)
+				if(method != RequestMethod.Download)
 					throw new ProtocolViolationException("Cannot send data with this verb-type.");
 			}
 
@@ -315,14 +315,6 @@ namespace Quatezo.Net
 			}
 			
 			return response;
-		}
-
-		private class FtpWebRequestCreator : IWebRequestCreate
-		{
-			public WebRequest Create(Uri uri)
-			{
-				return new FtpWebRequest(uri);
-			}
 		}
 
 		/// <summary>
