@@ -155,7 +155,8 @@ namespace Quatezo.Net
 
 		private X509Certificate SelectClientCertificate(object sender, string targetHost, X509CertificateCollection localCertificates, X509Certificate remoteCertificate, string[] acceptableIssuers)
 		{
-			// The platform may ask more than once in one handshake; the handler is asked once.
+			// The platform's TLS layer asks for the client certificate before the handshake
+			// starts, not knowing yet whether the server wants one; the handler is asked once.
 			CertificateRequiredEventRelay relay = settings.CertificateRequiredHandler;
 			if (relay != null && !clientCertificateAsked)
 			{

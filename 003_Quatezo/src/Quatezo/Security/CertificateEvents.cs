@@ -5,8 +5,10 @@ using System.Security.Cryptography.X509Certificates;
 namespace Quatezo.Security
 {
 	/// <summary>
-	/// Raised when the server asks for a client certificate during the TLS handshake. Set
-	/// Certificate to the certificate (with its private key) to send; leave it null to send none.
+	/// Asks for the client certificate of a TLS handshake. Set Certificate to the certificate
+	/// (with its private key) to send; leave it null to send none. The platform's TLS layer asks
+	/// before the handshake starts, so this is raised for every TLS connection, whether or not
+	/// the server wants a certificate.
 	/// </summary>
 	public class CertificateRequiredEventArgs : EventArgs
 	{
@@ -19,7 +21,8 @@ namespace Quatezo.Security
 		}
 
 		/// <summary>
-		/// Distinguished names of the issuers the server accepts, as sent by the server.
+		/// Distinguished names of the issuers the server accepts, when known (often empty,
+		/// because the request comes before the server's reply).
 		/// </summary>
 		public string[] AcceptableIssuers
 		{
