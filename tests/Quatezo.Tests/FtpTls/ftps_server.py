@@ -1,6 +1,7 @@
 """FTPS test server for the Quatezo tests (pyftpdlib with TLS, 127.0.0.1 only).
 
 usage: ftps_server.py ROOT CERTFILE [--implicit] [--require-tls] [--client-ca CAFILE]
+                      [--passive-ports P1,P2,...]
 Prints "PORT <n>" once listening; user "test", password "secret".
 """
 import sys
@@ -13,7 +14,31 @@ root, certfile = sys.argv[1], sys.argv[2]
 args = sys.argv[3:]
 
 
-class ImplicitTLSHandler(TLS_FTPHandler):
+class Handler(TLS_FTPHandler):
+    """Adds CCC (clear command channel): both sides exchange close_notify, then plain text."""
+
+    proto_cmds = TLS_FTPHandler.proto_cmds.copy()
+    proto_cmds["CCC"] = dict(perm=None, auth=True, arg=False, help="Syntax: CCC (clear command channel).")
+
+    def ftp_CCC(self, line):
+        conn = self.socket
+        if not isinstance(conn, SSL.Connection):
+            self.respond("533 Command channel is not protected.")
+            return
+        self.respond("200 Command channel cleared.")
+        conn.setblocking(True)
+        conn.shutdown()
+        try:
+            conn.recv(1)
+        except SSL.ZeroReturnError:
+            pass
+        plain = conn._socket
+        plain.setblocking(False)
+        self.socket = plain
+        self._ssl_requested = self._ssl_established = False
+
+
+class ImplicitTLSHandler(Handler):
     """TLS starts on connect; the welcome follows the handshake."""
 
     def handle(self):
@@ -22,13 +47,13 @@ class ImplicitTLSHandler(TLS_FTPHandler):
     def handle_ssl_established(self):
         if not getattr(self, "_welcomed", False):
             self._welcomed = True
-            TLS_FTPHandler.handle(self)
+            Handler.handle(self)
 
     def ftp_AUTH(self, line):
         self.respond("503 Implicit TLS is already in use.")
 
 
-handler = ImplicitTLSHandler if "--implicit" in args else TLS_FTPHandler
+handler = ImplicitTLSHandler if "--implicit" in args else Handler
 context = SSL.Context(SSL.TLS_SERVER_METHOD)
 context.use_certificate_chain_file(certfile)
 context.use_privatekey_file(certfile)
@@ -41,7 +66,8 @@ handler.tls_data_required = "--require-tls" in args
 authorizer = DummyAuthorizer()
 authorizer.add_user("test", "secret", root, perm="elradfmwMT")
 handler.authorizer = authorizer
-handler.passive_ports = None
+if "--passive-ports" in args:
+    handler.passive_ports = [int(p) for p in args[args.index("--passive-ports") + 1].split(",")]
 server = FTPServer(("127.0.0.1", 0), handler)
 print("PORT %d" % server.address[1], flush=True)
 server.serve_forever()
