@@ -63,7 +63,7 @@ namespace UltimateFtpInternal
 				serverPort = port;
 				break;
 			}
-			client.UpdateActivity();
+			client.UpdateLastCommandTime();
 			// The connect runs asynchronously so that the client's events keep being processed
 			// while it waits.
 			IAsyncResult asyncResult = socket.BeginConnect(text, serverPort, null, null);
@@ -79,7 +79,7 @@ namespace UltimateFtpInternal
 				socket.Close();
 				throw;
 			}
-			ftp.Trace(TraceEventType.Verbose, LogCategory.Info, "Connection established.");
+			ftp.TraceInformation(TraceEventType.Verbose, FtpTraceCategory.Info, "Connection established.");
 		}
 
 		/// <summary>
@@ -156,12 +156,12 @@ namespace UltimateFtpInternal
 		/// </summary>
 		public void Unsecure()
 		{
-			ftp.Trace(TraceEventType.Verbose, LogCategory.Info, "Unsecuring the connection...");
+			ftp.TraceInformation(TraceEventType.Verbose, FtpTraceCategory.Info, "Unsecuring the connection...");
 			secured = false;
 			secureSocket.Timeout = ftp.Timeout;
 			secureSocket.Unsecure();
 			secureSocket = null;
-			ftp.Trace(TraceEventType.Verbose, LogCategory.Info, "Connection unsecured.");
+			ftp.TraceInformation(TraceEventType.Verbose, FtpTraceCategory.Info, "Connection unsecured.");
 		}
 
 		/// <summary>
@@ -177,7 +177,7 @@ namespace UltimateFtpInternal
 				{
 					break;
 				}
-				ftp.OnResponseRead(ftp.GetEncoding().GetString(receiveBuffer, 0, num));
+				ftp.OnCommandResponse(ftp.GetEncoding().GetString(receiveBuffer, 0, num));
 			}
 		}
 
@@ -323,7 +323,7 @@ namespace UltimateFtpInternal
 						{
 							line = pendingText.Substring(0, num);
 						}
-						ftp.OnResponseRead(line);
+						ftp.OnCommandResponse(line);
 						text = text + line + "\r\n";
 						pendingText = pendingText.Substring(num + 1);
 						// The first line read for a new reply moves the parser into state 1.
@@ -337,7 +337,7 @@ namespace UltimateFtpInternal
 				int num2 = Receive(receiveBuffer, 1000000);
 				if (num2 == 0)
 				{
-					ftp.Trace(TraceEventType.Transfer, LogCategory.Info, "No response from the server.");
+					ftp.TraceInformation(TraceEventType.Transfer, FtpTraceCategory.Info, "No response from the server.");
 					return false;
 				}
 				pendingText += ftp.GetEncoding().GetString(receiveBuffer, 0, num2);
@@ -410,7 +410,7 @@ namespace UltimateFtpInternal
 		/// </summary>
 		public void Secure(SecureSettings settings)
 		{
-			ftp.Trace(TraceEventType.Verbose, LogCategory.Info, "Securing the connection...");
+			ftp.TraceInformation(TraceEventType.Verbose, FtpTraceCategory.Info, "Securing the connection...");
 			secureSocket = new SecureSocket(socket);
 			secured = true;
 			SetSecureMessageHandler(messageTypes, messageCallback);
@@ -427,14 +427,14 @@ namespace UltimateFtpInternal
 				secureSocket.Close();
 				throw;
 			}
-			ftp.Trace(TraceEventType.Verbose, LogCategory.Info, "Connection secured.");
+			ftp.TraceInformation(TraceEventType.Verbose, FtpTraceCategory.Info, "Connection secured.");
 		}
 
 		private void WaitForCompletion(IAsyncResult asyncResult)
 		{
 			while (!asyncResult.IsCompleted)
 			{
-				ftp.ProcessEvents();
+				ftp.CheckTimeout();
 				System.Threading.Thread.Sleep(1);
 			}
 		}
@@ -466,10 +466,10 @@ namespace UltimateFtpInternal
 			// The password is masked in the trace, matched case-insensitively on "PASS ".
 			if (IsPasswordCommand(data))
 			{
-				ftp.Trace(TraceEventType.Transfer, LogCategory.Info, "Writing data: PASS ********");
+				ftp.TraceInformation(TraceEventType.Transfer, FtpTraceCategory.Info, "Writing data: PASS ********");
 				return;
 			}
-			ftp.Trace(TraceEventType.Transfer, LogCategory.Info, "Writing data: ", data, 0, data.Length);
+			ftp.TraceInformation(TraceEventType.Transfer, FtpTraceCategory.Info, "Writing data: ", data, 0, data.Length);
 		}
 
 		private static bool IsPasswordCommand(byte[] data)
@@ -512,6 +512,17 @@ namespace UltimateFtpInternal
 			get
 			{
 				return secureSocket;
+			}
+		}
+
+		/// <summary>
+		/// The TLS session of the control connection, or null while it is not secured.
+		/// </summary>
+		public SslSession SslSession
+		{
+			get
+			{
+				return secured ? secureSocket.Session : null;
 			}
 		}
 

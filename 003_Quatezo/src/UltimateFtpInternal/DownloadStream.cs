@@ -41,23 +41,23 @@ namespace UltimateFtpInternal
 			{
 				// Closed before the end while the server still reports 1xx: the transfer is
 				// aborted instead of finished normally.
-				if (!endOfData && response != null && response.CodeGroup == 1)
+				if (!endOfData && response != null && response.ReplyClass == 1)
 				{
 					ftp.AbortTransfer(this, bytesTransferred);
 					// Switching to Stream mode stops PrepareConnection from reusing this socket.
 					transferMode = FtpTransferMode.Stream;
 					if (socket != null)
 					{
-						ftp.Trace(TraceEventType.Verbose, LogCategory.Info, "Closing download stream...");
+						ftp.TraceInformation(TraceEventType.Verbose, FtpTraceCategory.Info, "Closing download stream...");
 						socket.Close();
 						socket = null;
 						// With abort state 1, two control replies are read: the transfer result
 						// and the reply to the abort.
 						if (ftp.AbortState == 1)
 						{
-							ftp.Trace(TraceEventType.Verbose, LogCategory.Info, "Waiting for ABOR successful response.");
+							ftp.TraceInformation(TraceEventType.Verbose, FtpTraceCategory.Info, "Waiting for ABOR successful response.");
 							ftp.State = RemoteFileSystemState.Reading;
-							ftp.ReadResponses(2);
+							ftp.GetResponse(2);
 							ftp.State = RemoteFileSystemState.Processing;
 						}
 					}
@@ -89,7 +89,7 @@ namespace UltimateFtpInternal
 						}
 						catch (Exception shutdownError)
 						{
-							ftp.Trace(TraceEventType.Transfer, LogCategory.Info, "Failed to close the data connection: {0}", shutdownError);
+							ftp.TraceInformation(TraceEventType.Transfer, FtpTraceCategory.Info, "Failed to close the data connection: {0}", shutdownError);
 						}
 						if (secureSocket != null)
 						{
@@ -108,14 +108,14 @@ namespace UltimateFtpInternal
 					finally
 					{
 						isClosed = true;
-						ftp.EndTransfer(this, response, remotePath, 0L, description, false);
+						ftp.CompleteTransfer(this, response, remotePath, 0L, description, false);
 					}
-					ftp.Trace(TraceEventType.Verbose, LogCategory.Info, "Data connection closed.");
+					ftp.TraceInformation(TraceEventType.Verbose, FtpTraceCategory.Info, "Data connection closed.");
 				}
 			}
 			catch (Exception ex)
 			{
-				ftp.Trace(TraceEventType.Error, LogCategory.Info, "Failed to close the data connection: {0}", ex.Message);
+				ftp.TraceInformation(TraceEventType.Error, FtpTraceCategory.Info, "Failed to close the data connection: {0}", ex.Message);
 				throw;
 			}
 		}
@@ -127,17 +127,17 @@ namespace UltimateFtpInternal
 		/// </summary>
 		private void CheckControlResponse()
 		{
-			FtpResponse val = ftp.ReadPendingResponse(true);
+			FtpResponse val = ftp.GetFtpResponse(true);
 			if (val != null)
 			{
-				if (response.CodeGroup != 1)
+				if (response.ReplyClass != 1)
 				{
 					response = val;
 					CloseDataConnection();
 					throw new FtpException(response);
 				}
 				response = val;
-				if (response.CodeGroup != 1 && response.CodeGroup != 2)
+				if (response.ReplyClass != 1 && response.ReplyClass != 2)
 				{
 					CloseDataConnection();
 					throw new FtpException(response);
@@ -173,7 +173,7 @@ namespace UltimateFtpInternal
 			}
 			catch (Exception ex)
 			{
-				ftp.Trace(TraceEventType.Error, LogCategory.Info, "Failed to read data: {0}", ex.Message);
+				ftp.TraceInformation(TraceEventType.Error, FtpTraceCategory.Info, "Failed to read data: {0}", ex.Message);
 				throw;
 			}
 		}
@@ -198,7 +198,7 @@ namespace UltimateFtpInternal
 				}
 				// The control channel is checked at most every 5000 ms, and again when the tick
 				// count wraps (negative elapsed).
-				int now = ftp.UpdateActivity();
+				int now = ftp.UpdateLastCommandTime();
 				int elapsed = now - lastResponseCheck;
 				if (elapsed < 0 || elapsed > 5000)
 				{
@@ -214,7 +214,7 @@ namespace UltimateFtpInternal
 						break;
 					}
 					CheckControlResponse();
-					ftp.ProcessEvents();
+					ftp.CheckTimeout();
 				}
 				if (transferMode == FtpTransferMode.Block)
 				{
@@ -264,7 +264,7 @@ namespace UltimateFtpInternal
 				}
 				if (count == 0)
 				{
-					ftp.Trace(TraceEventType.Verbose, LogCategory.Info, "Data transfer completed.");
+					ftp.TraceInformation(TraceEventType.Verbose, FtpTraceCategory.Info, "Data transfer completed.");
 				}
 				if (transferMode == FtpTransferMode.Block)
 				{

@@ -28,7 +28,7 @@ namespace UltimateFtpInternal
 		protected bool sessionResumed;
 		protected string description;
 		protected FtpResponse response;
-		protected DataConnectionType connectionType;
+		protected TriState connectionType;
 		protected long restartOffset;
 		private string serverName;
 		protected SocketBase socket;
@@ -75,7 +75,7 @@ namespace UltimateFtpInternal
 
 		public void Connect(EndPoint remoteEndPoint)
 		{
-			ftp.UpdateActivity();
+			ftp.UpdateLastCommandTime();
 			IAsyncResult asyncResult = socket.BeginConnect(remoteEndPoint, null, null);
 			try
 			{
@@ -138,8 +138,8 @@ namespace UltimateFtpInternal
 		/// </summary>
 		public EndPoint Listen(SocketBase controlSocket)
 		{
-			ftp.Trace(TraceEventType.Verbose, LogCategory.Info, "Listening.");
-			ftp.UpdateActivity();
+			ftp.TraceInformation(TraceEventType.Verbose, FtpTraceCategory.Info, "Listening.");
+			ftp.UpdateLastCommandTime();
 			EndPoint endPoint;
 			IAsyncResult asyncResult = socket.BeginListen(controlSocket, null, null);
 			try
@@ -201,7 +201,7 @@ namespace UltimateFtpInternal
 				finally
 				{
 					closed = true;
-					ftp.Trace(TraceEventType.Verbose, LogCategory.Info, "Data connection closed.");
+					ftp.TraceInformation(TraceEventType.Verbose, FtpTraceCategory.Info, "Data connection closed.");
 				}
 			}
 		}
@@ -211,7 +211,7 @@ namespace UltimateFtpInternal
 		/// still connected, and last used under 300000 ms (5 minutes) ago. Otherwise it discards
 		/// the socket, creates a new one and returns false.
 		/// </summary>
-		public bool PrepareConnection(FtpTransferMode mode, SocketFactory socketFactory, DataConnectionType type)
+		public bool PrepareConnection(FtpTransferMode mode, SocketFactory socketFactory, TriState type)
 		{
 			if (transferMode == mode && connectionType == type && transferMode == FtpTransferMode.Block)
 			{
@@ -284,14 +284,14 @@ namespace UltimateFtpInternal
 				secureSocket = null;
 				throw;
 			}
-			ftp.Trace(TraceEventType.Verbose, LogCategory.Info, "Data connection secured.");
+			ftp.TraceInformation(TraceEventType.Verbose, FtpTraceCategory.Info, "Data connection secured.");
 		}
 
 		protected void WaitForCompletion(IAsyncResult asyncResult, int sleepTime)
 		{
 			while (!asyncResult.IsCompleted)
 			{
-				ftp.ProcessEvents();
+				ftp.CheckTimeout();
 				Thread.Sleep(sleepTime);
 			}
 		}

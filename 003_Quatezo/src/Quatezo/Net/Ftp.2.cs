@@ -9,6 +9,7 @@ namespace Quatezo.Net
 	using System.IO.Compression;
 	using Quatezo.IO;
 	using Quatezo.Security;
+	using UltimateFtpInternal;
 
 	public partial class Ftp : FileSystem, IRemoteFileSystem, IDisposable
 	{
@@ -22,10 +23,10 @@ namespace Quatezo.Net
 			// Builds default security settings that route certificate requests and received
 			// certificates to this instance's handlers, with the unparsed host name as the default
 			// target name.
-			SecurityProperties securityProperties = new SecurityProperties();
+			SecureSettings securityProperties = new SecureSettings();
 			securityProperties.CertificateRequiredHandler = new Quatezo.Security.CertificateRequiredEventRelay(this, new Quatezo.Security.CertificateRequiredEventHandler(this.OnCertificateRequired));
 			securityProperties.CertificateReceivedHandler = new Quatezo.Security.CertificateReceivedEventRelay(this, new Quatezo.Security.CertificateReceivedEventHandler(this.OnCertificateReceived));
-			securityProperties.TargetName = serverName;
+			securityProperties.TargetHost = serverName;
 			Connect(serverName, serverPort, securityProperties, security);
 		}
 
@@ -65,7 +66,7 @@ namespace Quatezo.Net
 		/// Returns the raw welcome message from the server. On any failure, the connection state is
 		/// reset and the exception goes through ProcessException before it is rethrown.
 		/// </summary>
-		internal string Connect(string serverName, int serverPort, SecurityProperties securityProperties, SecurityMode security)
+		internal string Connect(string serverName, int serverPort, SecureSettings securityProperties, SecurityMode security)
 		{
 			if (serverName == null)
 				throw new ArgumentNullException("serverName", "Hostname cannot be null.");
@@ -104,21 +105,21 @@ namespace Quatezo.Net
 				throw new ArgumentOutOfRangeException("serverPort", serverPort, "Port is out of range of valid values.");
 
 			// Connection parameters are stored only after all argument checks have passed.
-			CheckObjectState();
+			WaitForReady();
 	
-			ҠÂ = new object[] { serverName, serverPort, security };
+			commandArguments = new object[] { serverName, serverPort, security };
 			try
 			{
 				try
 				{
 					#region - Set proxy. -
-					// A per-call relay (ѣÂ) or a bypass rule replaces the configured proxy with a
+					// A per-call relay (socketFactory) or a bypass rule replaces the configured proxy with a
 					// fresh default FtpProxy, so no FTP-level proxy commands are sent in those
 					// cases.
-					if (ҟÀ.IsBypassed(serverName, serverPort) || ѣÂ != null)
-						χÂ = new FtpProxy();
+					if (Proxy.IsBypassed(serverName, serverPort) || socketFactory != null)
+						connectionProxy = new FtpProxy();
 					else
-						χÂ = ҟÀ;
+						connectionProxy = Proxy;
 					#endregion - Set proxy. -
 
 					#region - Validate security mode. -
@@ -126,7 +127,7 @@ namespace Quatezo.Net
 					// they cannot be combined with any TLS/SSL mode.
 					if (security != SecurityMode.None)
 					{
-						switch (χÂ.ProxyType)
+						switch (connectionProxy.ProxyType)
 						{
 							case FtpProxyType.Site:
 							case FtpProxyType.User:
@@ -136,18 +137,18 @@ namespace Quatezo.Net
 					}
 					#endregion - Validate security mode. -
 
-					ChangeState(RemoteFileSystemState.Connecting);
-					string proxyStatus = ѣÂ != null ? ѣÂ.ToString() : ҟÀ.ToString();
+					ChangeFileRemoteState(RemoteFileSystemState.Connecting);
+					string proxyStatus = socketFactory != null ? socketFactory.ToString() : Proxy.ToString();
 					// The format arguments are ordered {0} host, {1} port, {4} proxy, {2} product
 					// name and {3} assembly version. Keep this order in step with the format
 					// string.
-					Trace(TraceEventType.Information, TraceEvent.Connecting, "Connecting to {0}:{1} through proxy {4} [{2} v{3} (Production Version)].", serverName, serverPort, "UltimateFtp", GetType().Assembly.GetName().Version, proxyStatus);
+					TraceInformation(TraceEventType.Information, FtpTraceCategory.Connecting, "Connecting to {0}:{1} through proxy {4} [{2} v{3} (Production Version)].", serverName, serverPort, "UltimateFtp", GetType().Assembly.GetName().Version, proxyStatus);
 
-					ќÂ = new FtpConnection(this, ѣÂ, serverName, serverPort);
+					networkControlChannel = new ControlConnection(this, socketFactory, serverName, serverPort);
 
 					#region - Set host and port. -
-					ҷÀ = serverName;
-					ҵÀ = serverPort;
+					connectedHost = serverName;
+					connectedPort = serverPort;
 					#endregion - Set host and port. -
 
 					// Implicit mode starts TLS on the socket before any FTP bytes are read, so the
@@ -157,15 +158,15 @@ namespace Quatezo.Net
 						#region - Set security mode properties. -
 						// Cloning keeps the caller's properties object from being changed when
 						// TargetName is filled in.
-						securityProperties = securityProperties != null ? securityProperties.Clone() : new SecurityProperties();
-						if (string.IsNullOrEmpty(securityProperties.TargetName))
-							securityProperties.TargetName = ҷÀ;
+						securityProperties = securityProperties != null ? securityProperties.Clone() : new SecureSettings();
+						if (string.IsNullOrEmpty(securityProperties.TargetHost))
+							securityProperties.TargetHost = connectedHost;
 						#endregion - Set security mode properties. -
 
 						#region - Connect connection socket. -
 						try
 						{
-							ќÂ.Connect(securityProperties);
+							networkControlChannel.Secure(securityProperties);
 						}
 						catch (SecureSocketException ex)
 						{
@@ -194,21 +195,21 @@ namespace Quatezo.Net
 						#region - Set connection properties. -
 						// In implicit mode the data channel protection starts at None. It is set
 						// later by SetupDataProtection.
-						ѶÂ = DataChanelSecurityMode.None;
-						ựÀ = securityProperties;
-						ѱÂ = security;
-						ѯÂ = true;
+						dataProtection = TriState.No;
+						secureSettings = securityProperties;
+						securityMode = security;
+						tlsControlNegotiated = true;
 						#endregion - Set connection properties. -
 					}
 				
 					#region - Read and process welcome message. -
 					FtpResponse response;
-					ChangeState(RemoteFileSystemState.Reading);
+					ChangeFileRemoteState(RemoteFileSystemState.Reading);
 					try
 					{
 						// Reads until a 2xx reply arrives, so any preliminary lines of the welcome
 						// banner are consumed.
-						response = ReadUntil(2);
+						response = GetResponse(2);
 					}
 					catch (FtpException ex)
 					{
@@ -224,10 +225,10 @@ namespace Quatezo.Net
 					// These two fields hold suffixes that are appended to the USER and PASS
 					// commands. They are cleared here so that nothing from an earlier connection
 					// leaks into this one.
-					ёÂ = "";
-					ѐÂ = "";
+					proxyUserSuffix = "";
+					proxyPasswordSuffix = "";
 
-					FtpProxyType proxyType = χÂ.ProxyType;
+					FtpProxyType proxyType = connectionProxy.ProxyType;
 					// Proxy commands name the target as "host:port" only when the port is not the
 					// default, for example "example.org:2121".
 					if (serverPort != DefaultPort)
@@ -236,47 +237,47 @@ namespace Quatezo.Net
 					switch (proxyType)
 					{
 						// A SITE or OPEN proxy is told the target host before login. After that,
-						// χÂ is replaced with a plain proxy of the same type, so its credentials
+						// connectionProxy is replaced with a plain proxy of the same type, so its credentials
 						// are not used again.
 						case FtpProxyType.Site:
 							Write("SITE " + serverName);
-							response = ReadUntil(2);
-							χÂ = new FtpProxy();
-							χÂ.ProxyType = proxyType;
+							response = GetResponse(2);
+							connectionProxy = new FtpProxy();
+							connectionProxy.ProxyType = proxyType;
 							break;
 						case FtpProxyType.User:
 							// A USER proxy takes the target in the user name: "user@host". With
 							// proxy credentials, the form becomes "user@proxyUser@host" and
 							// "pass@proxyPass". A Blue Coat proxy instead takes "user@host
 							// proxyUser".
-							ёÂ = "@" + serverName;
-							if (!string.IsNullOrEmpty(χÂ.UserName))
+							proxyUserSuffix = "@" + serverName;
+							if (!string.IsNullOrEmpty(connectionProxy.UserName))
 							{
 								if (welcomeMessage.IndexOf("Blue Coat") != -1)
 								{
-									ѲÂ = ServerType.BlueCoat;
+									serverType = ServerType.BlueCoat;
 								}
-								if (ѲÂ == ServerType.BlueCoat)
+								if (serverType == ServerType.BlueCoat)
 								{
-									ёÂ = "@" + serverName + " " + χÂ.UserName;
+									proxyUserSuffix = "@" + serverName + " " + connectionProxy.UserName;
 								}
 								else
 								{
-									ёÂ = "@" + χÂ.UserName + ёÂ;
-									if (!string.IsNullOrEmpty(χÂ.Password))
+									proxyUserSuffix = "@" + connectionProxy.UserName + proxyUserSuffix;
+									if (!string.IsNullOrEmpty(connectionProxy.Password))
 									{
-										ѐÂ = "@" + χÂ.Password;
+										proxyPasswordSuffix = "@" + connectionProxy.Password;
 									}
 								}
 							}
-							χÂ = new FtpProxy();
-							χÂ.ProxyType = proxyType;
+							connectionProxy = new FtpProxy();
+							connectionProxy.ProxyType = proxyType;
 							break;
 						case FtpProxyType.Open:
 							Write("OPEN " + serverName);
-							response = ReadUntil(2);
-							χÂ = new FtpProxy();
-							χÂ.ProxyType = proxyType;
+							response = GetResponse(2);
+							connectionProxy = new FtpProxy();
+							connectionProxy.ProxyType = proxyType;
 							break;
 						default:
 							// Data protection is set up before login only for implicit
@@ -287,7 +288,7 @@ namespace Quatezo.Net
 							{
 								if (welcomeMessage.IndexOf("Microsoft FTP Service (Version 5.0)") >= 0)
 								{
-									ѲÂ = ServerType.MsFtp5;
+									serverType = ServerType.MsFtp5;
 								}
 								else if (welcomeMessage.IndexOf("ICC FTP Service") >= 0)
 								{
@@ -304,7 +305,7 @@ namespace Quatezo.Net
 							}
 							// The configured proxy is cloned, so later changes to the shared proxy
 							// settings do not affect this connection.
-							χÂ = χÂ.Clone();
+							connectionProxy = connectionProxy.Clone();
 							break;
 					}
 					#endregion - Proxy related settings. -
@@ -321,104 +322,105 @@ namespace Quatezo.Net
 						// be tested first.
 						if (welcomeMessage.IndexOf("Microsoft FTP Service (Version 5.0)") >= 0)
 						{
-							ѲÂ = ServerType.MsFtp5;
+							serverType = ServerType.MsFtp5;
 						}
 						else if (welcomeMessage.IndexOf("Microsoft FTP Service (Version 7.0)") >= 0)
 						{
-							ѲÂ = ServerType.MsFtp7;
+							serverType = ServerType.MsFtp7;
 						}
 						else if (welcomeMessage.IndexOf("Microsoft FTP Service") >= 0)
 						{
-							ѲÂ = ServerType.MsFtp;
+							serverType = ServerType.MsFtp;
 						}
 						else if (welcomeMessage.IndexOf("GlobalSCAPE") >= 0)
 						{
-							ѲÂ = ServerType.GlobalScape;
+							serverType = ServerType.GlobalScape;
 						}
 						else if (welcomeMessage.IndexOf("WS_FTP") >= 0)
 						{
-							ѲÂ = ServerType.WsFtp;
+							serverType = ServerType.WsFtp;
 						}
 						else if (welcomeMessage.IndexOf("XFB Gateway") >= 0)
 						{
-							ѲÂ = ServerType.Xfb;
+							serverType = ServerType.Xfb;
 						}
 						else if (welcomeMessage.IndexOf("zFTPServer") >= 0)
 						{
-							ѲÂ = ServerType.Zftp;
+							serverType = ServerType.Zftp;
 						}
 						else if (welcomeMessage.IndexOf("Serv-U") >= 0)
 						{
-							ѲÂ = ServerType.Servu;
+							serverType = ServerType.Servu;
 						}
 						else if (welcomeMessage.IndexOf("SecureTransport") >= 0)
 						{
-							ѲÂ = ServerType.Tumbleweed;
+							serverType = ServerType.Tumbleweed;
 						}
 						else if (welcomeMessage.IndexOf("VShell") >= 0)
 						{
-							ѲÂ = ServerType.VShell;
+							serverType = ServerType.VShell;
 						}
 						else if (welcomeMessage.IndexOf("Cerberus") >= 0)
 						{
-							ѲÂ = ServerType.Cerberus;
+							serverType = ServerType.Cerberus;
 						}
 						else if (welcomeMessage.IndexOf("Gene6") >= 0)
 						{
-							ѲÂ = ServerType.Gene6;
-							// The value in шÂ stores the server version as major*10+minor. For
+							serverType = ServerType.Gene6;
+							// The value in serverVersion stores the server version as major*10+minor. For
 							// example, vsFTPd 2.0 becomes 20, and any vsFTPd later than 2.0 counts
 							// as 21.
 							if (welcomeMessage.IndexOf("v3.0") >= 0 || welcomeMessage.IndexOf("v3.1") >= 0)
 							{
-								шÂ = 30;
+								serverVersion = 30;
 							}
 						}
 						else if (welcomeMessage.IndexOf("vsFTPd") >= 0)
 						{
-							ѲÂ = ServerType.VsFtpd;
+							serverType = ServerType.VsFtpd;
 							if (welcomeMessage.IndexOf("vsFTPd 1.") >= 0)
 							{
-								шÂ = 10;
+								serverVersion = 10;
 							}
 							else if (welcomeMessage.IndexOf("vsFTPd 2.0") >= 0)
 							{
-								шÂ = 20;
+								serverVersion = 20;
 							}
 							else
 							{
-								шÂ = 21;
+								serverVersion = 21;
 							}
 						}
 						else if (welcomeMessage.IndexOf("IBM FTP CS") >= 0) 
 						{
-							ѲÂ = ServerType.IbmFtp;
+							serverType = ServerType.IbmFtp;
 						}
 					}
 					#endregion - Try to determine server type. -
 
 					#region - Write host command for servers like Novell NetWare. -
-					// HOST is sent only when the capability is both enabled locally (ѳÂ) and
-					// supported (ѢÂ). When a proxy is used, serverName here may already include
+					// HOST is sent only when the capability is both enabled locally (detectedFeatures) and
+					// supported (enabledFeatures). When a proxy is used, serverName here may already include
 					// ":port".
-					if ((ѳÂ & ѢÂ & FtpCapability.Host) != 0)
+					if ((detectedFeatures & enabledFeatures & FtpFeatures.Host) != 0)
 					{
 						Write("HOST " + serverName);
-						ReadUntil(0);
+						GetResponse(0);
 					}
 					#endregion - Write host command for servers like Novell NetWare. -
 
 					// The flag is set before the explicit TLS upgrade, because the upgrade already
 					// runs over the established command channel.
-					ћÂ = true;
+					connected = true;
 
 					#region - Upgrade to SSL if explicit security defined. -
 					if (security == SecurityMode.Explicit)
 					{
 						// Only SSL 2 leaves the data channel unencrypted (Cleared). Every other
 						// protocol set protects data transfers as well.
-						SwitchToSecure(securityProperties, securityProperties.Protocols == CustomSecuritySuites.Ssl2 ? DataChanelSecurityMode.Cleared : DataChanelSecurityMode.Secure);
-						ѱÂ = security;
+						requestSecureChannel = securityProperties.Protocols != CustomSecuritySuites.Ssl2;
+						EnableSSL(securityProperties, sslAuthMode);
+						securityMode = security;
 					}
 					#endregion - Upgrade to SSL if explicit security defined. -
 
@@ -430,14 +432,14 @@ namespace Quatezo.Net
 				}
 				catch (SocketException ex)
 				{
-					Reset();
+					CloseConnection();
 					throw new FtpException(ex, FtpExceptionStatus.SocketError);
 				}
 				catch(ProxySocketException ex)
 				{
 					// Proxy socket failures are mapped to matching FTP statuses. Any status not
 					// listed becomes a SocketError.
-					Reset();
+					CloseConnection();
 					FtpExceptionStatus ftpExceptionStatus;
 					switch(ex.Status)
 					{
@@ -458,12 +460,12 @@ namespace Quatezo.Net
 				}
 				catch (SecureSocketException ex)
 				{
-					Reset();
+					CloseConnection();
 					throw new SecureSocketException(ex.Message, ex);
 				}
 				catch
 				{
-					Reset();
+					CloseConnection();
 					throw;
 				}
 			}
@@ -484,13 +486,13 @@ namespace Quatezo.Net
 			// The path is validated before the object state check, so a bad argument is reported
 			// even when the object is disconnected.
 			FileSystemPath.ValidateRemotePath(remotePath, "remotePath");
-			CheckObjectState();
+			WaitForReady();
 			try
 			{
-				EnsureDataSecurity();
+				EnsureConnected();
 				// AddPath is applied here, unlike DirectoryExists and FileExists, which pass the
 				// path on unchanged.
-				InternalCreateDirectory(AddPath(remotePath));
+				CreateDirectoryCore(AddPath(remotePath));
 			}
 			catch (Exception ex)
 			{
@@ -515,7 +517,7 @@ namespace Quatezo.Net
 		{
 			FileSystemPath.ValidateRemotePath(remotePath, "remotePath");
 			// The path goes to DELE unchanged, without AddPath or encoding.
-			ExecuteFtpCommand("DELE " + remotePath);
+			SendSimpleCommand("DELE " + remotePath);
 		}
 
 		/// <summary>
@@ -525,11 +527,11 @@ namespace Quatezo.Net
 		public override bool DirectoryExists(string remotePath)
 		{
 			FileSystemPath.ValidateRemotePath(remotePath, "remotePath");
-			CheckObjectState();
+			WaitForReady();
 			try
 			{
-				EnsureDataSecurity();
-				return InternalDirectoryExists(remotePath);
+				EnsureConnected();
+				return IsDirectory(remotePath);
 			}
 			catch (Exception ex)
 			{
@@ -547,12 +549,12 @@ namespace Quatezo.Net
 		/// </summary>
 		public void Disconnect()
 		{
-			CheckObjectState();
+			WaitForReady();
 			try
 			{
 				// Disconnecting an already disconnected object does nothing, apart from resetting
 				// the keep-alive counter.
-				if (їÀ == RemoteFileSystemState.Disconnected)
+				if (remoteFileSystemState == RemoteFileSystemState.Disconnected)
 				{
 					ResetKeepAliveCounter();
 					return;
@@ -561,10 +563,10 @@ namespace Quatezo.Net
 				{
 					// QUIT is sent only when the command channel is idle or multitasking.
 					// Otherwise the connection is just reset.
-					if (їÀ == RemoteFileSystemState.Ready || їÀ == RemoteFileSystemState.MultiTasking)
+					if (remoteFileSystemState == RemoteFileSystemState.Ready || remoteFileSystemState == RemoteFileSystemState.MultiTasking)
 					{
 						Write("QUIT");
-						ReadUntil(2);
+						GetResponse(2);
 					}
 				}
 				catch (InvalidOperationException)
@@ -580,7 +582,7 @@ namespace Quatezo.Net
 				{
 					// The local state is always reset, even when QUIT fails or the server replies
 					// with an error.
-					Reset();
+					CloseConnection();
 				}
 			}
 			catch (Exception ex)
@@ -602,11 +604,11 @@ namespace Quatezo.Net
 			{
 				return false;
 			}
-			CheckObjectState();
+			WaitForReady();
 			try
 			{
-				EnsureDataSecurity();
-				return InternalFileExists(remotePath);
+				EnsureConnected();
+				return IsFile(remotePath);
 			}
 			catch (Exception ex)
 			{
@@ -627,12 +629,12 @@ namespace Quatezo.Net
 		{
 			if (timeLimit < 0)
 				throw new ArgumentOutOfRangeException("timeLimit", timeLimit, "Timeout is out of range of valid values.");
-			CheckObjectState();
+			WaitForReady();
 			try
 			{
-				EnsureDataSecurity();
-				SocketWrapper w = ќÂ.Wrapper;
-				switch (їÀ)
+				EnsureConnected();
+				SocketBase w = networkControlChannel.Socket;
+				switch (remoteFileSystemState)
 				{
 					case RemoteFileSystemState.Ready:
 						// When idle, a 1 µs poll checks whether any unsolicited data is waiting.
@@ -645,16 +647,16 @@ namespace Quatezo.Net
 							throw new FtpException("The server has closed the connection.", FtpExceptionStatus.ConnectionClosed);
 						break;
 					case RemoteFileSystemState.Sending:
-						ChangeState(RemoteFileSystemState.Reading);
+						ChangeFileRemoteState(RemoteFileSystemState.Reading);
 						break;
 					case RemoteFileSystemState.MultiTasking:
-						ChangeState(RemoteFileSystemState.Reading);
+						ChangeFileRemoteState(RemoteFileSystemState.Reading);
 						break;
 					case RemoteFileSystemState.Reading:
 						break;
 					default:
 						throw new InvalidOperationException(
-							string.Format("Invalid operation. Ftp object is {0}.", їÀ.ToString().ToLower())
+							string.Format("Invalid operation. Ftp object is {0}.", remoteFileSystemState.ToString().ToLower())
 						);
 				}
 				// The timeout is given in seconds, but Poll expects microseconds, so it is
@@ -664,14 +666,14 @@ namespace Quatezo.Net
 				{
 					if (w.Available == 0)
 						throw new FtpException("The server has closed the connection.", FtpExceptionStatus.ConnectionClosed);
-					ChangeState(RemoteFileSystemState.Ready);
+					ChangeFileRemoteState(RemoteFileSystemState.Ready);
 					return null;
 				}
-				FtpResponse response = ReadUntil(0);
+				FtpResponse response = GetResponse(0);
 				// Reply classes 1xx and 3xx are intermediate, so one more reply is read to get the
 				// final status.
-				if (response.Code == 1 || response.Code == 3)
-					response = ReadUntil(0);
+				if (response.ReplyClass == 1 || response.ReplyClass == 3)
+					response = GetResponse(0);
 				return response;
 			}
 			catch (Exception ex)
@@ -690,13 +692,13 @@ namespace Quatezo.Net
 		/// </summary>
 		public override string GetCurrentDirectory()
 		{
-			// The working directory is cached in ѻÂ. PWD is sent only when the cache is empty.
-			if (ѻÂ != null)
-				return ѻÂ;
-			string currentDirectory = FtpUtility.ParseCurrentDirectory(ExecuteFtpCommand("PWD").RawResponse);
+			// The working directory is cached in cachedCurrentDirectory. PWD is sent only when the cache is empty.
+			if (cachedCurrentDirectory != null)
+				return cachedCurrentDirectory;
+			string currentDirectory = FtpParser.ParseWorkingDirectory(SendSimpleCommand("PWD").RawResponse);
 			if (currentDirectory == null)
 				throw new FtpException(string.Format("Unable to parse server response to {0} command.", "PWD"), FtpExceptionStatus.InvalidResponse);
-			ѻÂ = currentDirectory;
+			cachedCurrentDirectory = currentDirectory;
 			return currentDirectory;
 		}
 
@@ -720,30 +722,30 @@ namespace Quatezo.Net
 		public Stream GetDownloadStream(string remotePath, SeekOrigin origin, long offset)
 		{
 			FileSystemPath.ValidateRemotePath(remotePath, "remotePath");
-			EnsureDataSecurity();
+			EnsureConnected();
 			Stream result;
 			// The file length is fetched first. It is needed to resolve SeekOrigin.End and is
 			// passed to the download state.
-			long remoteFileLength = InternalGetFileLength(remotePath);
+			long remoteFileLength = GetRemoteFileSize(remotePath);
 			if (origin == SeekOrigin.End)
 				offset += remoteFileLength;
 			if (offset < 0)
 				throw new FtpException("Invalid offset.", FtpExceptionStatus.OperationFailed);
 			string command = "RETR " + remotePath;
-			CheckObjectState();
+			WaitForReady();
 			try
 			{
-				// The new transfer keeps a link to the previous ѝÂ, so transfers form a chain.
-				ѝÂ = new FtpDownloadData(this, ѝÂ, command, offset, remoteFileLength);
-				OnTransferCreated(true, command, ѝÂ, null, null, offset, 0, TransferState.GetStream, remotePath, null, 0, null);
-				ўÂ = new FtpDataStream(ѝÂ);
-				ўÂ.ReceiveTimeout = ѩÂ;
-				ўÂ.SendTimeout = ѪÂ;
-				Stream outputStream = ўÂ;
+				// The new transfer keeps a link to the previous networkDataChannel, so transfers form a chain.
+				networkDataChannel = new DownloadStream(this, networkDataChannel, command, offset, remoteFileLength);
+				OpenDataConnection(true, command, networkDataChannel, null, null, offset, 0, TransferState.GetStream, remotePath, null, 0, null);
+				dataStream = new FtpDataStream(networkDataChannel);
+				dataStream.ReceiveTimeout = dataReceiveTimeout;
+				dataStream.SendTimeout = dataSendTimeout;
+				Stream outputStream = dataStream;
 				// In zlib mode, the raw data stream is wrapped so the caller reads decompressed
 				// bytes.
-				if (юÂ == FtpTransferMode.ZlibCompressed)
-					outputStream = new ZlibDeflateStream(outputStream, CompressionMode.Decompress, false);
+				if (currentTransferMode == FtpTransferMode.ZlibCompressed)
+					outputStream = new ZLibStream(outputStream, CompressionMode.Decompress, false);
 				result = outputStream;
 			}
 			catch (Exception ex)
@@ -810,7 +812,7 @@ namespace Quatezo.Net
 				throw new ArgumentOutOfRangeException("remoteOffset", remoteOffset, "Argument is out of range of valid values.");
 			try
 			{
-				EnsureDataSecurity();
+				EnsureConnected();
 			}
 			catch (Exception ex)
 			{
@@ -819,7 +821,7 @@ namespace Quatezo.Net
 			}
 			// The value -1 is passed where the file length would go, so the length is not known in
 			// advance.
-			return DownloadData("RETR " + remotePath, remotePath, -1, null, null, outputStream, remoteOffset, true, false);
+			return ReceiveToStream("RETR " + remotePath, remotePath, -1, null, null, outputStream, remoteOffset, true, false);
 		}
 
 		/// <summary>
@@ -858,17 +860,17 @@ namespace Quatezo.Net
 				return -1;
 			localPath = e.DestinationPath;
 			remotePath = e.SourcePath;
-			// The ѥÂ flag marks this download as nested in an upload. It is cleared in the finally
+			// The nestedCall flag marks this download as nested in an upload. It is cleared in the finally
 			// block even if the download fails.
 			if (insideUpload)
-				ѥÂ = true;
+				nestedCall = true;
 			FileStream outputStream = null;
 			long num;
 			try
 			{
 				try
 				{
-					EnsureDataSecurity();
+					EnsureConnected();
 					// A positive local offset reopens the existing file and moves forward from its
 					// start. Otherwise the local file is created or truncated.
 					if (localOffset > 0)
@@ -886,12 +888,12 @@ namespace Quatezo.Net
 					ProcessException(ex);
 					throw;
 				}
-				num = this.DownloadData("RETR " + remotePath, remotePath, -1, Quatezo.IO.DiskFileSystem.Default, localPath, outputStream, remoteOffset, false, false);
+				num = this.ReceiveToStream("RETR " + remotePath, remotePath, -1, Quatezo.IO.DiskFileSystem.Default, localPath, outputStream, remoteOffset, false, false);
 			}
 			finally
 			{
 				if (insideUpload)
-					ѥÂ = false;
+					nestedCall = false;
 				// The local file is always closed, even when the transfer fails.
 				if (outputStream != null)
 					outputStream.Close();
@@ -916,9 +918,9 @@ namespace Quatezo.Net
 			remotePath = AddPath(remotePath);
 			// VShell servers are asked with MLST and the modify fact is parsed from it. All other
 			// servers use MDTM.
-			if (ѲÂ == ServerType.VShell)
-				return FtpFileInfo.ParseWhenPossible(this, FtpUtility.ParseMlstFacts(ExecuteFtpCommand("MLST " + EncodeFileName(remotePath)).RawResponse), FtpListingCommand.Mlsd).LastWriteTime;
-			return FtpUtility.ParseModifyTime(ExecuteFtpCommand("MDTM " + remotePath).RawResponse);
+			if (serverType == ServerType.VShell)
+				return FtpFileInfo.Parse(this, FtpParser.ParseMachineListing(SendSimpleCommand("MLST " + GetSafeFileName(remotePath)).RawResponse), FtpListingCommand.Mlsd).LastWriteTime;
+			return FtpParser.ParseModificationTime(SendSimpleCommand("MDTM " + remotePath).RawResponse);
 		}
 
 		/// <summary>
@@ -932,11 +934,11 @@ namespace Quatezo.Net
 		public override long GetFileLength(string remotePath)
 		{
 			FileSystemPath.ValidateRemotePath(remotePath, "remotePath");
-			CheckObjectState();
+			WaitForReady();
 			try
 			{
-				EnsureDataSecurity();
-				return InternalGetFileLength(remotePath);
+				EnsureConnected();
+				return GetRemoteFileSize(remotePath);
 			}
 			catch (Exception ex)
 			{
@@ -1031,23 +1033,23 @@ namespace Quatezo.Net
 		public override IFileInfoCollection ListDirectory(string arguments, SearchCondition searchCondition, bool alwaysIncludeDirectories)
 		{
 			string command;
-			FtpFileInfoCollection files;
+			FtpFileInfoCollectionWriter files;
 			try
 			{
-				EnsureDataSecurity();
+				EnsureConnected();
 				// The working directory is fetched only for a listing with no argument. It becomes
 				// the base path of the parsed entries.
-				if (string.IsNullOrEmpty(arguments) && ѻÂ == null)
+				if (string.IsNullOrEmpty(arguments) && cachedCurrentDirectory == null)
 				{
-					ѻÂ = FtpUtility.ParseCurrentDirectory(ExecuteFtpCommand("PWD").RawResponse);
+					cachedCurrentDirectory = FtpParser.ParseWorkingDirectory(SendSimpleCommand("PWD").RawResponse);
 				}
 				FtpListingCommand listingCommand;
 				// MLSD is used when it is both enabled and supported. Its argument is encoded,
 				// while a LIST argument is sent unchanged.
-				if ((ѳÂ & ѢÂ & FtpCapability.Mlsd) != 0)
+				if ((detectedFeatures & enabledFeatures & FtpFeatures.Mlst) != 0)
 				{
 					command = "MLSD";
-					arguments = EncodeFileName(arguments);
+					arguments = GetSafeFileName(arguments);
 					listingCommand = FtpListingCommand.Mlsd;
 				}
 				else
@@ -1057,7 +1059,7 @@ namespace Quatezo.Net
 				}
 				if (arguments != null)
 					command = command + " " + arguments;
-				files = new FtpFileInfoCollection(this, searchCondition, alwaysIncludeDirectories, arguments != null ? arguments : ѻÂ, z, listingCommand);
+				files = new FtpFileInfoCollectionWriter(this, searchCondition, alwaysIncludeDirectories, arguments != null ? arguments : cachedCurrentDirectory, FtpListingEvent, listingCommand);
 			}
 			catch (Exception ex)
 			{
@@ -1066,8 +1068,8 @@ namespace Quatezo.Net
 			}
 			// The data connection fills the collection. This call runs outside the try above, so
 			// its errors do not go through ProcessException here.
-			DownloadData(command, null, 0, null, null, files, 0, false, false);
-			return files.ToFileInfoCollection();
+			ReceiveToStream(command, null, 0, null, null, files, 0, false, false);
+			return files.GetCollection();
 		}
 
 		/// <summary>
@@ -1122,15 +1124,15 @@ namespace Quatezo.Net
 		internal string[] InternalListName(string arguments, FtpListingCommand listingCommand)
 		{
 			string command;
-			FtpNameListCollection list;
+			FtpInternalDataOutputStream list;
 			ArrayList nameCollection = new ArrayList();
 			try
 			{
-				EnsureDataSecurity();
+				EnsureConnected();
 				switch (listingCommand)
 				{
 					case FtpListingCommand.Mlsd:
-						arguments = EncodeFileName(arguments);
+						arguments = GetSafeFileName(arguments);
 						command = "MLSD";
 						break;
 					case FtpListingCommand.List:
@@ -1146,14 +1148,14 @@ namespace Quatezo.Net
 					command = command + " " + arguments;
 				// The name list writes each received line into nameCollection, and that collection
 				// becomes the result.
-				list = new FtpNameListCollection(this, null, false, null, z, listingCommand, nameCollection);
+				list = new FtpInternalDataOutputStream(this, null, false, null, FtpListingEvent, listingCommand, nameCollection);
 			}
 			catch (Exception ex)
 			{
 				ProcessException(ex);
 				throw;
 			}
-			DownloadData(command, null, 0, null, null, list, 0, false, false);
+			ReceiveToStream(command, null, 0, null, null, list, 0, false, false);
 			return (string[])nameCollection.ToArray(typeof(string));
 		}
 
@@ -1177,28 +1179,28 @@ namespace Quatezo.Net
 		public Stream GetUploadStream(string remotePath, SeekOrigin origin, long offset)
 		{
 			FileSystemPath.ValidateRemotePath(remotePath, "remotePath");
-			CheckObjectState();
+			WaitForReady();
 			Stream result;
 			try
 			{
-				EnsureDataSecurity();
+				EnsureConnected();
 				string command = "STOR " + remotePath;
 				// SeekOrigin.End with offset 0 is sent as APPE, which appends. Any other End
 				// offset is turned into a STOR from length+offset.
 				if (origin == SeekOrigin.End && offset == 0)
 					command = "APPE " + remotePath;
 				else if (origin == SeekOrigin.End)
-					offset += InternalGetFileLength(remotePath);
+					offset += GetRemoteFileSize(remotePath);
 				if (offset < 0)
 					throw new FtpException("Invalid offset.", FtpExceptionStatus.OperationFailed);
-				ѝÂ = new FtpUploadData(this, ѝÂ, command, offset, 0, remotePath);
-				OnTransferCreated(false, command, ѝÂ, null, null, offset, 0, TransferState.PutStream, remotePath, null, 0, null);
-				ўÂ = new FtpDataStream(ѝÂ);
-				ўÂ.ReceiveTimeout = ѩÂ;
-				ўÂ.SendTimeout = ѪÂ;
-				Stream outputStream = ўÂ;
-				if (юÂ == FtpTransferMode.ZlibCompressed)
-					outputStream = new ZlibDeflateStream(outputStream, CompressionMode.Compress, false);
+				networkDataChannel = new UploadStream(this, networkDataChannel, command, offset, 0, remotePath);
+				OpenDataConnection(false, command, networkDataChannel, null, null, offset, 0, TransferState.PutStream, remotePath, null, 0, null);
+				dataStream = new FtpDataStream(networkDataChannel);
+				dataStream.ReceiveTimeout = dataReceiveTimeout;
+				dataStream.SendTimeout = dataSendTimeout;
+				Stream outputStream = dataStream;
+				if (currentTransferMode == FtpTransferMode.ZlibCompressed)
+					outputStream = new ZLibStream(outputStream, CompressionMode.Compress, false);
 				result = outputStream;
 			}
 			catch (Exception ex)
@@ -1215,18 +1217,18 @@ namespace Quatezo.Net
 		/// </summary>
 		public void KeepAlive()
 		{
-			// NOOP is sent only while the connection is idle and the ѨÂ flag is clear. ѹÂ marks
+			// NOOP is sent only while the connection is idle and the transferInProgress flag is clear. keepAliveRunning marks
 			// the command as a keep-alive for the duration of the call.
-			if (ѨÂ || їÀ != RemoteFileSystemState.Ready)
+			if (transferInProgress || remoteFileSystemState != RemoteFileSystemState.Ready)
 				return;
-			ѹÂ = true;
+			keepAliveRunning = true;
 			try
 			{
-				ExecuteFtpCommand("NOOP");
+				SendSimpleCommand("NOOP");
 			}
 			finally
 			{
-				ѹÂ = false;
+				keepAliveRunning = false;
 			}
 		}
 
@@ -1251,11 +1253,11 @@ namespace Quatezo.Net
 		/// <exception cref="SecureSocketException"></exception>
 		public void Authenticate(string userName, string password, string accountName)
 		{
-			CheckObjectState();
-			ӃÂ = new object[] { userName, password, accountName };
+			WaitForReady();
+			responseArguments = new object[] { userName, password, accountName };
 			try
 			{
-				EnsureDataSecurity();
+				EnsureConnected();
 				// The default password is used only when the user name is also empty. An empty
 				// user name with a given password keeps that password.
 				if (string.IsNullOrEmpty(userName))
@@ -1264,11 +1266,11 @@ namespace Quatezo.Net
 					if (string.IsNullOrEmpty(password))
 						password = "user@anonymous.com";
 				}
-				ǺÀ = userName;
+				loggedUserName = userName;
 				FtpResponse response1 = null;
 				// The proxy suffix is appended to the user name, for example "USER user@host".
-				Write("USER " + userName + ёÂ);
-				if (ёÂ != null)
+				Write("USER " + userName + proxyUserSuffix);
+				if (proxyUserSuffix != null)
 				{
 					do
 					{
@@ -1276,64 +1278,64 @@ namespace Quatezo.Net
 						{
 							// An InvalidResponse drops the worker connection and reads again,
 							// until a valid reply arrives. Other errors end the loop.
-							response1 = ReadUntil(0);
+							response1 = GetResponse(0);
 							break;
 						}
 						catch (FtpException ex)
 						{
 							if (ex.Status != FtpExceptionStatus.InvalidResponse)
 								throw;
-							ќÂ.DisconnectWorker();
+							networkControlChannel.Reset();
 						}
 					}
 					while (response1 == null);
 				}
 				else
 				{
-					response1 = ReadUntil(0);
+					response1 = GetResponse(0);
 				}
 				// A 2xx reply to USER means login is complete, unless a USER proxy with a password
 				// still has a password prompt to send.
-				if (response1.Code == 2)
+				if (response1.ReplyClass == 2)
 				{
-					ёÂ = "";
-					ѐÂ = "";
-					if (ҟÀ.ProxyType == FtpProxyType.User && !string.IsNullOrEmpty(password))
+					proxyUserSuffix = "";
+					proxyPasswordSuffix = "";
+					if (Proxy.ProxyType == FtpProxyType.User && !string.IsNullOrEmpty(password))
 					{
 						//Read the password prompt sent through the proxy.
-						ChangeState(RemoteFileSystemState.Reading);
-						response1 = ReadUntil(0);
+						ChangeFileRemoteState(RemoteFileSystemState.Reading);
+						response1 = GetResponse(0);
 					}
 					else
 					{
 						return;
 					}
 				}
-				else if (response1.Code != 3)
+				else if (response1.ReplyClass != 3)
 				{
 					throw new FtpException(response1);
 				}
 				if (response1.RawResponse.IndexOf("edi.pubnet.org") >= 0)
 				{
-					ѲÂ = ServerType.EdiPubnet;
+					serverType = ServerType.EdiPubnet;
 				}
-				string password1 = "PASS " + password + ѐÂ;
+				string password1 = "PASS " + password + proxyPasswordSuffix;
 				// The log shows "PASS " padded with asterisks to the real command's length, so the
 				// password is never written to the trace.
 				string commandStr = "PASS ".PadRight(password1.Length, '*');
 				Write(password1, commandStr);
-				response1 = ReadUntil(0);
-				if (response1.Code == 2)
+				response1 = GetResponse(0);
+				if (response1.ReplyClass == 2)
 				{
 					if (response1.InfoText.IndexOf("Connect:Enterprise UNIX") == 0)
 					{
-						ѲÂ = ServerType.ConnectEnterpriseUnix;
+						serverType = ServerType.ConnectEnterpriseUnix;
 					}
 					else
 					{
 						if (response1.InfoText.IndexOf("CONNECT:Enterprise for UNIX") == 0)
 						{
-							ѲÂ = ServerType.ConnectEnterpriseUnix;
+							serverType = ServerType.ConnectEnterpriseUnix;
 						}
 					}
 					// After a successful login, data protection, capabilities and file facts are
@@ -1341,30 +1343,30 @@ namespace Quatezo.Net
 					SetupDataProtection();
 					CapabilityValidate();
 					FetchFileFacts();
-					ёÂ = "";
-					ѐÂ = "";
+					proxyUserSuffix = "";
+					proxyPasswordSuffix = "";
 					return;
 				}
-				else if (response1.Code != 3)
+				else if (response1.ReplyClass != 3)
 					throw new FtpException(response1);
-				if (ѲÂ == Quatezo.Net.ServerType.BlueCoat && ҟÀ.ProxyType == FtpProxyType.User && !string.IsNullOrEmpty(ҟÀ.Password))
+				if (serverType == Quatezo.Net.ServerType.BlueCoat && Proxy.ProxyType == FtpProxyType.User && !string.IsNullOrEmpty(Proxy.Password))
 				{
 					// Behind a Blue Coat USER proxy, ACCT carries the proxy password. Otherwise it
 					// carries the account name, or "unknown" when none is given.
-					Write("ACCT " + ҟÀ.Password);
+					Write("ACCT " + Proxy.Password);
 				}
 				else
 				{
 					Write("ACCT " + (string.IsNullOrEmpty(accountName) ? "unknown" : accountName));
 				}
-				response1 = ReadUntil(0);
-				if (response1.Code != 2)
+				response1 = GetResponse(0);
+				if (response1.ReplyClass != 2)
 					throw new FtpException(response1);
 				SetupDataProtection();
 				CapabilityValidate();
 				FetchFileFacts();
-				ёÂ = "";
-				ѐÂ = "";
+				proxyUserSuffix = "";
+				proxyPasswordSuffix = "";
 			}
 			catch (Exception ex)
 			{

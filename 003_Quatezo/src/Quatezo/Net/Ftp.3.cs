@@ -8,6 +8,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Quatezo.IO;
+using UltimateFtpInternal;
 
 namespace Quatezo.Net
 {
@@ -41,22 +42,22 @@ namespace Quatezo.Net
 
 		public long UploadFile(Stream sourceStream, string remotePath)
 		{
-			return ѾÂ("STOR", remotePath, remotePath, null, null, sourceStream, 0L, 0L, -1L, true).JÀ;
+			return UploadFromStream("STOR", remotePath, remotePath, null, null, sourceStream, 0L, 0L, -1L, true).BytesTransferred;
 		}
 
 		public long UploadFile(string localPath, string remotePath)
 		{
-			return ѿÂ("STOR", remotePath, localPath, 0L, 0L, -1L, false).JÀ;
+			return UploadFromFile("STOR", remotePath, localPath, 0L, 0L, -1L, false).BytesTransferred;
 		}
 
 		public long UploadFile(Stream sourceStream, string remotePath, long remoteOffset, long length)
 		{
-			return ѾÂ("STOR", remotePath, remotePath, null, null, sourceStream, remoteOffset, 0L, length, true).JÀ;
+			return UploadFromStream("STOR", remotePath, remotePath, null, null, sourceStream, remoteOffset, 0L, length, true).BytesTransferred;
 		}
 
 		public long UploadFile(string localPath, string remotePath, long localOffset, long remoteOffset, long length)
 		{
-			return ѿÂ("STOR", remotePath, localPath, remoteOffset, localOffset, length, false).JÀ;
+			return UploadFromFile("STOR", remotePath, localPath, remoteOffset, localOffset, length, false).BytesTransferred;
 		}
 
 		public string UploadUniqueFile(Stream sourceStream)
@@ -65,22 +66,22 @@ namespace Quatezo.Net
 			{
 				throw new ArgumentNullException("sourceStream", "Stream cannot be null.");
 			}
-			return ǣ.ӐÂ(ѾÂ("STOU", null, null, null, null, sourceStream, 0L, 0L, -1L, true).мÂ.InfoText);
+			return FtpParser.ParseUniqueFileName(UploadFromStream("STOU", null, null, null, null, sourceStream, 0L, 0L, -1L, true).Response.InfoText);
 		}
 
 		public string UploadUniqueFile(string localPath)
 		{
 			FileSystemPath.ValidateLocalPath(localPath, "localPath");
-			return ǣ.ӐÂ(ѿÂ("STOU", null, localPath, 0L, 0L, -1L, false).мÂ.InfoText);
+			return FtpParser.ParseUniqueFileName(UploadFromFile("STOU", null, localPath, 0L, 0L, -1L, false).Response.InfoText);
 		}
 
 		public FtpResponse ReadResponse()
 		{
-			ҖÂ();
+			WaitForReady();
 			try
 			{
 				EnsureConnected();
-				return ϲÂ(0);
+				return GetResponse(0);
 			}
 			catch (Exception ex)
 			{
@@ -89,7 +90,7 @@ namespace Quatezo.Net
 			}
 			finally
 			{
-				ҝÂ();
+				ResetKeepAliveCounter();
 			}
 		}
 
@@ -103,14 +104,14 @@ namespace Quatezo.Net
 		{
 			FileSystemPath.ValidateRemotePath(fromPath, "fromPath");
 			FileSystemPath.ValidateRemotePath(toPath, "toPath");
-			ҖÂ();
+			WaitForReady();
 			try
 			{
 				EnsureConnected();
-				ҁÂ("RNFR " + fromPath);
-				ϲÂ(3);
-				ҁÂ("RNTO " + toPath);
-				ϲÂ(2);
+				Write("RNFR " + fromPath);
+				GetResponse(3);
+				Write("RNTO " + toPath);
+				GetResponse(2);
 			}
 			catch (Exception ex)
 			{
@@ -119,7 +120,7 @@ namespace Quatezo.Net
 			}
 			finally
 			{
-				ҝÂ();
+				ResetKeepAliveCounter();
 			}
 		}
 
@@ -133,16 +134,16 @@ namespace Quatezo.Net
 			{
 				throw new ArgumentException("Command cannot be empty.", "command");
 			}
-			ҖÂ();
+			WaitForReady();
 			try
 			{
 				EnsureConnected();
-				ҁÂ(command);
+				Write(command);
 				// A raw CWD changes the server's directory without going through this class, so
 				// the cached current directory is cleared and will be re-read with PWD next time.
 				if (command.StartsWith("cwd ", StringComparison.InvariantCultureIgnoreCase))
 				{
-					ѻÂ = null;
+					cachedCurrentDirectory = null;
 				}
 			}
 			catch (Exception ex)
@@ -152,34 +153,34 @@ namespace Quatezo.Net
 			}
 			finally
 			{
-				ҝÂ();
+				ResetKeepAliveCounter();
 			}
 		}
 
 		public override void SetLastWriteTime(string remotePath, DateTime newDateTime)
 		{
 			FileSystemPath.ValidateRemotePath(remotePath, "remotePath");
-			ҖÂ();
-			remotePath = ҬÂ(remotePath);
+			WaitForReady();
+			remotePath = AddPath(remotePath);
 			try
 			{
 				EnsureConnected();
-				// MFMT is used only when the server advertises it and the same bit is set in ѢÂ;
+				// MFMT is used only when the server advertises it and the same bit is set in enabledFeatures;
 				// the time is converted to UTC first. The fallback MDTM form sends the local time
 				// unchanged.
-				if ((ѳÂ & ѢÂ & Ǚ.Ç) != 0)
+				if ((detectedFeatures & enabledFeatures & FtpFeatures.Mfmt) != 0)
 				{
-					ҁÂ("MFMT " + newDateTime.ToUniversalTime().ToString("yyyyMMddHHmmss") + " " + FileSystemPath.EncloseWithQuotes(remotePath));
-					ϲÂ(2);
+					Write("MFMT " + newDateTime.ToUniversalTime().ToString("yyyyMMddHHmmss") + " " + FileSystemPath.EncloseWithQuotes(remotePath));
+					GetResponse(2);
 					return;
 				}
 				// The one-argument MDTM must succeed first, which confirms that the path exists
 				// before the two-argument form is tried; anything other than a 2xx reply to the
 				// set form is reported as unsupported.
-				ҁÂ("MDTM " + remotePath);
-				ϲÂ(2);
-				ҁÂ("MDTM " + newDateTime.ToString("yyyyMMddHHmmss") + " " + remotePath);
-				if (ϲÂ(0).ϫÂ != 2)
+				Write("MDTM " + remotePath);
+				GetResponse(2);
+				Write("MDTM " + newDateTime.ToString("yyyyMMddHHmmss") + " " + remotePath);
+				if (GetResponse(0).ReplyClass != 2)
 				{
 					throw new FtpException("The requested operation is not supported.", FtpExceptionStatus.OperationFailed);
 				}
@@ -191,15 +192,15 @@ namespace Quatezo.Net
 			}
 			finally
 			{
-				ҝÂ();
+				ResetKeepAliveCounter();
 			}
 		}
 
-		internal void SetOptions(Î value)
+		internal void SetOptions(SocketFactory value)
 		{
-			ҖÂ();
-			ѣÂ = value;
-			ҝÂ();
+			WaitForReady();
+			socketFactory = value;
+			ResetKeepAliveCounter();
 		}
 
 		public override string ToString()
@@ -207,33 +208,33 @@ namespace Quatezo.Net
 			return $"{"Ftp"}, Unique Id:{UniqueId}, Thread Id:{ThreadId}";
 		}
 
-		internal void AbortTransfer(ǐ dataConnection, long bytesTransferred)
+		internal void AbortTransfer(DownloadStream dataConnection, long bytesTransferred)
 		{
-			if (їÀ != RemoteFileSystemState.Disposed)
+			if (remoteFileSystemState != RemoteFileSystemState.Disposed)
 			{
-				ϱÂ = 0;
-				ŐÂ(TraceEventType.Information, Ǣ.Info, "Aborting...");
+				abortState = 0;
+				TraceInformation(TraceEventType.Information, FtpTraceCategory.Info, "Aborting...");
 				try
 				{
-					ьÂ = true;
+					abortRequested = true;
 					FtpResponse response = null;
 					FtpException abortError = null;
 					bool timedOut = false;
 					bool closeData = false;
-					if (!ИÀ.ӕÂ)
+					if (!config.AbortByClosingDataConnection)
 					{
-						ӖÂ();
+						SendAbort();
 						try
 						{
-							ѴÂ = Environment.TickCount;
-							response = ϲÂ(0);
+							lastCommandTime = Environment.TickCount;
+							response = GetResponse(0);
 							// A 4xx reply to ABOR, or 550 from MsFtp7, means the server has
 							// already answered for the transfer; any other reply means the data
 							// connection still has to be closed and a second reply read.
-							if (response.ϫÂ != 4 && (response.Code != 550 || ѲÂ != ServerType.MsFtp7))
+							if (response.ReplyClass != 4 && (response.Code != 550 || serverType != ServerType.MsFtp7))
 							{
 								closeData = true;
-								ҡÂ(RemoteFileSystemState.Transfering);
+								ChangeFileRemoteState(RemoteFileSystemState.Transfering);
 							}
 						}
 						catch (FtpException ex)
@@ -259,11 +260,11 @@ namespace Quatezo.Net
 					// for the final 2xx.
 					if (timedOut || closeData)
 					{
-						dataConnection.ωÀ();
+						dataConnection.CloseDataConnection();
 						try
 						{
-							ѴÂ = Environment.TickCount;
-							response = ϲÂ(0);
+							lastCommandTime = Environment.TickCount;
+							response = GetResponse(0);
 						}
 						catch (FtpException ex)
 						{
@@ -279,17 +280,17 @@ namespace Quatezo.Net
 						}
 					}
 					abortError = null;
-					ҡÂ(RemoteFileSystemState.Transfering);
+					ChangeFileRemoteState(RemoteFileSystemState.Transfering);
 					try
 					{
-						ѴÂ = Environment.TickCount;
-						ϲÂ(2);
+						lastCommandTime = Environment.TickCount;
+						GetResponse(2);
 					}
 					catch (FtpException ex)
 					{
-						ϱÂ = 1;
+						abortState = 1;
 						abortError = ex;
-						ŐÂ(TraceEventType.Verbose, Ǣ.Info, "Exception encountered when waiting for ABOR successful response: {0}. Trying to close the socket and wait again.", new object[] { ex.Message });
+						TraceInformation(TraceEventType.Verbose, FtpTraceCategory.Info, "Exception encountered when waiting for ABOR successful response: {0}. Trying to close the socket and wait again.", new object[] { ex.Message });
 					}
 					if (abortError != null)
 					{
@@ -300,7 +301,7 @@ namespace Quatezo.Net
 							// A 426 after a 2xx from the earlier read means the transfer had
 							// finished before the abort arrived, so it counts as success.
 							case 426:
-								if (response != null && response.ϫÂ == 2)
+								if (response != null && response.ReplyClass == 2)
 								{
 									return;
 								}
@@ -326,19 +327,19 @@ namespace Quatezo.Net
 						{
 							throw new FtpException(abortError.Message, abortError, abortError.Status, bytesTransferred);
 						}
-						// On a timeout, the method tries to read one more reply from ќÂ; only a
+						// On a timeout, the method tries to read one more reply from networkControlChannel; only a
 						// reply of class 0 or 2 is accepted, and every other case is rethrown with
 						// the byte count.
-						if (ќÂ == null)
+						if (networkControlChannel == null)
 						{
 							throw new FtpException(abortError.Message, abortError, abortError.Status, bytesTransferred);
 						}
-						response = ќÂ.ϒÂ();
-						if (response.ϫÂ != 0 && response.ϫÂ != 2)
+						response = networkControlChannel.GetResponse();
+						if (response.ReplyClass != 0 && response.ReplyClass != 2)
 						{
 							throw new FtpException(abortError.Message, abortError, abortError.Status, bytesTransferred);
 						}
-						ќÂ.ϖÂ();
+						networkControlChannel.Reset();
 					}
 				}
 				finally
@@ -347,20 +348,20 @@ namespace Quatezo.Net
 					{
 						// In Block mode the data connection object is kept for reuse; in other
 						// modes it is dropped after every transfer.
-						if (юÂ != FtpTransferMode.Block)
+						if (currentTransferMode != FtpTransferMode.Block)
 						{
-							ѝÂ = null;
+							networkDataChannel = null;
 						}
-						ўÂ = null;
-						ьÂ = false;
-						ӗÂ(false, false, TransferState.Querying, null, null, null, null, 0L, 0L, 0L, null);
+						dataStream = null;
+						abortRequested = false;
+						SetTransferState(false, false, TransferState.Querying, null, null, null, null, 0L, 0L, 0L, null);
 					}
 					finally
 					{
 						// The nested finally sets the state back to Ready and releases the lock
 						// even if resetting the transfer state throws.
-						ҡÂ(RemoteFileSystemState.Ready);
-						ҝÂ();
+						ChangeFileRemoteState(RemoteFileSystemState.Ready);
+						ResetKeepAliveCounter();
 					}
 				}
 			}
@@ -368,45 +369,45 @@ namespace Quatezo.Net
 
 		private bool CanChangeDirectory(string path)
 		{
-			if (path == ѻÂ)
+			if (path == cachedCurrentDirectory)
 			{
 				return true;
 			}
 			string currentDirectory;
-			if (ѻÂ == null)
+			if (cachedCurrentDirectory == null)
 			{
-				ҁÂ("PWD");
-				FtpResponse response = ϲÂ(0);
-				if (response.ϫÂ != 2)
+				Write("PWD");
+				FtpResponse response = GetResponse(0);
+				if (response.ReplyClass != 2)
 				{
 					throw new FtpException(response);
 				}
-				currentDirectory = ǣ.үÂ(response.RawResponse);
+				currentDirectory = FtpParser.ParseWorkingDirectory(response.RawResponse);
 				if (currentDirectory == null)
 				{
 					throw new FtpException($"Unable to parse server response to {"PWD"} command.", FtpExceptionStatus.InvalidResponse);
 				}
-				ѻÂ = currentDirectory;
+				cachedCurrentDirectory = currentDirectory;
 			}
 			else
 			{
-				currentDirectory = ѻÂ;
+				currentDirectory = cachedCurrentDirectory;
 			}
 			// This changes into the target to test it, then returns to the previous directory so
 			// the caller's working directory is kept. The cache is updated only after a 2xx, so it
 			// follows the server's real position.
-			ҁÂ(ҐÂ(path));
-			if (ϲÂ(0).ϫÂ != 2)
+			Write(GetChangeDirectoryCommand(path));
+			if (GetResponse(0).ReplyClass != 2)
 			{
 				return false;
 			}
-			ѻÂ = path;
+			cachedCurrentDirectory = path;
 			if (currentDirectory != path)
 			{
-				ҁÂ(ҐÂ(currentDirectory));
-				if (ϲÂ(0).ϫÂ == 2)
+				Write(GetChangeDirectoryCommand(currentDirectory));
+				if (GetResponse(0).ReplyClass == 2)
 				{
-					ѻÂ = currentDirectory;
+					cachedCurrentDirectory = currentDirectory;
 				}
 			}
 			return true;
@@ -414,13 +415,13 @@ namespace Quatezo.Net
 
 		private bool CanStartOperation()
 		{
-			if (!ѨÂ)
+			if (!transferInProgress)
 			{
 				return true;
 			}
-			if (!ИÀ.ӚÂ)
+			if (!config.QueueOperations)
 			{
-				ŐÂ(TraceEventType.Error, Ǣ.Info, "Previous operation has not finished yet.");
+				TraceInformation(TraceEventType.Error, FtpTraceCategory.Info, "Previous operation has not finished yet.");
 				throw new FtpException("Previous operation has not finished yet.", FtpExceptionStatus.NotFinished);
 			}
 			return false;
@@ -428,7 +429,7 @@ namespace Quatezo.Net
 
 		private void EnsureConnected()
 		{
-			if (!ћÂ)
+			if (!connected)
 			{
 				throw new InvalidOperationException("Not connected to the server.");
 			}
@@ -436,24 +437,24 @@ namespace Quatezo.Net
 
 		internal void CheckTimeout()
 		{
-			object obj = ỨÁ;
+			object obj = syncRoot;
 			Monitor.Enter(obj);
 			try
 			{
 				// TickCount wraps around, but subtracting the two values still gives the correct
 				// elapsed time for intervals under about 24.8 days.
-				int elapsed = Environment.TickCount - ѴÂ;
-				if (іÂ == null || !ИÀ.ӛÂ)
+				int elapsed = Environment.TickCount - lastCommandTime;
+				if (asyncOperation == null || !config.NoTimeoutDuringAsyncOperation)
 				{
 					// A timeout of 0 or less disables the check. The general timeout applies only
-					// when the condition on іÂ and ИÀ holds; the abort timeout applies only while
+					// when the condition on asyncOperation and config holds; the abort timeout applies only while
 					// an abort is in progress.
-					if (ЖÀ > 0 && elapsed > ЖÀ)
+					if (CommandTimeout > 0 && elapsed > CommandTimeout)
 					{
 						throw new FtpException("Operation has timed out.", FtpExceptionStatus.Timeout);
 					}
 				}
-				if (ьÂ && эÂ > 0 && elapsed > эÂ)
+				if (abortRequested && abortTimeout > 0 && elapsed > abortTimeout)
 				{
 					throw new FtpException("Abort operation has timed out.", FtpExceptionStatus.Timeout);
 				}
@@ -466,30 +467,30 @@ namespace Quatezo.Net
 
 		internal string CreateDirectoryCore(string path)
 		{
-			ҁÂ("MKD " + path);
-			return ǣ.үÂ(ϲÂ(2).RawResponse);
+			Write("MKD " + path);
+			return FtpParser.ParseWorkingDirectory(GetResponse(2).RawResponse);
 		}
 
 		private void LoadFeatures()
 		{
-			if (ИÀ.ӜÂ || ѤÂ)
+			if (config.DisableFeatureDetection || featuresLoaded)
 			{
 				return;
 			}
 			// MsFtp5 is never sent FEAT; it gets an empty feature list, which is still marked as
 			// loaded.
-			if (ѲÂ == ServerType.MsFtp5)
+			if (serverType == ServerType.MsFtp5)
 			{
-				ڧÀ = "";
-				ѤÂ = true;
+				featureText = "";
+				featuresLoaded = true;
 				return;
 			}
-			ҁÂ("FEAT");
-			FtpResponse response = ϲÂ(0);
-			if (response.ϫÂ == 2)
+			Write("FEAT");
+			FtpResponse response = GetResponse(0);
+			if (response.ReplyClass == 2)
 			{
-				string text = ǣ.ӝÂ(response);
-				ڧÀ = "";
+				string text = FtpParser.GetFeatureText(response);
+				featureText = "";
 				if (text != null)
 				{
 					// The first line of the FEAT body is the header; only the lines after it are
@@ -498,60 +499,60 @@ namespace Quatezo.Net
 					int index = text.IndexOf('\n');
 					if (index > 0)
 					{
-						ڧÀ = text.Substring(index + 1);
-						ѤÂ = true;
+						featureText = text.Substring(index + 1);
+						featuresLoaded = true;
 					}
 				}
 			}
 			else
 			{
-				ڧÀ = "";
-				ѤÂ = false;
+				featureText = "";
+				featuresLoaded = false;
 			}
-			Ǚ features = Ǚ.À;
+			FtpFeatures features = FtpFeatures.None;
 			string parameter = GetFeatureParameter("MLST");
 			if (parameter != null)
 			{
-				features |= Ǚ.Ä;
+				features |= FtpFeatures.Mlst;
 			}
 			if (GetFeatureParameter("MFMT") != null)
 			{
-				features |= Ǚ.Ç;
+				features |= FtpFeatures.Mfmt;
 			}
 			if (GetFeatureParameter("SSCN") != null)
 			{
-				features |= Ǚ.É;
+				features |= FtpFeatures.Sscn;
 			}
 			if (GetFeatureParameter("PRET") != null)
 			{
-				features |= Ǚ.È;
+				features |= FtpFeatures.Pret;
 			}
 			if (GetFeatureParameter("XCRC") != null)
 			{
-				features |= Ǚ.Â;
+				features |= FtpFeatures.Xcrc;
 			}
 			if (GetFeatureParameter("XMD5") != null)
 			{
-				features |= Ǚ.Å;
+				features |= FtpFeatures.Xmd5;
 			}
 			if (GetFeatureParameter("XSHA1") != null)
 			{
-				features |= Ǚ.Ê;
+				features |= FtpFeatures.Xsha1;
 			}
 			if (GetFeatureParameter("HOST") != null)
 			{
-				features |= Ǚ.Ã;
+				features |= FtpFeatures.Host;
 			}
 			parameter = GetFeatureParameter("MODE");
 			if (parameter != null && (parameter == "Z" || parameter.StartsWith("Z ")))
 			{
-				features |= Ǚ.Æ;
+				features |= FtpFeatures.ModeZ;
 			}
 			if (GetFeatureParameter("UTF8") != null)
 			{
-				features |= Ǚ.Ë;
+				features |= FtpFeatures.Utf8;
 			}
-			ѳÂ = features;
+			detectedFeatures = features;
 		}
 
 		private void DetectServerType()
@@ -562,23 +563,23 @@ namespace Quatezo.Net
 			string siteCommands = (";" + GetFeatureParameter("SITE") + ";").ToUpper();
 			if (siteCommands.IndexOf(";ABOUT;") >= 0)
 			{
-				ҁÂ("SITE ABOUT");
-				FtpResponse aboutResponse = ϲÂ(0);
-				if (aboutResponse.ϫÂ == 2 && aboutResponse.RawResponse.IndexOf("Nofeel FTP") >= 0)
+				Write("SITE ABOUT");
+				FtpResponse aboutResponse = GetResponse(0);
+				if (aboutResponse.ReplyClass == 2 && aboutResponse.RawResponse.IndexOf("Nofeel FTP") >= 0)
 				{
-					ѲÂ = ServerType.Nofeel;
+					serverType = ServerType.Nofeel;
 					return;
 				}
 			}
 			// An empty CLNT parameter means the feature is listed with no argument, which is what
 			// triggers the SYST probe; a missing CLNT line (null) skips it.
-			if (GetFeatureParameter("CLNT") == "" && ѲÂ != ServerType.Gene6)
+			if (GetFeatureParameter("CLNT") == "" && serverType != ServerType.Gene6)
 			{
-				ҁÂ("SYST");
-				FtpResponse systemResponse = ϲÂ(0);
-				if (systemResponse.ϫÂ == 2 && systemResponse.RawResponse.IndexOf("FileZilla") >= 0)
+				Write("SYST");
+				FtpResponse systemResponse = GetResponse(0);
+				if (systemResponse.ReplyClass == 2 && systemResponse.RawResponse.IndexOf("FileZilla") >= 0)
 				{
-					ѲÂ = ServerType.FileZilla;
+					serverType = ServerType.FileZilla;
 					return;
 				}
 			}
@@ -589,20 +590,20 @@ namespace Quatezo.Net
 				// classifies the server as MsFtp7.
 				if (authParameter == "TLS;TLS-C;SSL;TLS-P;")
 				{
-					ҁÂ("SITE");
-					FtpResponse siteResponse = ϲÂ(0);
-					if (siteResponse.ϫÂ == 2 && siteResponse.RawResponse.IndexOf("DIRSTYLE") >= 0)
+					Write("SITE");
+					FtpResponse siteResponse = GetResponse(0);
+					if (siteResponse.ReplyClass == 2 && siteResponse.RawResponse.IndexOf("DIRSTYLE") >= 0)
 					{
-						ѲÂ = ServerType.MsFtp7;
+						serverType = ServerType.MsFtp7;
 					}
 				}
 				else if (authParameter == "" && siteCommands == ";;" && GetFeatureParameter("SYST") == "" && GetFeatureParameter("QUIT") == "")
 				{
-					ҁÂ("SITE FEAT");
-					FtpResponse featResponse = ϲÂ(0);
-					if (featResponse.ϫÂ == 2 && featResponse.RawResponse.IndexOf("FEATURES") >= 0)
+					Write("SITE FEAT");
+					FtpResponse featResponse = GetResponse(0);
+					if (featResponse.ReplyClass == 2 && featResponse.RawResponse.IndexOf("FEATURES") >= 0)
 					{
-						ѲÂ = ServerType.Tumbleweed;
+						serverType = ServerType.Tumbleweed;
 					}
 				}
 			}
@@ -610,60 +611,60 @@ namespace Quatezo.Net
 
 		private void EnableUtf8()
 		{
-			if ((ѳÂ & ѢÂ & Ǚ.Ë) == 0)
+			if ((detectedFeatures & enabledFeatures & FtpFeatures.Utf8) == 0)
 			{
-				ѺÂ = false;
+				utf8Enabled = false;
 				return;
 			}
-			if (ѲÂ == ServerType.Gene6)
+			if (serverType == ServerType.Gene6)
 			{
-				ҁÂ("CLNT UltimateFtp");
-				ϲÂ(0);
+				Write("CLNT UltimateFtp");
+				GetResponse(0);
 			}
-			ҁÂ("OPTS UTF8 ON");
-			ѺÂ = (ϲÂ(0).ϫÂ == 2);
+			Write("OPTS UTF8 ON");
+			utf8Enabled = (GetResponse(0).ReplyClass == 2);
 		}
 
 		private bool IsDirectory(string path)
 		{
-			if (path == ѻÂ)
+			if (path == cachedCurrentDirectory)
 			{
 				return true;
 			}
-			path = ҬÂ(path);
-			// MLST is skipped for Gene6 unless шÂ is at least 32.
-			if ((ѲÂ != ServerType.Gene6 || ѲÂ == ServerType.Gene6 && шÂ >= 32) && (ѳÂ & ѢÂ & Ǚ.Ä) != 0)
+			path = AddPath(path);
+			// MLST is skipped for Gene6 unless serverVersion is at least 32.
+			if ((serverType != ServerType.Gene6 || serverType == ServerType.Gene6 && serverVersion >= 32) && (detectedFeatures & enabledFeatures & FtpFeatures.Mlst) != 0)
 			{
-				ҁÂ("MLST " + ҼÂ(path));
-				FtpResponse response = ϲÂ(0);
-				return response.Code == 250 && Ǒ.ГÂ(ǣ.һÂ(response.RawResponse)) == "dir";
+				Write("MLST " + GetSafeFileName(path));
+				FtpResponse response = GetResponse(0);
+				return response.Code == 250 && FtpListingParser.GetMlsdType(FtpParser.ParseMachineListing(response.RawResponse)) == "dir";
 			}
-			if (яÂ != 1)
+			if (currentTransferType != 1)
 			{
-				ӡÂ(FtpTransferType.Binary);
+				SetTransferType(FtpTransferType.Binary);
 			}
-			ӢÂ();
-			ӣÂ();
+			TestSizeCommand();
+			TestModificationTimeCommand();
 			// The MDTM/SIZE probe is used only when both checks report the default state. A 500
 			// (unknown command) from either probe falls back to trying a directory change.
 			// Succeeding on MDTM but failing on SIZE is taken to mean a directory.
-			if (їÂ == ǋ.Á && љÂ == 0)
+			if (mdtmSupport == CommandSupport.FilesAndDirectories && sizeSupport == 0)
 			{
 				// FileZilla and the root path "/" skip the probe and go straight to the
 				// directory-change test.
-				if (ѲÂ != ServerType.FileZilla || !(path == "/"))
+				if (serverType != ServerType.FileZilla || !(path == "/"))
 				{
-					ҁÂ("MDTM " + path);
-					FtpResponse probeResponse = ϲÂ(0);
+					Write("MDTM " + path);
+					FtpResponse probeResponse = GetResponse(0);
 					if (probeResponse.Code != 500)
 					{
-						if (probeResponse.ϫÂ != 2)
+						if (probeResponse.ReplyClass != 2)
 						{
 							return false;
 						}
-						ҁÂ("SIZE " + path);
-						probeResponse = ϲÂ(0);
-						if (probeResponse.ϫÂ == 2)
+						Write("SIZE " + path);
+						probeResponse = GetResponse(0);
+						if (probeResponse.ReplyClass == 2)
 						{
 							return false;
 						}
@@ -679,14 +680,14 @@ namespace Quatezo.Net
 
 		protected override void Dispose(bool disposing)
 		{
-			object obj = ỨÁ;
+			object obj = syncRoot;
 			Monitor.Enter(obj);
 			try
 			{
-				if (їÀ != RemoteFileSystemState.Disposed)
+				if (remoteFileSystemState != RemoteFileSystemState.Disposed)
 				{
-					RemoteFileSystemState state = їÀ;
-					їÀ = RemoteFileSystemState.Disposed;
+					RemoteFileSystemState state = remoteFileSystemState;
+					remoteFileSystemState = RemoteFileSystemState.Disposed;
 					OnStateChanged(new RemoteFileSystemStateChangedEventArgs(state, RemoteFileSystemState.Disposed));
 				}
 			}
@@ -696,11 +697,11 @@ namespace Quatezo.Net
 			}
 			if (disposing)
 			{
-				ωÀ();
+				CloseConnection();
 			}
 			else
 			{
-				ڬÀ();
+				ReleaseConnection();
 			}
 		}
 
@@ -717,7 +718,7 @@ namespace Quatezo.Net
 			{
 				length -= remoteOffset;
 			}
-			Ǥ stoppableStream = targetStream as Ǥ;
+			FtpInternalDataOutputStream stoppableStream = targetStream as FtpInternalDataOutputStream;
 			bool isRetrieve = command.StartsWith("RETR ");
 			if (isRetrieve && raiseStreamEvents)
 			{
@@ -731,27 +732,27 @@ namespace Quatezo.Net
 				}
 				remotePath = e.SourcePath;
 			}
-			ҖÂ();
+			WaitForReady();
 			try
 			{
-				ѝÂ = new ǐ(this, ѝÂ, command, remoteOffset, 0L);
-				ўÂ = new ǌ(ѝÂ);
-				ўÂ.ΧÂ = ѩÂ;
-				ўÂ.ΩÂ = ѪÂ;
-				ұÂ(true, command, ѝÂ, targetFileSystem, targetPath, remoteOffset, 0L, sendingState ? TransferState.SendingComplete : TransferState.Receiving, remotePath, null, length, targetStream);
+				networkDataChannel = new DownloadStream(this, networkDataChannel, command, remoteOffset, 0L);
+				dataStream = new FtpDataStream(networkDataChannel);
+				dataStream.ReceiveTimeout = dataReceiveTimeout;
+				dataStream.SendTimeout = dataSendTimeout;
+				OpenDataConnection(true, command, networkDataChannel, targetFileSystem, targetPath, remoteOffset, 0L, sendingState ? TransferState.SendingComplete : TransferState.Receiving, remotePath, null, length, targetStream);
 			}
 			catch (Exception ex)
 			{
 				// If setup fails, the lock is released here; once the transfer has started,
 				// releasing it is left to the completion path.
-				ҝÂ();
+				ResetKeepAliveCounter();
 				ProcessException(ex);
 				throw;
 			}
-			Stream stream = ўÂ;
-			if (юÂ == FtpTransferMode.ZlibCompressed)
+			Stream stream = dataStream;
+			if (currentTransferMode == FtpTransferMode.ZlibCompressed)
 			{
-				stream = new Ǩ(stream, CompressionMode.Decompress, false);
+				stream = new ZLibStream(stream, CompressionMode.Decompress, false);
 			}
 			long result;
 			try
@@ -762,31 +763,31 @@ namespace Quatezo.Net
 					bool cancelled = false;
 					while (true)
 					{
-						int read = stream.Read(ђÂ, 0, ѸÂ);
+						int read = stream.Read(buffer, 0, bufferSize);
 						if (read == 0)
 						{
 							break;
 						}
-						targetStream.Write(ђÂ, 0, read);
+						targetStream.Write(buffer, 0, read);
 						received += read;
-						ŖÂ();
+						UpdateLastCommandTime();
 						if (isRetrieve)
 						{
 							FileSystemProgressEventArgs e2 = new FileSystemProgressEventArgs(null, sendingState ? TransferState.SendingComplete : TransferState.Receiving, received, read, this, remotePath, null, targetFileSystem, targetPath, null, null, remoteOffset, 0L, length, targetStream);
 							OnProgress(e2);
 						}
-						if (stoppableStream != null && stoppableStream.הÂ)
+						if (stoppableStream != null && stoppableStream.Cancelled)
 						{
 							break;
 						}
 						// The cancel flag is checked under the same lock that AbortTransfer uses,
 						// once per buffer, so a cancel takes effect after the chunk currently
 						// being written.
-						object obj = ỨÁ;
+						object obj = syncRoot;
 						Monitor.Enter(obj);
 						try
 						{
-							if (ьÂ)
+							if (abortRequested)
 							{
 								cancelled = true;
 								break;
@@ -811,14 +812,14 @@ namespace Quatezo.Net
 			}
 			finally
 			{
-				if (ўÂ != null)
+				if (dataStream != null)
 				{
-					ўÂ.Close();
-					ўÂ = null;
+					dataStream.Close();
+					dataStream = null;
 				}
-				if (юÂ != FtpTransferMode.Block)
+				if (currentTransferMode != FtpTransferMode.Block)
 				{
-					ѝÂ = null;
+					networkDataChannel = null;
 				}
 			}
 			if (isRetrieve && raiseStreamEvents)
@@ -829,39 +830,39 @@ namespace Quatezo.Net
 			return result;
 		}
 
-		internal void CompleteTransfer(ǒ dataConnection, FtpResponse response, string command, long bytesTransferred, string remotePath, bool serverEndedUpload)
+		internal void CompleteTransfer(TransferStream dataConnection, FtpResponse response, string command, long bytesTransferred, string remotePath, bool serverEndedUpload)
 		{
 			try
 			{
-				if (response.ϫÂ == 1)
+				if (response.ReplyClass == 1)
 				{
-					if (їÀ != RemoteFileSystemState.Transfering)
+					if (remoteFileSystemState != RemoteFileSystemState.Transfering)
 					{
 						return;
 					}
-					response = ϲÂ(0);
+					response = GetResponse(0);
 				}
 				bool accepted = false;
-				if (response.ϫÂ != 2)
+				if (response.ReplyClass != 2)
 				{
-					ŐÂ(TraceEventType.Verbose, Ǣ.Info, "Error code received after transferring data: {0}.", new object[] { response.Code });
+					TraceInformation(TraceEventType.Verbose, FtpTraceCategory.Info, "Error code received after transferring data: {0}.", new object[] { response.Code });
 					// FileZilla can send 426 for an upload that actually completed. The reply is
 					// accepted when SIZE reports exactly the number of bytes sent; APPE is
 					// excluded, since its remote size includes data that was already there.
-					if (ѲÂ == ServerType.FileZilla && response.Code == 426 && иÂ == ǩ.Á && ѵÂ == TransferState.Sending && remotePath != null && !ИÀ.יÂ && !command.StartsWith("APPE "))
+					if (serverType == ServerType.FileZilla && response.Code == 426 && dataProtection == TriState.Yes && transferState == TransferState.Sending && remotePath != null && !config.KeepAliveEnabled && !command.StartsWith("APPE "))
 					{
-						ҁÂ("SIZE " + remotePath);
-						FtpResponse sizeResponse = ϲÂ(0);
-						if (sizeResponse.ϫÂ == 2 && ǣ.ךÂ(sizeResponse.RawResponse) == bytesTransferred)
+						Write("SIZE " + remotePath);
+						FtpResponse sizeResponse = GetResponse(0);
+						if (sizeResponse.ReplyClass == 2 && FtpParser.ParseSize(sizeResponse.RawResponse) == bytesTransferred)
 						{
 							accepted = true;
 						}
 					}
-					else if (ѲÂ == ServerType.Cerberus && response.Code == 550 && иÂ == ǩ.Á && ѵÂ == TransferState.Receiving && !ИÀ.יÂ && command.StartsWith("RETR "))
+					else if (serverType == ServerType.Cerberus && response.Code == 550 && dataProtection == TriState.Yes && transferState == TransferState.Receiving && !config.KeepAliveEnabled && command.StartsWith("RETR "))
 					{
-						ҁÂ(command.Replace("RETR ", "SIZE "));
-						FtpResponse sizeResponse2 = ϲÂ(0);
-						if (sizeResponse2.ϫÂ == 2 && ǣ.ךÂ(sizeResponse2.RawResponse) == bytesTransferred)
+						Write(command.Replace("RETR ", "SIZE "));
+						FtpResponse sizeResponse2 = GetResponse(0);
+						if (sizeResponse2.ReplyClass == 2 && FtpParser.ParseSize(sizeResponse2.RawResponse) == bytesTransferred)
 						{
 							accepted = true;
 						}
@@ -873,45 +874,45 @@ namespace Quatezo.Net
 				}
 				if (serverEndedUpload)
 				{
-					ŐÂ(TraceEventType.Verbose, Ǣ.Info, "The server has ended the upload operation.");
+					TraceInformation(TraceEventType.Verbose, FtpTraceCategory.Info, "The server has ended the upload operation.");
 					// 10054 is the Winsock connection-reset code, raised when the server closed
 					// the upload on its own.
-					throw new SocketException(10054);
+					throw new SocketException((int)SocketError.ConnectionReset);
 				}
-				ŐÂ(TraceEventType.Verbose, Ǣ.Info, "Data transfer completed.");
-				if (ИÀ.יÂ && ѬÂ > 0)
+				TraceInformation(TraceEventType.Verbose, FtpTraceCategory.Info, "Data transfer completed.");
+				if (config.KeepAliveEnabled && pendingNoops > 0)
 				{
 					// Leftover replies are drained, polling with a 500000 timeout on each wait,
 					// until none remain; the pending count is then cleared.
 					while (true)
 					{
-						if (!ќÂ.ϓÂ(500000))
+						if (!networkControlChannel.HasData(500000))
 						{
 							break;
 						}
-						ќÂ.ώÂ();
+						networkControlChannel.ReadResponse();
 					}
-					ѬÂ = 0;
+					pendingNoops = 0;
 				}
-				if (иÂ == ǩ.Á)
+				if (dataProtection == TriState.Yes)
 				{
-					ĂÂ = dataConnection.ĐÂ;
+					dataTlsServerName = dataConnection.ServerName;
 				}
 			}
 			finally
 			{
 				try
 				{
-					if (юÂ != FtpTransferMode.Block)
+					if (currentTransferMode != FtpTransferMode.Block)
 					{
-						ѝÂ = null;
+						networkDataChannel = null;
 					}
-					ўÂ = null;
-					ӗÂ(false, false, TransferState.Querying, null, null, null, null, 0L, 0L, 0L, null);
+					dataStream = null;
+					SetTransferState(false, false, TransferState.Querying, null, null, null, null, 0L, 0L, 0L, null);
 				}
 				finally
 				{
-					ҝÂ();
+					ResetKeepAliveCounter();
 				}
 			}
 		}
@@ -920,19 +921,19 @@ namespace Quatezo.Net
 		{
 			if (command != "NOOP")
 			{
-				// Every command except NOOP waits, polling every 70 ms, until ѹÂ is cleared, so
+				// Every command except NOOP waits, polling every 70 ms, until keepAliveRunning is cleared, so
 				// commands do not interleave with it. NOOP is exempt from this wait.
-				while (ѹÂ)
+				while (keepAliveRunning)
 				{
 					Thread.Sleep(70);
 				}
 			}
-			ҖÂ();
+			WaitForReady();
 			try
 			{
 				EnsureConnected();
-				ҁÂ(command);
-				return ϲÂ(2);
+				Write(command);
+				return GetResponse(2);
 			}
 			catch (Exception ex)
 			{
@@ -941,46 +942,46 @@ namespace Quatezo.Net
 			}
 			finally
 			{
-				ҝÂ();
+				ResetKeepAliveCounter();
 			}
 		}
 
 		private bool IsFile(string path)
 		{
-			if ((ѳÂ & ѢÂ & Ǚ.Ä) != 0)
+			if ((detectedFeatures & enabledFeatures & FtpFeatures.Mlst) != 0)
 			{
-				ҁÂ("MLST " + ҼÂ(path));
-				FtpResponse response = ϲÂ(0);
-				return response.Code == 250 && Ǒ.ГÂ(ǣ.һÂ(response.RawResponse)) == "file";
+				Write("MLST " + GetSafeFileName(path));
+				FtpResponse response = GetResponse(0);
+				return response.Code == 250 && FtpListingParser.GetMlsdType(FtpParser.ParseMachineListing(response.RawResponse)) == "file";
 			}
-			if (яÂ != 1)
+			if (currentTransferType != 1)
 			{
-				ӡÂ(FtpTransferType.Binary);
+				SetTransferType(FtpTransferType.Binary);
 			}
-			if (њÂ != 0)
+			if (sizeOnPath != 0)
 			{
-				ӢÂ();
-				ҁÂ("SIZE " + path);
-				FtpResponse sizeResponse = ϲÂ(0);
-				if (sizeResponse.ϫÂ == 2 && љÂ == 0)
+				TestSizeCommand();
+				Write("SIZE " + path);
+				FtpResponse sizeResponse = GetResponse(0);
+				if (sizeResponse.ReplyClass == 2 && sizeSupport == 0)
 				{
-					њÂ = ǩ.Á;
+					sizeOnPath = TriState.Yes;
 					return true;
 				}
 				// A 500 reply, or a 5xx containing "is not support", marks SIZE as unsupported and
 				// falls through to listing the parent directory. A 550 means the path is not a
 				// file.
-				if (sizeResponse.Code != 500 && (sizeResponse.ϫÂ != 5 || sizeResponse.InfoText.IndexOf("is not support") == -1))
+				if (sizeResponse.Code != 500 && (sizeResponse.ReplyClass != 5 || sizeResponse.InfoText.IndexOf("is not support") == -1))
 				{
 					if (sizeResponse.Code == 550)
 					{
 						return false;
 					}
-					return љÂ != 0 && !CanChangeDirectory(path);
+					return sizeSupport != 0 && !CanChangeDirectory(path);
 				}
-				њÂ = ǩ.À;
+				sizeOnPath = TriState.No;
 			}
-			int index = path.LastIndexOfAny(FileSystemPath.ҒÂ);
+			int index = path.LastIndexOfAny(FileSystemPath.DirectorySeparators);
 			string previousDirectory = null;
 			try
 			{
@@ -995,30 +996,30 @@ namespace Quatezo.Net
 					// the separator itself, for example "/a" gives "/".
 					string directory = (index == 0) ? path[0].ToString() : path.Substring(0, index);
 					name = path.Substring(index + 1);
-					if (ѻÂ == null)
+					if (cachedCurrentDirectory == null)
 					{
-						ҁÂ("PWD");
-						previousDirectory = ǣ.үÂ(ϲÂ(2).RawResponse);
-						ѻÂ = previousDirectory;
+						Write("PWD");
+						previousDirectory = FtpParser.ParseWorkingDirectory(GetResponse(2).RawResponse);
+						cachedCurrentDirectory = previousDirectory;
 					}
 					else
 					{
-						previousDirectory = ѻÂ;
+						previousDirectory = cachedCurrentDirectory;
 					}
 					// previousDirectory stays non-null only when the directory was actually
 					// changed, so the finally block changes back only in that case.
 					if (directory != previousDirectory)
 					{
-						ҁÂ(ҐÂ(directory));
-						ϲÂ(2);
-						ѻÂ = directory;
+						Write(GetChangeDirectoryCommand(directory));
+						GetResponse(2);
+						cachedCurrentDirectory = directory;
 					}
 					else
 					{
 						previousDirectory = null;
 					}
 				}
-				ѥÂ = true;
+				nestedCall = true;
 				FtpFileInfoCollection files = (FtpFileInfoCollection)ListDirectory(new NameSearchCondition(name));
 				if (files.Count == 0)
 				{
@@ -1030,31 +1031,31 @@ namespace Quatezo.Net
 			{
 				if (previousDirectory != null)
 				{
-					ҁÂ(ҐÂ(previousDirectory));
-					ϲÂ(2);
-					ѻÂ = previousDirectory;
+					Write(GetChangeDirectoryCommand(previousDirectory));
+					GetResponse(2);
+					cachedCurrentDirectory = previousDirectory;
 				}
-				ѥÂ = false;
+				nestedCall = false;
 			}
 		}
 
 		private SocketException CheckControlConnection()
 		{
-			ҖÂ();
+			WaitForReady();
 			try
 			{
 				EnsureConnected();
-				Í channel = ќÂ.ωÂ;
-				Ö socketChannel = channel as Ö;
+				SocketBase channel = networkControlChannel.Socket;
+				PlainSocket socketChannel = channel as PlainSocket;
 				if (socketChannel == null)
 				{
-					if (channel.ςÀ() != Ü.Ý)
+					if (channel.GetState() != SocketState.Connected)
 					{
-						return new SocketException(10054);
+						return new SocketException((int)SocketError.ConnectionReset);
 					}
 					return null;
 				}
-				Socket socket = socketChannel.ЛÀ;
+				Socket socket = socketChannel.InnerSocket;
 				bool blocking = socket.Blocking;
 				try
 				{
@@ -1066,9 +1067,9 @@ namespace Quatezo.Net
 				}
 				catch (SocketException ex)
 				{
-					if (ex.NativeErrorCode != 10035)
+					if (ex.SocketErrorCode != SocketError.WouldBlock)
 					{
-						ωÀ();
+						CloseConnection();
 						return ex;
 					}
 				}
@@ -1082,22 +1083,22 @@ namespace Quatezo.Net
 			}
 			finally
 			{
-				ҝÂ();
+				ResetKeepAliveCounter();
 			}
 		}
 
 		internal Encoding GetEncoding()
 		{
-			if (ѺÂ)
+			if (utf8Enabled)
 			{
 				return Encoding.UTF8;
 			}
-			return ǟÀ;
+			return encoding;
 		}
 
 		private string GetFeatureParameter(string feature)
 		{
-			if (ڧÀ == null)
+			if (featureText == null)
 			{
 				return null;
 			}
@@ -1107,7 +1108,7 @@ namespace Quatezo.Net
 			Match match = new Regex(string.Format(CultureInfo.InvariantCulture, "^{0}(?:\\x20(.*))?$", new object[1]
 			{
 				feature
-			}), RegexOptions.IgnoreCase | RegexOptions.Multiline).Match(ڧÀ);
+			}), RegexOptions.IgnoreCase | RegexOptions.Multiline).Match(featureText);
 			if (!match.Success)
 			{
 				return null;
@@ -1117,28 +1118,28 @@ namespace Quatezo.Net
 
 		private long GetRemoteFileSize(string path)
 		{
-			if (њÂ != 0)
+			if (sizeOnPath != 0)
 			{
-				if (яÂ != 1)
+				if (currentTransferType != 1)
 				{
-					ӡÂ(FtpTransferType.Binary);
+					SetTransferType(FtpTransferType.Binary);
 				}
-				ҁÂ("SIZE " + ҬÂ(path));
-				FtpResponse response = ϲÂ(0);
-				if (response.ϫÂ == 2)
+				Write("SIZE " + AddPath(path));
+				FtpResponse response = GetResponse(0);
+				if (response.ReplyClass == 2)
 				{
-					њÂ = ǩ.Á;
-					return ǣ.ךÂ(response.RawResponse);
+					sizeOnPath = TriState.Yes;
+					return FtpParser.ParseSize(response.RawResponse);
 				}
 				// Any other SIZE failure is a real error and is thrown, not hidden by falling back
 				// to a listing.
-				if (response.Code != 500 && (response.ϫÂ != 5 || response.InfoText.IndexOf("is not support") == -1))
+				if (response.Code != 500 && (response.ReplyClass != 5 || response.InfoText.IndexOf("is not support") == -1))
 				{
 					throw new FtpException(response);
 				}
-				њÂ = ǩ.À;
+				sizeOnPath = TriState.No;
 			}
-			int index = path.LastIndexOfAny(FileSystemPath.ҒÂ);
+			int index = path.LastIndexOfAny(FileSystemPath.DirectorySeparators);
 			string previousDirectory = null;
 			try
 			{
@@ -1151,28 +1152,28 @@ namespace Quatezo.Net
 				{
 					string directory = (index == 0) ? path[0].ToString() : path.Substring(0, index);
 					name = path.Substring(index + 1);
-					if (ѻÂ == null)
+					if (cachedCurrentDirectory == null)
 					{
-						ҁÂ("PWD");
-						previousDirectory = ǣ.үÂ(ϲÂ(2).RawResponse);
-						ѻÂ = previousDirectory;
+						Write("PWD");
+						previousDirectory = FtpParser.ParseWorkingDirectory(GetResponse(2).RawResponse);
+						cachedCurrentDirectory = previousDirectory;
 					}
 					else
 					{
-						previousDirectory = ѻÂ;
+						previousDirectory = cachedCurrentDirectory;
 					}
 					if (directory != previousDirectory)
 					{
-						ҁÂ(ҐÂ(directory));
-						ϲÂ(2);
-						ѻÂ = directory;
+						Write(GetChangeDirectoryCommand(directory));
+						GetResponse(2);
+						cachedCurrentDirectory = directory;
 					}
 					else
 					{
 						previousDirectory = null;
 					}
 				}
-				ѥÂ = true;
+				nestedCall = true;
 				FtpFileInfoCollection files = (FtpFileInfoCollection)ListDirectory(new NameSearchCondition(name));
 				if (files.Count == 0)
 				{
@@ -1185,11 +1186,11 @@ namespace Quatezo.Net
 			{
 				if (previousDirectory != null)
 				{
-					ҁÂ(ҐÂ(previousDirectory));
-					ϲÂ(2);
-					ѻÂ = previousDirectory;
+					Write(GetChangeDirectoryCommand(previousDirectory));
+					GetResponse(2);
+					cachedCurrentDirectory = previousDirectory;
 				}
-				ѥÂ = false;
+				nestedCall = false;
 			}
 		}
 	}

@@ -7,6 +7,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using UltimateFtpInternal;
 
 namespace Quatezo.Net
 {
@@ -22,14 +23,14 @@ namespace Quatezo.Net
         {
             string quotedPath = SketchQuotedPath(remotePath);
             FtpResponse response = null;
-            // MLST is skipped for Gene6 servers below 32 in шÂ; later checks then go through MDTM,
+            // MLST is skipped for Gene6 servers below 32 in serverVersion; later checks then go through MDTM,
             // SIZE and listings.
-            if (ѲÂ != ServerType.Gene6 || (ѲÂ == ServerType.Gene6 && шÂ >= 32))
+            if (serverType != ServerType.Gene6 || (serverType == ServerType.Gene6 && serverVersion >= 32))
             {
                 // Attempt MLST
-                if ((ѳÂ & ѢÂ & FtpFeatures.Mlst) != 0)
+                if ((detectedFeatures & enabledFeatures & FtpFeatures.Mlst) != 0)
                 {
-                    SendCommand("MLST " + GetSafeFileName(quotedPath));
+                    Write("MLST " + GetSafeFileName(quotedPath));
                     response = GetResponse(0);
                     // 500 means the command is not recognised, so fall through to the other
                     // probes; 550 means the path does not exist.
@@ -45,7 +46,7 @@ namespace Quatezo.Net
 
             // MDTM and SIZE results depend on the transfer type, so binary is forced unless the
             // type is already 1.
-            switch (яÂ)
+            switch (currentTransferType)
             {
                 case 1:
                     break;
@@ -65,13 +66,13 @@ namespace Quatezo.Net
             // MDTM support is learned from probing "." once: FilesAndDirectories means a failure
             // proves the path is absent; FilesOnly means success proves a file and failure proves
             // not-a-file.
-            if (їÂ != CommandSupport.Unsupported)
+            if (mdtmSupport != CommandSupport.Unsupported)
             {
-                SendCommand("MDTM " + quotedPath);
+                Write("MDTM " + quotedPath);
                 response = GetResponse(0);
                 if (response.ReplyClass == 2)
                 {
-                    if (їÂ == CommandSupport.FilesOnly)
+                    if (mdtmSupport == CommandSupport.FilesOnly)
                     {
                         isFile = TriState.Yes;
                     }
@@ -80,11 +81,11 @@ namespace Quatezo.Net
                 }
                 else
                 {
-                    if (їÂ == CommandSupport.FilesOnly)
+                    if (mdtmSupport == CommandSupport.FilesOnly)
                     {
                         isFile = TriState.No;
                     }
-                    else if (їÂ == CommandSupport.FilesAndDirectories)
+                    else if (mdtmSupport == CommandSupport.FilesAndDirectories)
                     {
                         exists = TriState.No;
                     }
@@ -94,14 +95,14 @@ namespace Quatezo.Net
             bool sizeSent = false;
             // SIZE is skipped once MDTM has proved the path is absent; its results follow the same
             // rules as MDTM.
-            if (exists != TriState.No && љÂ != CommandSupport.Unsupported)
+            if (exists != TriState.No && sizeSupport != CommandSupport.Unsupported)
             {
                 sizeSent = true;
-                SendCommand("SIZE " + quotedPath);
+                Write("SIZE " + quotedPath);
                 response = GetResponse(0);
                 if (response.ReplyClass == 2)
                 {
-                    if (љÂ == CommandSupport.FilesOnly)
+                    if (sizeSupport == CommandSupport.FilesOnly)
                     {
                         isFile = TriState.Yes;
                     }
@@ -110,11 +111,11 @@ namespace Quatezo.Net
                 }
                 else
                 {
-                    if (љÂ == CommandSupport.FilesOnly)
+                    if (sizeSupport == CommandSupport.FilesOnly)
                     {
                         isFile = TriState.No;
                     }
-                    else if (љÂ == CommandSupport.FilesAndDirectories)
+                    else if (sizeSupport == CommandSupport.FilesAndDirectories)
                     {
                         exists = TriState.No;
                     }
@@ -122,24 +123,24 @@ namespace Quatezo.Net
             }
 
             // When SIZE has not been probed as supported, it is still tried once on the path
-            // itself; њÂ remembers whether the server rejects it outright, so later calls skip it.
+            // itself; sizeOnPath remembers whether the server rejects it outright, so later calls skip it.
             if (!sizeSent)
             {
                 if (exists == TriState.Unknown || isFile == TriState.Unknown)
                 {
-                    if (њÂ != TriState.No)
+                    if (sizeOnPath != TriState.No)
                     {
-                        SendCommand("SIZE " + quotedPath);
+                        Write("SIZE " + quotedPath);
                         response = GetResponse(0);
                         if (response.ReplyClass == 2)
                         {
-                            њÂ = TriState.Yes;
+                            sizeOnPath = TriState.Yes;
                             exists = TriState.Yes;
                             size = FtpParser.ParseSize(response.RawResponse);
                         }
                         else if (response.Code == 500 || (response.ReplyClass == 5 && response.InfoText.IndexOf("is not support") != -1))
                         {
-                            њÂ = TriState.No;
+                            sizeOnPath = TriState.No;
                         }
                     }
                 }
@@ -154,7 +155,7 @@ namespace Quatezo.Net
                 // known, and the second does the listing.
                 while (true)
                 {
-                    if (њÂ == TriState.No || listDirectory)
+                    if (sizeOnPath == TriState.No || listDirectory)
                     {
                         int separatorIndex = remotePath.LastIndexOfAny(FileSystemPath.DirectorySeparators);
                         string previousDirectory = null;
@@ -172,23 +173,23 @@ namespace Quatezo.Net
                                 // name "a".
                                 string directory = separatorIndex == 0 ? remotePath[0].ToString() : remotePath.Substring(0, separatorIndex);
                                 name = remotePath.Substring(separatorIndex + 1);
-                                // ѻÂ caches the working directory to avoid a PWD on every lookup;
+                                // cachedCurrentDirectory caches the working directory to avoid a PWD on every lookup;
                                 // it must be updated after every CWD here.
-                                if (ѻÂ == null)
+                                if (cachedCurrentDirectory == null)
                                 {
-                                    SendCommand("PWD");
+                                    Write("PWD");
                                     previousDirectory = FtpParser.ParseWorkingDirectory(GetResponse(2).RawResponse);
-                                    ѻÂ = previousDirectory;
+                                    cachedCurrentDirectory = previousDirectory;
                                 }
                                 else
                                 {
-                                    previousDirectory = ѻÂ;
+                                    previousDirectory = cachedCurrentDirectory;
                                 }
                                 if (directory != previousDirectory)
                                 {
-                                    SendCommand(GetChangeDirectoryCommand(directory));
+                                    Write(GetChangeDirectoryCommand(directory));
                                     GetResponse(2);
-                                    ѻÂ = directory;
+                                    cachedCurrentDirectory = directory;
                                 }
                                 else
                                 {
@@ -198,9 +199,9 @@ namespace Quatezo.Net
                                 }
                             }
 
-                            // ѥÂ is set while the inner listing runs, so WaitForReady and
+                            // nestedCall is set while the inner listing runs, so WaitForReady and
                             // ProcessException skip their normal checks for this nested operation.
-                            ѥÂ = true;
+                            nestedCall = true;
                             FtpFileInfoCollection list = (FtpFileInfoCollection)ListDirectory(new NameSearchCondition(name));
                             if (list.Count == 0)
                             {
@@ -218,11 +219,11 @@ namespace Quatezo.Net
                         {
                             if (previousDirectory != null)
                             {
-                                SendCommand(GetChangeDirectoryCommand(previousDirectory));
+                                Write(GetChangeDirectoryCommand(previousDirectory));
                                 GetResponse(2);
-                                ѻÂ = previousDirectory;
+                                cachedCurrentDirectory = previousDirectory;
                             }
-                            ѥÂ = false;
+                            nestedCall = false;
                         }
                         break;
                     }
@@ -275,45 +276,45 @@ namespace Quatezo.Net
 
         private void TestModificationTimeCommand()
         {
-            if (їÂ == CommandSupport.Untested)
+            if (mdtmSupport == CommandSupport.Untested)
             {
                 // Probing "." shows whether the command works on directories (2xx), is missing
                 // (500 or "not supported"), or works only on files (550). Any other reply leaves
                 // the state Untested, so the probe runs again next time.
-                SendCommand("MDTM .");
+                Write("MDTM .");
                 FtpResponse response = GetResponse(0);
                 if (response.ReplyClass == 2)
                 {
-                    їÂ = CommandSupport.FilesAndDirectories;
+                    mdtmSupport = CommandSupport.FilesAndDirectories;
                 }
                 else if (response.Code == 500 || (response.InfoText.IndexOf("not supported") != -1 && response.ReplyClass == 5))
                 {
-                    їÂ = CommandSupport.Unsupported;
+                    mdtmSupport = CommandSupport.Unsupported;
                 }
                 else if (response.Code == 550)
                 {
-                    їÂ = CommandSupport.FilesOnly;
+                    mdtmSupport = CommandSupport.FilesOnly;
                 }
             }
         }
 
         private void TestSizeCommand()
         {
-            if (љÂ == CommandSupport.Untested)
+            if (sizeSupport == CommandSupport.Untested)
             {
-                SendCommand("SIZE .");
+                Write("SIZE .");
                 FtpResponse response = GetResponse(0);
                 if (response.ReplyClass == 2)
                 {
-                    љÂ = CommandSupport.FilesAndDirectories;
+                    sizeSupport = CommandSupport.FilesAndDirectories;
                 }
                 else if (response.Code == 500 || (response.InfoText.IndexOf("not supported") != -1 && response.ReplyClass == 5))
                 {
-                    љÂ = CommandSupport.Unsupported;
+                    sizeSupport = CommandSupport.Unsupported;
                 }
                 else if (response.Code == 550)
                 {
-                    љÂ = CommandSupport.FilesOnly;
+                    sizeSupport = CommandSupport.FilesOnly;
                 }
             }
         }
@@ -325,52 +326,52 @@ namespace Quatezo.Net
         private void ResetState()
         {
             object lockObject;
-            Monitor.Enter(lockObject = ỨÁ);
+            Monitor.Enter(lockObject = syncRoot);
             try
             {
-                ќÂ = null;
-                іÂ = null;
+                networkControlChannel = null;
+                asyncOperation = null;
 
-                ѨÂ = false;
-                ьÂ = false;
-                ѴÂ = 0;
-                ћÂ = false;
-                ڧÀ = null;
-                ѺÂ = false;
-                ѤÂ = false;
-                ѳÂ = FtpFeatures.None;
+                transferInProgress = false;
+                abortRequested = false;
+                lastCommandTime = 0;
+                connected = false;
+                featureText = null;
+                utf8Enabled = false;
+                featuresLoaded = false;
+                detectedFeatures = FtpFeatures.None;
 
-                ѡÂ = FtpTransferType.Binary;
-                яÂ = -1;
-                џÂ = FtpTransferMode.Stream;
-                юÂ = FtpTransferMode.Stream;
+                this.transferType = FtpTransferType.Binary;
+                currentTransferType = -1;
+                activeTransferMode = FtpTransferMode.Stream;
+                currentTransferMode = FtpTransferMode.Stream;
 
-                χÂ = null;
-                ёÂ = null;
-                ѐÂ = null;
+                connectionProxy = null;
+                proxyUserSuffix = null;
+                proxyPasswordSuffix = null;
 
-                ѭÂ = 0;
-                ѬÂ = 0;
+                lastKeepAliveTime = 0;
+                pendingNoops = 0;
 
-                ѲÂ = ServerType.Unknown;
-                шÂ = 0;
+                serverType = ServerType.Unknown;
+                serverVersion = 0;
 
-                љÂ = CommandSupport.Untested;
-                њÂ = TriState.Unknown;
-                їÂ = CommandSupport.Untested;
-                јÂ = TriState.Unknown;
+                sizeSupport = CommandSupport.Untested;
+                sizeOnPath = TriState.Unknown;
+                mdtmSupport = CommandSupport.Untested;
+                pretSupport = TriState.Unknown;
 
-                ҷÀ = null;
-                ѯÂ = false;
-                иÂ = TriState.Unknown;
-                ựÀ = null;
-                ѶÂ = SslAuthMode.Auto;
-                ĂÂ = null;
-                ѱÂ = SecurityMode.None;
-                ǺÀ = null;
-                ҵÀ = 0;
+                connectedHost = null;
+                tlsControlNegotiated = false;
+                dataProtection = TriState.Unknown;
+                secureSettings = null;
+                sslAuthMode = SslAuthMode.Auto;
+                dataTlsServerName = null;
+                securityMode = SecurityMode.None;
+                loggedUserName = null;
+                connectedPort = 0;
 
-                ѻÂ = null;
+                cachedCurrentDirectory = null;
             }
             finally
             {
@@ -412,23 +413,23 @@ namespace Quatezo.Net
         /// </summary>
         private void WaitForReady()
         {
-            if (ѥÂ)
+            if (nestedCall)
             {
                 return;
             }
             while (true)
             {
                 object lockObject;
-                Monitor.Enter(lockObject = ỨÁ);
+                Monitor.Enter(lockObject = syncRoot);
                 try
                 {
-                    if (їÀ == RemoteFileSystemState.Disposed)
+                    if (remoteFileSystemState == RemoteFileSystemState.Disposed)
                     {
                         throw new ObjectDisposedException("Ftp", "Ftp object was disposed.");
                     }
                     if (IsReadyState())
                     {
-                        ѨÂ = true;
+                        transferInProgress = true;
                         return;
                     }
                 }
@@ -459,12 +460,12 @@ namespace Quatezo.Net
         {
             // Tumbleweed servers using a client certificate need SITE AUTH after TLS is set up
             // before they accept the certificate login.
-            if (ѲÂ == ServerType.Tumbleweed && ѯÂ)
+            if (serverType == ServerType.Tumbleweed && tlsControlNegotiated)
             {
-                SslSession session = ќÂ.SslSession;
+                SslSession session = networkControlChannel.SslSession;
                 if (session != null && session.ClientCertificate != null)
                 {
-                    SendCommand("SITE AUTH");
+                    Write("SITE AUTH");
                     GetResponse(0);
                 }
             }
@@ -479,7 +480,7 @@ namespace Quatezo.Net
                 throw new FtpException("The FTP control channel is running over a non-TCP socket.", FtpExceptionStatus.OperationFailed);
             }
             string portCommand = FtpParser.GetPortCommand(localEP);
-            SendCommand(portCommand);
+            Write(portCommand);
             GetResponse(2);
         }
 
@@ -487,27 +488,27 @@ namespace Quatezo.Net
         {
             // PRET is sent until the server rejects it; after the first success any failure is an
             // error, and a 5xx turns PRET off for later transfers.
-            if (јÂ == TriState.No)
+            if (pretSupport == TriState.No)
             {
                 return;
             }
-            SendCommand("PRET " + command);
+            Write("PRET " + command);
             FtpResponse response = GetResponse(0);
             // A failure on the first try also throws; a 5xx only stops later attempts.
-            if (response.ReplyClass != 2 || јÂ == TriState.Yes)
+            if (response.ReplyClass != 2 || pretSupport == TriState.Yes)
             {
                 if (response.ReplyClass == 5)
                 {
-                    јÂ = TriState.No;
+                    pretSupport = TriState.No;
                 }
                 throw new FtpException(response);
             }
-            јÂ = TriState.Yes;
+            pretSupport = TriState.Yes;
         }
 
         protected override Exception ProcessException(Exception x)
         {
-            if (ѥÂ)
+            if (nestedCall)
             {
                 return x;
             }
@@ -515,7 +516,7 @@ namespace Quatezo.Net
 
             // Disposal during a running operation shows up as some other error; it is rethrown so
             // the caller sees the disposal as the cause.
-            if (їÀ == RemoteFileSystemState.Disposed && !(x is ObjectDisposedException))
+            if (remoteFileSystemState == RemoteFileSystemState.Disposed && !(x is ObjectDisposedException))
             {
                 throw new FtpException("Ftp object was disposed while an operation was in progress.", x, FtpExceptionStatus.OperationFailed);
             }
@@ -528,7 +529,7 @@ namespace Quatezo.Net
             {
                 return fileName;
             }
-            if (ѲÂ != ServerType.WsFtp)
+            if (serverType != ServerType.WsFtp)
             {
                 return fileName;
             }
@@ -543,10 +544,11 @@ namespace Quatezo.Net
 
         internal FtpResponse GetResponse(int expectedClass)
         {
-            // Reading is only legal right after a command was sent.
-            switch (їÀ)
+            // Reading is only legal right after a command was sent, or while its transfer runs.
+            switch (remoteFileSystemState)
             {
                 case RemoteFileSystemState.Reading:
+                case RemoteFileSystemState.Transfering:
                     break;
                 case RemoteFileSystemState.Disposed:
                     throw new ObjectDisposedException("Ftp");
@@ -562,10 +564,10 @@ namespace Quatezo.Net
                 {
                     // A null reply means no complete reply has arrived yet; it is polled while
                     // WaitingData runs.
-                    response = ќÂ.ReadResponse();
+                    response = networkControlChannel.ReadResponse();
                     if (response == null)
                     {
-                        WaitingData();
+                        CheckTimeout();
                         Thread.Sleep(1);
                         continue;
                     }
@@ -619,12 +621,12 @@ namespace Quatezo.Net
 
         internal int UpdateLastCommandTime()
         {
-            // While ьÂ is set the stored time is frozen and returned unchanged.
-            if (!ьÂ)
+            // While abortRequested is set the stored time is frozen and returned unchanged.
+            if (!abortRequested)
             {
-                ѴÂ = Environment.TickCount;
+                lastCommandTime = Environment.TickCount;
             }
-            return ѴÂ;
+            return lastCommandTime;
         }
 
         private void SetRestartOffset(string command, long offset)
@@ -638,11 +640,11 @@ namespace Quatezo.Net
                 }
                 // REST 0 is skipped only when the server's offset is already known to be 0; any
                 // nonzero offset is always sent, because the server clears it after each transfer.
-                if (ѧÂ != offset || offset != 0)
+                if (restartOffset != offset || offset != 0)
                 {
-                    SendCommand("REST " + offset);
+                    Write("REST " + offset);
                     GetResponse(3);
-                    ѧÂ = offset;
+                    restartOffset = offset;
                 }
             }
         }
@@ -652,10 +654,11 @@ namespace Quatezo.Net
         /// </summary>
         internal FtpResponse GetFtpResponse(bool noWait)
         {
-            switch (їÀ)
+            switch (remoteFileSystemState)
             {
                 case RemoteFileSystemState.Ready:
                 case RemoteFileSystemState.Reading:
+                case RemoteFileSystemState.Transfering:
                     break;
                 case RemoteFileSystemState.Disposed:
                     throw new ObjectDisposedException("Ftp");
@@ -663,33 +666,33 @@ namespace Quatezo.Net
                     throw new InvalidOperationException("No response from the server is expected.");
             }
 
-            if (ИÀ.KeepAliveEnabled)
+            if (config.KeepAliveEnabled)
             {
                 int currentTime = Environment.TickCount;
                 // TickCount wraps around; the subtraction still gives the right interval for gaps
                 // under about 24.8 days.
-                int elapsedMilli = currentTime - ѭÂ;
+                int elapsedMilli = currentTime - lastKeepAliveTime;
                 // When idle longer than the keep-alive interval, a NOOP is sent and counted so its
                 // reply can be discarded below.
-                if (elapsedMilli > ѦÂ)
+                if (elapsedMilli > keepAliveInterval)
                 {
                     OnCommandSent("NOOP");
-                    ќÂ.SendCommand();
-                    ѭÂ = currentTime;
-                    ѬÂ++;
+                    networkControlChannel.SendNoop();
+                    lastKeepAliveTime = currentTime;
+                    pendingNoops++;
                 }
             }
 
             // A zero wait makes this a pure poll; otherwise it waits 1 unit for readable data.
             int wait = noWait ? 0 : 1;
-            if (!ќÂ.CheckReadable(wait))
+            if (!networkControlChannel.HasData(wait))
             {
                 return null;
             }
             FtpResponse response;
             try
             {
-                response = ќÂ.ReadResponse();
+                response = networkControlChannel.ReadResponse();
             }
             catch (FtpException ex)
             {
@@ -707,7 +710,7 @@ namespace Quatezo.Net
 
             // Replies to keep-alive NOOPs (211-213, recognised 200 texts, or a "pending" 451) are
             // swallowed while any NOOP is still awaiting its reply, so the caller never sees them.
-            if (response != null && ИÀ.KeepAliveEnabled)
+            if (response != null && config.KeepAliveEnabled)
             {
                 if (response.Code >= 211 && response.Code <= 213 ||
                     (response.Code == 200 && (
@@ -717,9 +720,9 @@ namespace Quatezo.Net
                         response.InfoText.StartsWith("Command okay")) ||
                         (response.Code == 451 && response.InfoText.StartsWith("Another command is currently pending"))))
                 {
-                    if (ѬÂ > 0)
+                    if (pendingNoops > 0)
                     {
-                        ѬÂ--;
+                        pendingNoops--;
                         response = null;
                     }
                 }
@@ -743,9 +746,9 @@ namespace Quatezo.Net
             return response;
         }
 
-        private void EnableSSL(SslSettings sslSettings, SslAuthMode authMode)
+        private void EnableSSL(SecureSettings sslSettings, SslAuthMode authMode)
         {
-            sslSettings = sslSettings == null ? new SslSettings() : sslSettings.Clone();
+            sslSettings = sslSettings == null ? new SecureSettings() : sslSettings.Clone();
             // The mode is masked to its Auto bits. In Auto mode AUTH TLS is tried first, then AUTH
             // SSL once; a rejection in a fixed mode throws.
             authMode &= SslAuthMode.Auto;
@@ -753,11 +756,11 @@ namespace Quatezo.Net
             {
                 if (authMode == SslAuthMode.Ssl)
                 {
-                    SendCommand("AUTH SSL");
+                    Write("AUTH SSL");
                 }
                 else
                 {
-                    SendCommand("AUTH TLS");
+                    Write("AUTH TLS");
                 }
                 FtpResponse response = GetResponse(0);
                 if (response.ReplyClass == 2)
@@ -777,17 +780,17 @@ namespace Quatezo.Net
                 }
                 authMode = SslAuthMode.Ssl;
             }
-            ѶÂ = authMode == SslAuthMode.Ssl ? SslAuthMode.Ssl : SslAuthMode.Tls;
+            sslAuthMode = authMode == SslAuthMode.Ssl ? SslAuthMode.Ssl : SslAuthMode.Tls;
             if (string.IsNullOrEmpty(sslSettings.TargetHost))
             {
-                sslSettings.TargetHost = ҷÀ;
+                sslSettings.TargetHost = connectedHost;
             }
-            ќÂ.EnableSsl(sslSettings);
-            ựÀ = sslSettings;
+            networkControlChannel.Secure(sslSettings);
+            secureSettings = sslSettings;
             // After AUTH the data-channel protection is unknown, so the next transfer sends PBSZ
             // and PROT again.
-            иÂ = TriState.Unknown;
-            ѯÂ = true;
+            dataProtection = TriState.Unknown;
+            tlsControlNegotiated = true;
         }
 
         private void SendAbort()
@@ -795,29 +798,29 @@ namespace Quatezo.Net
             bool sendSignal = true;
             // The out-of-band signal before ABOR is left out for simple abort, for ProxyType 0,
             // and for FileZilla or GlobalScape servers.
-            if (ИÀ.UseSimpleAbort)
+            if (config.UseSimpleAbort)
             {
                 sendSignal = false;
             }
-            else if (ҟÀ.ProxyType == 0)
+            else if (Proxy.ProxyType == 0)
             {
                 sendSignal = false;
             }
-            else if (ѲÂ == ServerType.FileZilla || ѲÂ == ServerType.GlobalScape)
+            else if (serverType == ServerType.FileZilla || serverType == ServerType.GlobalScape)
             {
                 sendSignal = false;
             }
-            ќÂ.SendAbort(sendSignal);
+            networkControlChannel.SendAbort(sendSignal);
             OnCommandSent("ABOR");
         }
 
         private void ChangeFileRemoteState(RemoteFileSystemState newState)
         {
-            if (їÀ == newState)
+            if (remoteFileSystemState == newState)
             {
                 return;
             }
-            RemoteFileSystemState oldState = їÀ;
+            RemoteFileSystemState oldState = remoteFileSystemState;
             // From Disconnected only Connecting or Disposed are allowed; once connected,
             // Connecting is refused, and Sending needs Ready or Processing.
             if (oldState == RemoteFileSystemState.Disconnected)
@@ -842,7 +845,7 @@ namespace Quatezo.Net
                     throw new InvalidOperationException("Response for the last command has not been received. This command cannot be sent.");
                 }
             }
-            їÀ = newState;
+            remoteFileSystemState = newState;
             OnStateChanged(new RemoteFileSystemStateChangedEventArgs(oldState, newState));
         }
 
@@ -850,15 +853,15 @@ namespace Quatezo.Net
         {
             // MODE Z falls back to stream unless the server announces it and it is enabled; block
             // mode is kept only for MsFtp7.
-            if (transferMode == FtpTransferMode.ZlibCompressed && (ѳÂ & ѢÂ & FtpFeatures.ModeZ) == 0)
+            if (transferMode == FtpTransferMode.ZlibCompressed && (detectedFeatures & enabledFeatures & FtpFeatures.ModeZ) == 0)
             {
                 transferMode = FtpTransferMode.Stream;
             }
-            if (transferMode == FtpTransferMode.Block && ѲÂ != ServerType.MsFtp7)
+            if (transferMode == FtpTransferMode.Block && serverType != ServerType.MsFtp7)
             {
                 transferMode = FtpTransferMode.Stream;
             }
-            if (юÂ != transferMode)
+            if (currentTransferMode != transferMode)
             {
                 char modeCode;
                 switch (transferMode)
@@ -875,25 +878,25 @@ namespace Quatezo.Net
                     default:
                         throw new ArgumentOutOfRangeException("transferMode", transferMode, "Argument is out of range of valid values.");
                 }
-                SendCommand("MODE " + modeCode);
+                Write("MODE " + modeCode);
                 // The mode is recorded only when accepted, so a rejected MODE leaves the stream
                 // mode in place without an error.
                 if (GetResponse(0).ReplyClass == 2)
                 {
-                    юÂ = transferMode;
+                    currentTransferMode = transferMode;
                 }
             }
         }
 
         private void SetTransferState(bool isDownload, bool raiseEvent, TransferState state, string remotePath, Stream stream, FileSystem otherFileSystem, string otherPath, long remoteOffset, long otherOffset, long totalBytes, Stream otherStream)
         {
-            if (ѵÂ != state)
+            if (transferState != state)
             {
                 object lockObject;
-                Monitor.Enter(lockObject = ỨÁ);
+                Monitor.Enter(lockObject = syncRoot);
                 try
                 {
-                    ѵÂ = state;
+                    transferState = state;
                 }
                 finally
                 {
@@ -923,19 +926,19 @@ namespace Quatezo.Net
                 default:
                     throw new ArgumentOutOfRangeException("transferType", transferType, "Argument is out of range of valid values.");
             }
-            SendCommand("TYPE " + typeCode);
+            Write("TYPE " + typeCode);
             GetResponse(2);
-            яÂ = (int)transferType;
+            currentTransferType = (int)transferType;
         }
 
         private void CloseConnection()
         {
-            FtpControlChannel controlChannel = ќÂ;
+            ControlConnection controlChannel = networkControlChannel;
             if (controlChannel != null)
             {
                 controlChannel.Dispose();
             }
-            FtpDataChannel dataChannel = ѝÂ;
+            TransferStream dataChannel = networkDataChannel;
             if (dataChannel != null)
             {
                 dataChannel.Close();
@@ -944,7 +947,7 @@ namespace Quatezo.Net
             // The transfer state is reset before the state change, so listeners never see an
             // active transfer on a closed connection.
             SetTransferState(false, false, TransferState.None, null, null, null, null, 0, 0, 0, null);
-            if (їÀ != RemoteFileSystemState.Disposed)
+            if (remoteFileSystemState != RemoteFileSystemState.Disposed)
             {
                 ChangeFileRemoteState(RemoteFileSystemState.Disconnected);
                 ResetState();
@@ -954,30 +957,30 @@ namespace Quatezo.Net
         private EndPoint EnterPassiveMode()
         {
             string passiveCommand = "PASV";
-            IPEndPoint localEP = ќÂ.Socket.LocalEndPoint as IPEndPoint;
+            IPEndPoint localEP = networkControlChannel.Socket.RemoteEndPoint as IPEndPoint;
             // A non-IPv4 control connection needs EPSV, because PASV can only carry an IPv4
             // address.
             if (localEP != null && localEP.Address.AddressFamily != AddressFamily.InterNetwork)
             {
                 passiveCommand = "EPSV";
             }
-            SendCommand(passiveCommand);
+            Write(passiveCommand);
             FtpResponse passiveResponse = GetResponse(2);
             // Some EdiPubnet servers send an extra reply after the passive reply; it is drained
             // here so it is not taken as the reply to the next command.
-            if (ѲÂ == ServerType.EdiPubnet && ќÂ.CheckReadable(500000))
+            if (serverType == ServerType.EdiPubnet && networkControlChannel.HasData(500000))
             {
-                їÀ = RemoteFileSystemState.Reading;
+                remoteFileSystemState = RemoteFileSystemState.Reading;
                 GetResponse(2);
             }
             IPEndPoint receivedEP = FtpParser.ParsePassiveEndPoint(localEP, passiveCommand, passiveResponse.RawResponse);
             // The reply holds a private address but we reach the server over a public one, so the
             // server sits behind NAT; the control connection's remote address is used with the
             // received port. A proxy disables this.
-            if (localEP != null && localEP.AddressFamily == AddressFamily.InterNetwork && χÂ.ProxyType == 0)
+            if (localEP != null && localEP.AddressFamily == AddressFamily.InterNetwork && connectionProxy.ProxyType == 0)
             {
-                bool useLocalAddress = ИÀ.EnablePortForwarding;
-                if (!useLocalAddress && !ИÀ.DisableAddressSubstitution)
+                bool useLocalAddress = config.EnablePortForwarding;
+                if (!useLocalAddress && !config.DisableAddressSubstitution)
                 {
                     // The control-channel endpoint here is the remote one; only a public remote
                     // address with a private advertised address triggers the substitution.
@@ -991,12 +994,12 @@ namespace Quatezo.Net
             return receivedEP;
         }
 
-        private void OpenDataConnection(bool isDownload, string initialCommand, FtpDataChannel dataChannel, FileSystem otherFileSystem, string otherPath, long restartOffset, long otherOffset, TransferState transferState, string remotePath, Stream stream, long totalBytes, Stream otherStream)
+        private void OpenDataConnection(bool isDownload, string initialCommand, TransferStream dataChannel, FileSystem otherFileSystem, string otherPath, long restartOffset, long otherOffset, TransferState transferState, string remotePath, Stream stream, long totalBytes, Stream otherStream)
         {
             TraceInformation(TraceEventType.Verbose, FtpTraceCategory.Info, "Data transfer started.");
-            if (ѯÂ)
+            if (tlsControlNegotiated)
             {
-                SetDataChannelProtection(ѰÂ);
+                SetDataChannelProtection(requestSecureChannel);
             }
             FtpTransferType transferType;
             bool raiseEvents;
@@ -1009,21 +1012,21 @@ namespace Quatezo.Net
             }
             else
             {
-                transferType = ѡÂ;
+                transferType = this.transferType;
                 raiseEvents = true;
             }
-            if ((int)transferType != яÂ)
+            if ((int)transferType != currentTransferType)
             {
                 SetTransferType(transferType);
             }
-            if (џÂ != юÂ)
+            if (activeTransferMode != currentTransferMode)
             {
-                SetTransferMode(џÂ);
+                SetTransferMode(activeTransferMode);
             }
 
             // A true result means the data socket already exists and only the command is needed;
             // otherwise a passive or active connection is set up.
-            bool doWork = dataChannel.IsSocketCreated(юÂ, ѣÂ, иÂ);
+            bool doWork = dataChannel.PrepareConnection(currentTransferMode, socketFactory, dataProtection);
 
             try
             {
@@ -1032,7 +1035,7 @@ namespace Quatezo.Net
                 {
                     SetRestartOffset(initialCommand, restartOffset);
                     SetTransferState(isDownload, raiseEvents, transferState, remotePath, stream, otherFileSystem, otherPath, restartOffset, otherOffset, totalBytes, otherStream);
-                    SendCommand(initialCommand);
+                    Write(initialCommand);
                     lastResponse = GetResponse(0);
                     if (lastResponse.ReplyClass != 1 && lastResponse.ReplyClass != 2)
                     {
@@ -1041,10 +1044,10 @@ namespace Quatezo.Net
                 }
                 else
                 {
-                    bool isXfb = (ѲÂ == ServerType.Xfb);
-                    if (ѮÂ || χÂ.ProxyType == FtpProxyType.HttpConnect)
+                    bool isXfb = (serverType == ServerType.Xfb);
+                    if (passiveMode || connectionProxy.ProxyType == FtpProxyType.HttpConnect)
                     {
-                        if ((ѳÂ & ѢÂ & FtpFeatures.Pret) != 0)
+                        if ((detectedFeatures & enabledFeatures & FtpFeatures.Pret) != 0)
                         {
                             // PRET tells the server which transfer follows, before PASV is sent.
                             SendPreTransfer(initialCommand);
@@ -1057,21 +1060,21 @@ namespace Quatezo.Net
                         // so the restart offset applies to that transfer.
                         SetRestartOffset(initialCommand, restartOffset);
 
-                        dataChannel.SetPreferredRemoteEndPoint(pasvEndPoint);
+                        dataChannel.Connect(pasvEndPoint);
 
                         SetTransferState(isDownload, raiseEvents, transferState, remotePath, stream, otherFileSystem, otherPath, restartOffset, otherOffset, totalBytes, otherStream);
                         // Only for Xfb servers in passive mode the data-channel TLS starts before
                         // the transfer command is sent; all other cases start it after the
                         // command.
-                        if (иÂ == TriState.Yes)
+                        if (dataProtection == TriState.Yes)
                         {
                             if (isXfb)
                             {
-                                dataChannel.EnableSsl(ựÀ, ĂÂ, ИÀ, transferState);
+                                dataChannel.Secure(secureSettings, dataTlsServerName, controlSecurityInfo, transferState);
                             }
                         }
 
-                        SendCommand(initialCommand);
+                        Write(initialCommand);
                         lastResponse = GetResponse(0);
                         if (lastResponse.ReplyClass != 1 && lastResponse.ReplyClass != 2)
                         {
@@ -1081,11 +1084,11 @@ namespace Quatezo.Net
                     else
                     {
                         // Send PORT info and notify response
-                        EndPoint localEndPoint = dataChannel.Listen(ќÂ.Socket);
+                        EndPoint localEndPoint = dataChannel.Listen(networkControlChannel.Socket);
                         SendPortCommand(localEndPoint);
 
                         SetRestartOffset(initialCommand, restartOffset);
-                        SendCommand(initialCommand);
+                        Write(initialCommand);
 
                         try
                         {
@@ -1113,7 +1116,7 @@ namespace Quatezo.Net
                         {
                             // Only a 1xx preliminary reply can be followed by another reply; a
                             // final reply already received must not be read again.
-                            if (lastResponse.ReplyClass == 1 && ќÂ.CheckReadable(1))
+                            if (lastResponse.ReplyClass == 1 && networkControlChannel.HasData(1))
                             {
                                 lastResponse = GetResponse(0);
                                 if (lastResponse.ReplyClass != 2)
@@ -1122,7 +1125,7 @@ namespace Quatezo.Net
                                     throw new FtpException(lastResponse);
                                 }
                             }
-                            WaitingData();
+                            CheckTimeout();
                             Thread.Sleep(1);
                         }
 
@@ -1130,20 +1133,20 @@ namespace Quatezo.Net
                         SetTransferState(isDownload, raiseEvents, transferState, remotePath, stream, otherFileSystem, otherPath, restartOffset, otherOffset, totalBytes, otherStream);
                     }
 
-                    if (иÂ == TriState.Yes)
+                    if (dataProtection == TriState.Yes)
                     {
-                        if (!isXfb || !ѮÂ)
+                        if (!isXfb || !passiveMode)
                         {
                             try
                             {
-                                dataChannel.EnableSsl(ựÀ, ĂÂ, ИÀ, transferState);
+                                dataChannel.Secure(secureSettings, dataTlsServerName, controlSecurityInfo, transferState);
                             }
                             catch (SecureSocketException ex)
                             {
                                 // A failed data-channel handshake often comes with an error reply
                                 // on the control channel; that reply is read first so the caller
                                 // sees the server's reason.
-                                if (ќÂ.CheckReadable(1000))
+                                if (networkControlChannel.HasData(1000))
                                 {
                                     lastResponse = GetResponse(0);
                                     if (lastResponse.ReplyClass == 4 || lastResponse.ReplyClass == 5)
@@ -1162,9 +1165,15 @@ namespace Quatezo.Net
                 }
                 // A completed data transfer counts as activity, so keep-alive NOOPs still awaiting
                 // replies are forgotten and the keep-alive timer restarts.
-                ѬÂ = 0;
-                ѭÂ = Environment.TickCount;
-                dataChannel.HandleCompletedTransfer(lastResponse);
+                pendingNoops = 0;
+                lastKeepAliveTime = Environment.TickCount;
+                dataChannel.SetResponse(lastResponse);
+                // After a preliminary reply the final one arrives when the data has been sent; it
+                // is read by CompleteTransfer or AbortTransfer.
+                if (lastResponse.ReplyClass == 1)
+                {
+                    ChangeFileRemoteState(RemoteFileSystemState.Transfering);
+                }
             }
             catch (Exception ex)
             {
@@ -1183,34 +1192,34 @@ namespace Quatezo.Net
         private void SetDataChannelProtection(bool protect)
         {
             TriState newValue = protect ? TriState.Yes : TriState.No;
-            if (newValue != иÂ)
+            if (newValue != dataProtection)
             {
-                SendCommand("PBSZ 0");
+                Write("PBSZ 0");
                 FtpResponse response = GetResponse(0);
                 // Replies to PBSZ and PROT are not checked under implicit security; PBSZ is also
                 // not checked after AUTH SSL.
-                if (ѶÂ != SslAuthMode.Ssl && ѱÂ != SecurityMode.Implicit && response.ReplyClass != 2)
+                if (sslAuthMode != SslAuthMode.Ssl && securityMode != SecurityMode.Implicit && response.ReplyClass != 2)
                 {
                     throw new FtpException(response);
                 }
 
                 if (protect)
                 {
-                    SendCommand("PROT P");
+                    Write("PROT P");
                 }
                 else
                 {
-                    SendCommand("PROT C");
+                    Write("PROT C");
                 }
                 response = GetResponse(0);
-                if (ѱÂ != SecurityMode.Implicit && response.ReplyClass != 2)
+                if (securityMode != SecurityMode.Implicit && response.ReplyClass != 2)
                 {
                     throw new FtpException(response);
                 }
 
                 // The new protection level is saved only after both commands succeed, so a failure
                 // makes the next transfer try again.
-                иÂ = newValue;
+                dataProtection = newValue;
             }
         }
     }

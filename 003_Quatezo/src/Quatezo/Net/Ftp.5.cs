@@ -17,7 +17,7 @@ namespace Quatezo.Net
             // The method is looked up by name and parameter types, so renaming SendCommand or
             // changing its parameters leaves GetMethod returning null here. This End call must
             // name the same signature the matching Begin call used.
-            EndInvoke(asyncResult, GetType().GetMethod("SendCommand", new[] {typeof (string)}));
+            EndMethod(asyncResult, GetType().GetMethod("SendCommand", new[] {typeof (string)}));
         }
 
         //| ClearCommandChannel
@@ -46,7 +46,7 @@ namespace Quatezo.Net
         {
             // The reflected lookup names the parameterless ClearCommandChannel. An added overload
             // with other parameters does not change which method runs.
-            return BeginInvoke(callback, state, GetType().GetMethod("ClearCommandChannel", Type.EmptyTypes));
+            return BeginMethod(callback, state, GetType().GetMethod("ClearCommandChannel", Type.EmptyTypes));
         }
 
         public IAsyncResult BeginClearCommandChannel(object state)
@@ -61,7 +61,7 @@ namespace Quatezo.Net
 
         public void EndClearCommandChannel(IAsyncResult asyncResult)
         {
-            EndInvoke(asyncResult, GetType().GetMethod("ClearCommandChannel", Type.EmptyTypes));
+            EndMethod(asyncResult, GetType().GetMethod("ClearCommandChannel", Type.EmptyTypes));
         }
 
         //| Connect
@@ -109,7 +109,7 @@ namespace Quatezo.Net
 
             // This overload has no port parameter, so DefaultPort is passed to the two-argument
             // Connect.
-            return BeginInvoke(callback, state, GetType().GetMethod("Connect", new[] {typeof (string), typeof (int)}), serverName, DefaultPort);
+            return BeginMethod(callback, state, GetType().GetMethod("Connect", new[] {typeof (string), typeof (int)}), serverName, DefaultPort);
         }
 
         public IAsyncResult BeginConnect(string serverName, int serverPort, AsyncCallback callback, object state)
@@ -125,7 +125,7 @@ namespace Quatezo.Net
             if (serverPort < 1 || serverPort > 65535)
                 throw new ArgumentOutOfRangeException("serverPort", serverPort, "Port is out of range of valid values.");
 
-            return BeginInvoke(callback, state, GetType().GetMethod("Connect", new[] {typeof (string), typeof (int)}), serverName, serverPort);
+            return BeginMethod(callback, state, GetType().GetMethod("Connect", new[] {typeof (string), typeof (int)}), serverName, serverPort);
         }
 
         public IAsyncResult BeginConnect(string serverName, int serverPort, object state)
@@ -151,7 +151,7 @@ namespace Quatezo.Net
 
             // This overload routes to the three-parameter Connect that takes a SecurityMode. The
             // security value itself is passed on without checks.
-            return BeginInvoke(callback, state, GetType().GetMethod("Connect", new[] {typeof (string), typeof (int), typeof (SecurityMode)}), serverName, serverPort, security);
+            return BeginMethod(callback, state, GetType().GetMethod("Connect", new[] {typeof (string), typeof (int), typeof (SecurityMode)}), serverName, serverPort, security);
         }
 
         public IAsyncResult BeginConnect(string serverName, int serverPort, SecurityMode security, object state)
@@ -168,7 +168,7 @@ namespace Quatezo.Net
         {
             // This names the two-parameter Connect signature, whichever Begin overload started the
             // call.
-            EndInvoke(asyncResult, GetType().GetMethod("Connect", new[] {typeof (string), typeof (int)}));
+            EndMethod(asyncResult, GetType().GetMethod("Connect", new[] {typeof (string), typeof (int)}));
         }
 
         //| Disconnect
@@ -192,7 +192,7 @@ namespace Quatezo.Net
 
         public IAsyncResult BeginDisconnect(AsyncCallback callback, object state)
         {
-            return BeginInvoke(callback, state, GetType().GetMethod("Disconnect", Type.EmptyTypes));
+            return BeginMethod(callback, state, GetType().GetMethod("Disconnect", Type.EmptyTypes));
         }
 
         public IAsyncResult BeginDisconnect(object state)
@@ -207,7 +207,7 @@ namespace Quatezo.Net
 
         public void EndDisconnect(IAsyncResult asyncResult)
         {
-            EndInvoke(asyncResult, GetType().GetMethod("Disconnect", Type.EmptyTypes));
+            EndMethod(asyncResult, GetType().GetMethod("Disconnect", Type.EmptyTypes));
         }
 
         //| GetCurrentDirectory
@@ -227,7 +227,7 @@ namespace Quatezo.Net
 
         public IAsyncResult BeginGetCurrentDirectory(AsyncCallback callback, object state)
         {
-            return BeginInvoke(callback, state, GetType().GetMethod("GetCurrentDirectory", Type.EmptyTypes));
+            return BeginMethod(callback, state, GetType().GetMethod("GetCurrentDirectory", Type.EmptyTypes));
         }
 
         public IAsyncResult BeginGetCurrentDirectory(object state)
@@ -246,7 +246,7 @@ namespace Quatezo.Net
         /// </summary>
         public string EndGetCurrentDirectory(IAsyncResult asyncResult)
         {
-            return (string) EndInvoke(asyncResult, GetType().GetMethod("GetCurrentDirectory", Type.EmptyTypes));
+            return (string) EndMethod(asyncResult, GetType().GetMethod("GetCurrentDirectory", Type.EmptyTypes));
         }
 
         //| GetDownloadStream
@@ -257,14 +257,14 @@ namespace Quatezo.Net
             // range check happens in GetDownloadStream.
             FileSystemPath.ValidateRemotePath(remotePath, "remotePath");
 
-            return BeginInvoke(callback, state, GetType().GetMethod("GetDownloadStream", new[] {typeof (string), typeof (SeekOrigin), typeof (long)}), remotePath, origin, offset);
+            return BeginMethod(callback, state, GetType().GetMethod("GetDownloadStream", new[] {typeof (string), typeof (SeekOrigin), typeof (long)}), remotePath, origin, offset);
         }
 
         public Stream EndGetDownloadStream(IAsyncResult asyncResult)
         {
             // The extra true argument is passed to EndInvoke only for this call, not for the other
             // End methods in this file.
-            return (Stream) EndInvoke(asyncResult, GetType().GetMethod("GetDownloadStream", new[] {typeof (string), typeof (SeekOrigin), typeof (long)}), true);
+            return (Stream) EndMethod(asyncResult, GetType().GetMethod("GetDownloadStream", new[] {typeof (string), typeof (SeekOrigin), typeof (long)}), true);
         }
 
         //| DownloadFile
@@ -296,7 +296,7 @@ namespace Quatezo.Net
                 throw new ArgumentNullException("outputStream", "Stream cannot be null.");
 
             // The literal 0 starts the download at the beginning of the remote file.
-            return BeginInvoke(callback, state,
+            return BeginMethod(callback, state,
                                GetType().GetMethod("DownloadFile", new[] {typeof (string), typeof (Stream), typeof (long)}),
                                remotePath, outputStream, 0);
         }
@@ -318,7 +318,7 @@ namespace Quatezo.Net
 
             // Both offsets are 0, so the remote file is read from its start and written from the
             // start of the local file.
-            return BeginInvoke(callback, state,
+            return BeginMethod(callback, state,
                                GetType().GetMethod("DownloadFile", new[] {typeof (string), typeof (string), typeof (long), typeof (long)}),
                                remotePath, localPath, 0, 0);
         }
@@ -345,7 +345,7 @@ namespace Quatezo.Net
             if (remoteOffset < 0)
                 throw new ArgumentOutOfRangeException("remoteOffset", remoteOffset, "Argument is out of range of valid values.");
 
-            return BeginInvoke(callback, state,
+            return BeginMethod(callback, state,
                                GetType().GetMethod("DownloadFile", new[] {typeof (string), typeof (Stream), typeof (long)}),
                                remotePath, outputStream, remoteOffset);
         }
@@ -373,7 +373,7 @@ namespace Quatezo.Net
             if (localOffset < 0)
                 throw new ArgumentOutOfRangeException("localOffset", localOffset, "Argument is out of range of valid values.");
 
-            return BeginInvoke(callback, state,
+            return BeginMethod(callback, state,
                                GetType().GetMethod("DownloadFile", new[] {typeof (string), typeof (string), typeof (long), typeof (long)}),
                                remotePath, localPath, remoteOffset, localOffset);
         }
@@ -392,7 +392,7 @@ namespace Quatezo.Net
         {
             // The boxed long result is unboxed to long. The lookup names the local-path
             // DownloadFile signature, which is the same one for every overload.
-            return (long) EndInvoke(asyncResult, GetType().GetMethod("DownloadFile", new[] {typeof (string), typeof (string), typeof (long), typeof (long)}));
+            return (long) EndMethod(asyncResult, GetType().GetMethod("DownloadFile", new[] {typeof (string), typeof (string), typeof (long), typeof (long)}));
         }
 
         //| AppendFile
@@ -421,7 +421,7 @@ namespace Quatezo.Net
 
             // -1 is passed as the length when the caller gives none. It is the lowest value the
             // explicit-length overloads accept.
-            return BeginInvoke(callback, state,
+            return BeginMethod(callback, state,
                                GetType().GetMethod("AppendFile", new[] {typeof (Stream), typeof (string), typeof (long)}),
                                sourceStream, remotePath, -1);
         }
@@ -443,7 +443,7 @@ namespace Quatezo.Net
 
             // The local source starts at offset 0 and uses length -1, the same defaults as the
             // stream form.
-            return BeginInvoke(callback, state, GetType().GetMethod("AppendFile", new[] {typeof (string), typeof (string), typeof (long), typeof (long)}), localPath, remotePath, 0, -1);
+            return BeginMethod(callback, state, GetType().GetMethod("AppendFile", new[] {typeof (string), typeof (string), typeof (long), typeof (long)}), localPath, remotePath, 0, -1);
         }
 
         public IAsyncResult BeginAppendFile(string localPath, string remotePath, object state)
@@ -468,7 +468,7 @@ namespace Quatezo.Net
             if (length < -1)
                 throw new ArgumentOutOfRangeException("length", length, "Argument is out of range of valid values.");
 
-            return BeginInvoke(callback, state,
+            return BeginMethod(callback, state,
                                GetType().GetMethod("AppendFile", new[] {typeof (Stream), typeof (string), typeof (long)}),
                                sourceStream, remotePath, length);
         }
@@ -496,7 +496,7 @@ namespace Quatezo.Net
             if (length < -1)
                 throw new ArgumentOutOfRangeException("length", length, "Argument is out of range of valid values.");
 
-            return BeginInvoke(callback, state,
+            return BeginMethod(callback, state,
                                GetType().GetMethod("AppendFile", new[] {typeof (string), typeof (string), typeof (long), typeof (long)}),
                                localPath, remotePath, localOffset, length);
         }
@@ -515,7 +515,7 @@ namespace Quatezo.Net
         {
             // The result is unboxed to long and read through the local-path AppendFile signature,
             // whichever overload started the call.
-            return (long) EndInvoke(asyncResult, GetType().GetMethod("AppendFile", new[] {typeof (string), typeof (string), typeof (long), typeof (long)}));
+            return (long) EndMethod(asyncResult, GetType().GetMethod("AppendFile", new[] {typeof (string), typeof (string), typeof (long), typeof (long)}));
         }
 
         //| SetFilePermissions
@@ -545,7 +545,7 @@ namespace Quatezo.Net
 
             // Only the path is checked. The permissions value is passed to SetFilePermissions
             // without any check.
-            return BeginInvoke(callback, state, GetType().GetMethod("SetFilePermissions", new[] {typeof (string), typeof (FtpFilePermissions)}), remotePath, permissions);
+            return BeginMethod(callback, state, GetType().GetMethod("SetFilePermissions", new[] {typeof (string), typeof (FtpFilePermissions)}), remotePath, permissions);
         }
 
         public IAsyncResult BeginSetFilePermissions(string remotePath, FtpFilePermissions permissions, object state)
@@ -564,7 +564,7 @@ namespace Quatezo.Net
 
             // This int overload routes to SetFilePermissions(string, int). Range checks on the
             // number, if any, happen there.
-            return BeginInvoke(callback, state, GetType().GetMethod("SetFilePermissions", new[] {typeof (string), typeof (int)}), remotePath, permissions);
+            return BeginMethod(callback, state, GetType().GetMethod("SetFilePermissions", new[] {typeof (string), typeof (int)}), remotePath, permissions);
         }
 
         public IAsyncResult BeginSetFilePermissions(string remotePath, int permissions, object state)
@@ -583,7 +583,7 @@ namespace Quatezo.Net
 
             // The string form is passed through as is. A null or empty permissions string is not
             // rejected here.
-            return BeginInvoke(callback, state, GetType().GetMethod("SetFilePermissions", new[] {typeof (string), typeof (string)}), remotePath, permissions);
+            return BeginMethod(callback, state, GetType().GetMethod("SetFilePermissions", new[] {typeof (string), typeof (string)}), remotePath, permissions);
         }
 
         public IAsyncResult BeginSetFilePermissions(string remotePath, string permissions, object state)
@@ -600,7 +600,7 @@ namespace Quatezo.Net
         {
             // Ending names the FtpFilePermissions signature, even when the int or string form
             // started the call.
-            EndInvoke(asyncResult, GetType().GetMethod("SetFilePermissions", new[] {typeof (string), typeof (FtpFilePermissions)}));
+            EndMethod(asyncResult, GetType().GetMethod("SetFilePermissions", new[] {typeof (string), typeof (FtpFilePermissions)}));
         }
 
         //| GetServerTimeDifference
@@ -626,7 +626,7 @@ namespace Quatezo.Net
 
         public IAsyncResult BeginGetServerTimeDifference(AsyncCallback callback, object state)
         {
-            return BeginInvoke(callback, state, GetType().GetMethod("GetServerTimeDifference", Type.EmptyTypes));
+            return BeginMethod(callback, state, GetType().GetMethod("GetServerTimeDifference", Type.EmptyTypes));
         }
 
         public IAsyncResult BeginGetServerTimeDifference(object state)
@@ -643,7 +643,7 @@ namespace Quatezo.Net
         {
             // The boxed TimeSpan is unboxed, which requires GetServerTimeDifference to keep
             // returning TimeSpan.
-            return (TimeSpan) EndInvoke(asyncResult, GetType().GetMethod("GetServerTimeDifference", Type.EmptyTypes));
+            return (TimeSpan) EndMethod(asyncResult, GetType().GetMethod("GetServerTimeDifference", Type.EmptyTypes));
         }
 
         //| SetMultipleFilesPermissions

@@ -364,7 +364,7 @@ namespace Quatezo.Net
 		{
 			// Count reflects every entry passed to OutputStream, which may exceed the number of
 			// items added.
-			fileInfoCollection.Count = count;
+			fileInfoCollection.UnfilteredCount = count;
 
 			return fileInfoCollection;
 		}
