@@ -507,6 +507,9 @@ namespace Quatezo.Net
 			ftp.CommandTimeout = CommandTimeout;
 			ftp.encoding = encoding;
 			ftp.enabledFeatures = enabledFeatures;
+			// A clone made for a worker thread connects and logs in with these.
+			ftp.commandArguments = commandArguments;
+			ftp.responseArguments = responseArguments;
 			CopyMembersToOtherSystem(ftp);
 			return ftp;
 		}

@@ -1,0 +1,94 @@
+using System.Net;
+using System.Text;
+using Quatezo.Tests.Ftp;
+using Xunit;
+using QuatezoFtpWebRequest = Quatezo.Net.FtpWebRequest;
+
+namespace Quatezo.Tests.FtpWeb;
+
+/// <summary>
+/// The WebRequest route: the creator registered for "ftp://" (longer than .NET's own "ftp:", so it
+/// wins) makes WebRequest.Create give a Quatezo FtpWebRequest.
+/// </summary>
+[Collection(FtpServerCollection.Name)]
+public class FtpWebRequestTests
+{
+    private readonly FtpServerFixture server;
+
+    static FtpWebRequestTests()
+    {
+        WebRequest.RegisterPrefix("ftp://", QuatezoFtpWebRequest.Creator);
+    }
+
+    public FtpWebRequestTests(FtpServerFixture server) => this.server = server;
+
+    private WebRequest Create(string remotePath)
+    {
+        WebRequest request = WebRequest.Create("ftp://" + server.Host + ":" + server.Port + remotePath);
+        request.Credentials = new NetworkCredential(FtpServerFixture.User, FtpServerFixture.Password);
+        request.Timeout = 15000;
+        return request;
+    }
+
+    private static string ReadAll(WebResponse response)
+    {
+        using (response)
+        using (var reader = new StreamReader(response.GetResponseStream()))
+            return reader.ReadToEnd();
+    }
+
+    [Fact]
+    public void GetResponse_DownloadsTheFile()
+    {
+        string dir = server.NewFolder("web1");
+        File.WriteAllText(server.Local(dir + "/a.txt"), "hello over ftp");
+
+        WebRequest request = Create(dir + "/a.txt");
+
+        Assert.IsType<QuatezoFtpWebRequest>(request);
+        Assert.Equal("hello over ftp", ReadAll(request.GetResponse()));
+    }
+
+    [Fact]
+    public void GetRequestStream_UploadsTheBytes()
+    {
+        string dir = server.NewFolder("web2");
+        byte[] data = Encoding.ASCII.GetBytes("line 1\r\nline 2\n\0\xff");
+        WebRequest request = Create(dir + "/up.bin");
+        request.Method = "STOR";
+
+        using (Stream stream = request.GetRequestStream())
+            stream.Write(data, 0, data.Length);
+        request.GetResponse().Close();
+
+        Assert.Equal(data, File.ReadAllBytes(server.Local(dir + "/up.bin")));
+    }
+
+    [Fact]
+    public void BeginGetResponse_DownloadsAsynchronously()
+    {
+        string dir = server.NewFolder("web3");
+        File.WriteAllText(server.Local(dir + "/b.txt"), "async body");
+        WebRequest request = Create(dir + "/b.txt");
+        var called = new ManualResetEventSlim();
+
+        IAsyncResult asyncResult = request.BeginGetResponse(_ => called.Set(), "state");
+
+        Assert.True(called.Wait(15000));
+        Assert.Equal("state", asyncResult.AsyncState);
+        Assert.Equal("async body", ReadAll(request.EndGetResponse(asyncResult)));
+    }
+
+    [Fact]
+    public void WrongMethodForTheCall_IsRefused()
+    {
+        WebRequest download = Create("/none.txt");
+        WebRequest upload = Create("/none.txt");
+        upload.Method = "PUT";
+
+        Assert.Throws<ProtocolViolationException>(() => download.GetRequestStream());
+        Assert.Throws<ProtocolViolationException>(() => download.BeginGetRequestStream(null, null));
+        Assert.Throws<ProtocolViolationException>(() => upload.BeginGetResponse(null, null));
+        Assert.Throws<ArgumentException>(() => download.Method = "DELE");
+    }
+}
