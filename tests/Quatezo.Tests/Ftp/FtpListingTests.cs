@@ -30,6 +30,8 @@ public class FtpListingTests(FtpServerFixture server)
         Assert.Equal(1234, a.Length);
         Assert.Equal(new DateTime(2020, 5, 17, 10, 20, 30, DateTimeKind.Utc), a.LastWriteTime.ToUniversalTime());
         Assert.Equal(dir + "/a.txt", a.FullName);
+        // FEAT announced MLST, so the listing came from MLSD.
+        Assert.Equal(FtpFileOs.Mlsd, a.System);
         Assert.True(all["sub"].IsDirectory);
 
         var logs = ftp.ListDirectory(dir, new NameSearchCondition("*.log"));

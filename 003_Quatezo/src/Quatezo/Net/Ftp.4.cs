@@ -941,7 +941,7 @@ namespace Quatezo.Net
             TransferStream dataChannel = networkDataChannel;
             if (dataChannel != null)
             {
-                dataChannel.Close();
+                dataChannel.CloseDataConnection();
             }
 
             // The transfer state is reset before the state change, so listeners never see an
@@ -1182,7 +1182,7 @@ namespace Quatezo.Net
                 // closes the data channel before rethrowing.
                 SetTransferState(false, false, TransferState.None, null, null, null, null, 0, 0, 0, null);
 
-                dataChannel.Close();
+                dataChannel.CloseDataConnection();
 
                 throw;
             }
