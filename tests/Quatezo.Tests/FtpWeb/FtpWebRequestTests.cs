@@ -41,9 +41,10 @@ public class FtpWebRequestTests
     public void GetResponse_DownloadsTheFile()
     {
         string dir = server.NewFolder("web1");
-        File.WriteAllText(server.Local(dir + "/a.txt"), "hello over ftp");
+        File.WriteAllText(server.Local(dir + "/read me.txt"), "hello over ftp");
 
-        WebRequest request = Create(dir + "/a.txt");
+        // The URI carries the name escaped ("read%20me.txt"); the server gets it unescaped.
+        WebRequest request = Create(dir + "/read me.txt");
 
         Assert.IsType<QuatezoFtpWebRequest>(request);
         Assert.Equal("hello over ftp", ReadAll(request.GetResponse()));

@@ -216,7 +216,7 @@ namespace Quatezo.Net
 			{
 				Ensure();
 
-				stream = ftp.GetUploadStream(requestUri.PathAndQuery);
+				stream = ftp.GetUploadStream(Uri.UnescapeDataString(requestUri.PathAndQuery));
 
 				requestStream = new FtpWebRequestStream(stream, ftp);
 			}
@@ -284,7 +284,7 @@ namespace Quatezo.Net
 			{
 				Ensure();
 
-				stream = ftp.GetDownloadStream(requestUri.PathAndQuery);
+				stream = ftp.GetDownloadStream(Uri.UnescapeDataString(requestUri.PathAndQuery));
 
 				// The response stream wraps the connection, so closing the response also ends the
 				// transfer.
