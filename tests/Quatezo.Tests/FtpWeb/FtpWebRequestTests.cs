@@ -81,6 +81,35 @@ public class FtpWebRequestTests
     }
 
     [Fact]
+    public void BeginGetRequestStream_UploadsAsynchronously()
+    {
+        string dir = server.NewFolder("web4");
+        WebRequest request = Create(dir + "/async.txt");
+        request.Method = "PUT";
+
+        IAsyncResult asyncResult = request.BeginGetRequestStream(null, null);
+        using (Stream stream = request.EndGetRequestStream(asyncResult))
+            stream.Write(Encoding.ASCII.GetBytes("sent later"));
+
+        Assert.Equal("sent later", File.ReadAllText(server.Local(dir + "/async.txt")));
+    }
+
+    [Fact]
+    public void MissingFile_FailsWithTheServerReply_SyncAndAsync()
+    {
+        WebException sync = Assert.Throws<WebException>(() => Create("/missing.txt").GetResponse());
+        WebRequest request = Create("/missing.txt");
+        IAsyncResult asyncResult = request.BeginGetResponse(null, null);
+        WebException async = Assert.Throws<WebException>(() => request.EndGetResponse(asyncResult));
+
+        foreach (WebException e in new[] { sync, async })
+        {
+            Assert.Equal(WebExceptionStatus.ProtocolError, e.Status);
+            Assert.Equal(550, Assert.IsType<Quatezo.Net.FtpException>(e.InnerException).Response.Code);
+        }
+    }
+
+    [Fact]
     public void WrongMethodForTheCall_IsRefused()
     {
         WebRequest download = Create("/none.txt");
