@@ -83,4 +83,15 @@ public class FtpCommandTests(FtpServerFixture server)
         Assert.StartsWith("200", responses[^1]);
         Assert.Equal("/", ftp.GetCurrentDirectory());
     }
+
+    [Fact]
+    public void NonAsciiNames_TravelAsUtf8()
+    {
+        string dir = server.NewFolder("cmd5");
+        using var ftp = server.Login();
+
+        ftp.UploadFile(new MemoryStream("x"u8.ToArray()), dir + "/grüße ñ.txt");
+        Assert.True(File.Exists(server.Local(dir + "/grüße ñ.txt")));
+        Assert.Equal("grüße ñ.txt", Assert.Single(ftp.ListDirectory(dir).Cast<Quatezo.IO.IFileInfo>()).Name);
+    }
 }

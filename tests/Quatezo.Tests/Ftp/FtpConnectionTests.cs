@@ -17,11 +17,16 @@ public class FtpConnectionTests(FtpServerFixture server)
         Assert.False(ftp.IsConnected);
         Assert.Equal(RemoteFileSystemState.Disconnected, ftp.State);
 
+        var commands = new List<string>();
+        ftp.CommandResponse += (_, e) => { if (e.Command != null) commands.Add(e.Command); };
         ftp.Connect(server.Host, server.Port);
         Assert.True(ftp.IsConnected);
         Assert.Equal(RemoteFileSystemState.Ready, ftp.State);
         ftp.Authenticate(FtpServerFixture.User, FtpServerFixture.Password);
         Assert.Equal("/", ftp.GetCurrentDirectory());
+        // The password never reaches the CommandResponse event.
+        Assert.Contains("PASS ********", commands);
+        Assert.DoesNotContain(commands, c => c.Contains(FtpServerFixture.Password));
 
         ftp.Disconnect();
         Assert.False(ftp.IsConnected);

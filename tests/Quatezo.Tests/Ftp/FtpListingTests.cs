@@ -89,4 +89,20 @@ public class FtpListingTests(FtpServerFixture server)
         Assert.Equal(5, ftp.GetFileLength(dir + "/b.log"));
         Assert.Equal(new DateTime(2020, 5, 17, 10, 20, 30, DateTimeKind.Utc), ftp.GetLastWriteTime(dir + "/a.txt").ToUniversalTime());
     }
+
+    [Fact]
+    public void ListingEvent_SkipsAndCancels()
+    {
+        string dir = MakeTree("list5");
+        using var ftp = server.Login();
+
+        FtpListingEventHandler skip = (_, e) => { if (e.Item?.Name == "b.log") e.Skip = true; };
+        ftp.Listing += skip;
+        var names = ftp.ListDirectory(dir).Cast<IFileInfo>().Select(f => f.Name).OrderBy(n => n);
+        Assert.Equal(new[] { "a.txt", "sub" }, names);
+        ftp.Listing -= skip;
+
+        ftp.Listing += (_, e) => e.Cancel = true;
+        Assert.Single(ftp.ListDirectory(dir).Cast<IFileInfo>());
+    }
 }

@@ -259,6 +259,93 @@ namespace Quatezo.Net
 			return EndMethod(asyncResult, method);
 		}
 
+		/// <summary>
+		/// Connects with the given behaviour switches (used by FtpWebRequest).
+		/// </summary>
+		internal void Connect(string serverName, int serverPort, FtpOptions options, SecurityMode security)
+		{
+			if (options != null)
+				config = options;
+			Connect(serverName, serverPort, security);
+		}
+
+		/// <summary>
+		/// Ends TLS on the control connection (CCC); data connections keep their protection.
+		/// </summary>
+		public void ClearCommandChannel()
+		{
+			WaitForReady();
+			try
+			{
+				EnsureConnected();
+				Write("CCC");
+				GetResponse(2);
+				networkControlChannel.Unsecure();
+				tlsControlNegotiated = false;
+			}
+			catch (Exception ex)
+			{
+				ProcessException(ex);
+				throw;
+			}
+			finally
+			{
+				ResetKeepAliveCounter();
+			}
+		}
+
+		/// <summary>
+		/// Sets the Unix permissions of a remote file (SITE CHMOD).
+		/// </summary>
+		public void SetFilePermissions(string remotePath, FtpFilePermissions permissions)
+		{
+			SetFilePermissions(remotePath, (int)permissions);
+		}
+
+		/// <summary>
+		/// Sets the Unix permissions of a remote file from mode bits, e.g. 0x1A4 (octal 644).
+		/// </summary>
+		public void SetFilePermissions(string remotePath, int permissions)
+		{
+			if (permissions < 0 || permissions > 0xFFF)
+				throw new ArgumentOutOfRangeException("permissions", permissions, "Argument is out of range of valid values.");
+			SetFilePermissions(remotePath, Convert.ToString(permissions, 8).PadLeft(3, '0'));
+		}
+
+		/// <summary>
+		/// Sets the permissions of a remote file with SITE CHMOD; permissions is sent as given, e.g. "644".
+		/// </summary>
+		public void SetFilePermissions(string remotePath, string permissions)
+		{
+			FileSystemPath.ValidateRemotePath(remotePath, "remotePath");
+			if (string.IsNullOrEmpty(permissions))
+				throw new ArgumentException("Permissions cannot be empty.", "permissions");
+			SendSimpleCommand("SITE CHMOD " + permissions + " " + remotePath);
+		}
+
+		/// <summary>
+		/// Returns the server clock minus the local clock, to the second: a temporary file is
+		/// stored in the current directory, its modification time read and the file deleted.
+		/// </summary>
+		public TimeSpan GetServerTimeDifference()
+		{
+			// MDTM has whole seconds, so the local time is cut to whole seconds too.
+			DateTime before = DateTime.Now;
+			before = before.AddTicks(-(before.Ticks % TimeSpan.TicksPerSecond));
+			string name = UploadUniqueFile(new MemoryStream(new byte[0]));
+			if (name == null)
+				throw new FtpException(string.Format("Unable to parse server response to {0} command.", "STOU"), FtpExceptionStatus.InvalidResponse);
+			try
+			{
+				DateTime serverTime = GetLastWriteTime(name);
+				return serverTime - before;
+			}
+			finally
+			{
+				DeleteFile(name);
+			}
+		}
+
 		public object[] GetConnectionParameters()
 		{
 			return commandArguments;
