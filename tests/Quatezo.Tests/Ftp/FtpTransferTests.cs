@@ -106,4 +106,26 @@ public class FtpTransferTests(FtpServerFixture server) : IDisposable
             s.Write(data, 0, 10);
         Assert.Equal(data.Concat(data[..10]), File.ReadAllBytes(server.Local(dir + "/w.bin")));
     }
+
+    [Fact]
+    public void GetDownloadStream_ClosedEarly_AbortsAndConnectionStaysUsable()
+    {
+        string dir = server.NewFolder("down3");
+        byte[] data = Data(20_000_000, 5);
+        File.WriteAllBytes(server.Local(dir + "/big.bin"), data);
+        using var ftp = server.Login();
+
+        var commands = new List<string>();
+        ftp.CommandResponse += (_, e) => { if (e.Command != null) commands.Add(e.Command); };
+        var head = new byte[1000];
+        using (Stream s = ftp.GetDownloadStream(dir + "/big.bin"))
+            s.ReadExactly(head);
+        Assert.Equal(data[..1000], head);
+        Assert.Contains("ABOR", commands);
+
+        Assert.Equal(data.Length, ftp.GetFileLength(dir + "/big.bin"));
+        var ms = new MemoryStream();
+        ftp.DownloadFile(dir + "/big.bin", ms, 19_999_000);
+        Assert.Equal(data[19_999_000..], ms.ToArray());
+    }
 }
