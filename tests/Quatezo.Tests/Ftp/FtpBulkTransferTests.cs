@@ -46,4 +46,17 @@ public class FtpBulkTransferTests(FtpServerFixture server) : IDisposable
         ftp.DownloadFiles(dir, local, "*.txt");
         Assert.Equal(new[] { "a.txt=a" }, Tree(local));
     }
+
+    [Fact]
+    public void DownloadFiles_OnWorkerThreads_UseConnectedClones()
+    {
+        string dir = server.NewFolder("bulk3");
+        for (int i = 0; i < 4; i++)
+            File.WriteAllText(server.Local(dir + "/f" + i + ".txt"), "file " + i);
+        using var ftp = server.Login();
+
+        ftp.DownloadFiles(dir, local, 2, true);
+        Assert.Equal(Enumerable.Range(0, 4).Select(i => "f" + i + ".txt=file " + i), Tree(local));
+        Assert.True(ftp.IsConnected);
+    }
 }

@@ -594,6 +594,9 @@ namespace Quatezo.Net
 			ftp.CommandTimeout = CommandTimeout;
 			ftp.encoding = encoding;
 			ftp.enabledFeatures = enabledFeatures;
+			// A clone connects and logs in on its own, with this object's parameters.
+			ftp.commandArguments = commandArguments;
+			ftp.responseArguments = responseArguments;
 			CopyMembersToOtherSystem(ftp);
 			return ftp;
 		}
