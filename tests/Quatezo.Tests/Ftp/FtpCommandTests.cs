@@ -79,6 +79,11 @@ public class FtpCommandTests(FtpServerFixture server)
         ftp.SendCommand("CWD /");
         Assert.Equal(2, ftp.ReadResponse().ReplyClass);
 
+        // Flush reads a reply that is waiting, and returns null when none is.
+        ftp.SendCommand("NOOP");
+        Assert.Equal(200, ftp.Flush(2).Code);
+        Assert.Null(ftp.Flush(0));
+
         ftp.KeepAlive();
         Assert.StartsWith("200", responses[^1]);
         Assert.Equal("/", ftp.GetCurrentDirectory());

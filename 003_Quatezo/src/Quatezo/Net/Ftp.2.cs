@@ -424,6 +424,7 @@ namespace Quatezo.Net
 					}
 					#endregion - Upgrade to SSL if explicit security defined. -
 
+					EstablishSecurityChannel();
 					ValidateSupportedCommands();
 					// Resetting the counter keeps a keep-alive NOOP from being sent right after a
 					// successful connect.
@@ -660,9 +661,8 @@ namespace Quatezo.Net
 						);
 				}
 				// The timeout is given in seconds, but Poll expects microseconds, so it is
-				// multiplied by 1000. Note that this yields milliseconds' worth of microseconds: 5
-				// becomes 5000 µs.
-				if (!w.Poll(timeLimit * 1000, SelectMode.SelectRead))
+				// multiplied by 1000000: 5 becomes 5000000 µs.
+				if (!w.Poll(timeLimit * 1000000, SelectMode.SelectRead))
 				{
 					if (w.Available == 0)
 						throw new FtpException("The server has closed the connection.", FtpExceptionStatus.ConnectionClosed);
