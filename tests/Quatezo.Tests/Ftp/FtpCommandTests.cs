@@ -79,8 +79,24 @@ public class FtpCommandTests(FtpServerFixture server)
         ftp.SendCommand("CWD /");
         Assert.Equal(2, ftp.ReadResponse().ReplyClass);
 
+        // Flush reads a reply that is waiting, and returns null when none is.
+        ftp.SendCommand("NOOP");
+        Assert.Equal(200, ftp.Flush(2).Code);
+        Assert.Null(ftp.Flush(0));
+
         ftp.KeepAlive();
         Assert.StartsWith("200", responses[^1]);
         Assert.Equal("/", ftp.GetCurrentDirectory());
+    }
+
+    [Fact]
+    public void NonAsciiNames_TravelAsUtf8()
+    {
+        string dir = server.NewFolder("cmd5");
+        using var ftp = server.Login();
+
+        ftp.UploadFile(new MemoryStream("x"u8.ToArray()), dir + "/grüße ñ.txt");
+        Assert.True(File.Exists(server.Local(dir + "/grüße ñ.txt")));
+        Assert.Equal("grüße ñ.txt", Assert.Single(ftp.ListDirectory(dir).Cast<Quatezo.IO.IFileInfo>()).Name);
     }
 }
