@@ -140,12 +140,8 @@ namespace Quatezo.Net
 			CertificateReceivedEventRelay relay = settings.CertificateReceivedHandler;
 			if (relay != null && certificate != null)
 			{
-				X509Certificate2 certificate2 = certificate as X509Certificate2;
-				if (certificate2 == null)
-				{
-					certificate2 = new X509Certificate2(certificate);
-				}
-				CertificateReceivedEventArgs e = new CertificateReceivedEventArgs(certificate2, chain, sslPolicyErrors);
+				// A copy, because the TLS layer frees its certificate when the connection ends.
+				CertificateReceivedEventArgs e = new CertificateReceivedEventArgs(new X509Certificate2(certificate), chain, sslPolicyErrors);
 				relay.Raise(e);
 				accept = e.Accept;
 			}
