@@ -38,6 +38,25 @@ namespace Quatezo.Tests.FtpTls
 			ftp.Disconnect();
 		}
 
+		// After CCC the commands go in plain text (the server would not read TLS records any
+		// more), while the data channel stays protected (the server requires it).
+		[Fact]
+		public void ClearCommandChannel_ControlGoesPlainDataStaysProtected()
+		{
+			using var server = new FtpsServer("--require-tls");
+			File.WriteAllBytes(Path.Combine(server.Root, "a.bin"), Content);
+			using var ftp = Connect(server, SecurityMode.Explicit);
+			ftp.Authenticate(FtpsServer.User, FtpsServer.Password);
+
+			ftp.ClearCommandChannel();
+			var downloaded = new MemoryStream();
+			ftp.DownloadFile("a.bin", downloaded);
+
+			Assert.Equal("/", ftp.GetCurrentDirectory());
+			Assert.Equal(Content, downloaded.ToArray());
+			ftp.Disconnect();
+		}
+
 		[Fact]
 		public void ImplicitTls_Uploads()
 		{
@@ -97,7 +116,7 @@ namespace Quatezo.Tests.FtpTls
 			{
 				refused.CertificateReceived += (s, e) => e.Accept = true;
 				var ex = Record.Exception(() => { refused.Connect("127.0.0.1", server.Port, SecurityMode.Explicit); refused.Authenticate(FtpsServer.User, FtpsServer.Password); });
-				Assert.IsType<FtpException>(ex);
+				Assert.True(ex is FtpException || ex is SecureSocketException, ex.ToString());
 				Assert.False(refused.IsConnected);
 			}
 

@@ -342,6 +342,20 @@ namespace Quatezo.Net
 				}
 				stream.Detached = true;
 				sslStream.Dispose();
+				// Unread bytes, such as session tickets the server sent after the handshake,
+				// would make the close a reset, and the server could lose data still unread.
+				try
+				{
+					byte[] discard = new byte[4096];
+					while (socket.Available > 0)
+					{
+						socket.Receive(discard, 0, discard.Length, SocketFlags.None);
+					}
+				}
+				catch (Exception)
+				{
+					// The connection is closed anyway.
+				}
 			}
 			socket.Close();
 		}
