@@ -69,7 +69,7 @@ namespace Quatezo.Net
 				if(asyncResult != null || ftp != null)
 					throw new InvalidOperationException("Previous operation has not finished yet.");
 
-				if(method != RequestMethod.Upload)
+				if(method != RequestMethod.Download)
 					throw new ProtocolViolationException("Cannot send data with this verb-type.");
 			}
 
@@ -216,7 +216,7 @@ namespace Quatezo.Net
 			{
 				Ensure();
 
-				stream = ftp.GetUploadStream(requestUri.PathAndQuery);
+				stream = ftp.GetUploadStream(Uri.UnescapeDataString(requestUri.PathAndQuery));
 
 				requestStream = new FtpWebRequestStream(stream, ftp);
 			}
@@ -284,7 +284,7 @@ namespace Quatezo.Net
 			{
 				Ensure();
 
-				stream = ftp.GetDownloadStream(requestUri.PathAndQuery);
+				stream = ftp.GetDownloadStream(Uri.UnescapeDataString(requestUri.PathAndQuery));
 
 				// The response stream wraps the connection, so closing the response also ends the
 				// transfer.
@@ -315,14 +315,6 @@ namespace Quatezo.Net
 			}
 			
 			return response;
-		}
-
-		private class FtpWebRequestCreator : IWebRequestCreate
-		{
-			public WebRequest Create(Uri uri)
-			{
-				return new FtpWebRequest(uri);
-			}
 		}
 
 		/// <summary>
