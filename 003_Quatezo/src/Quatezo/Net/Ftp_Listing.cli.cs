@@ -266,7 +266,7 @@ namespace Quatezo.Net
 		private void OutputStream(string entryLine, FtpFileInfo ftpFileInfo)
 		{
 			// Counts every parsed entry offered, including ones later filtered or skipped.
-			// GetCollection stores this number as the collection Count.
+			// GetCollection stores this number as the collection UnfilteredCount.
 			count++;
 			
 			if(OutputStream(ref entryLine, ref ftpFileInfo))
@@ -362,7 +362,7 @@ namespace Quatezo.Net
 		/// </summary>
 		public FtpFileInfoCollection GetCollection()
 		{
-			// Count reflects every entry passed to OutputStream, which may exceed the number of
+			// UnfilteredCount reflects every entry passed to OutputStream, which may exceed the number of
 			// items added.
 			fileInfoCollection.UnfilteredCount = count;
 
