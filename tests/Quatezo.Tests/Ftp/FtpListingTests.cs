@@ -47,6 +47,9 @@ public class FtpListingTests(FtpServerFixture server)
 
         var txt = ftp.ListDirectory(new NameSearchCondition("*.txt"));
         Assert.Equal("a.txt", Assert.Single(txt.Cast<IFileInfo>()).Name);
+        // alwaysIncludeDirectories keeps directories that fail the condition.
+        var withDirs = ftp.ListDirectory(new NameSearchCondition("*.txt"), true);
+        Assert.Equal(new[] { "a.txt", "sub" }, withDirs.Cast<IFileInfo>().Select(f => f.Name).OrderBy(n => n));
     }
 
     [Fact]
