@@ -19,16 +19,11 @@ namespace Quatezo.Net
 	}
 
 	/// <summary>
-	/// A raw TLS message.
+	/// A raw TLS message. None are made on this platform (see SecureMessageTypes).
 	/// </summary>
 	public class SecureMessage
 	{
-		private readonly byte[] data;
-
-		public SecureMessage(byte[] data)
-		{
-			this.data = data;
-		}
+		private byte[] data;
 
 		public byte[] GetData()
 		{

@@ -182,18 +182,14 @@ namespace Quatezo.Net
 		private bool sessionResumed;
 
 		/// <summary>
-		/// Whether data connections resume the control connection's TLS session. The TLS layer of
-		/// the platform does not report resumption, so this is false unless set.
+		/// Whether data connections resume the control connection's TLS session. The platform's
+		/// TLS layer does not report resumption, so this stays false.
 		/// </summary>
 		public bool SessionResumed
 		{
 			get
 			{
 				return sessionResumed;
-			}
-			set
-			{
-				sessionResumed = value;
 			}
 		}
 	}
