@@ -140,12 +140,8 @@ namespace Quatezo.Net
 			CertificateReceivedEventRelay relay = settings.CertificateReceivedHandler;
 			if (relay != null && certificate != null)
 			{
-				X509Certificate2 certificate2 = certificate as X509Certificate2;
-				if (certificate2 == null)
-				{
-					certificate2 = new X509Certificate2(certificate);
-				}
-				CertificateReceivedEventArgs e = new CertificateReceivedEventArgs(certificate2, chain, sslPolicyErrors);
+				// A copy, because the TLS layer frees its certificate when the connection ends.
+				CertificateReceivedEventArgs e = new CertificateReceivedEventArgs(new X509Certificate2(certificate), chain, sslPolicyErrors);
 				relay.Raise(e);
 				accept = e.Accept;
 			}
@@ -346,6 +342,20 @@ namespace Quatezo.Net
 				}
 				stream.Detached = true;
 				sslStream.Dispose();
+				// Unread bytes, such as session tickets the server sent after the handshake,
+				// would make the close a reset, and the server could lose data still unread.
+				try
+				{
+					byte[] discard = new byte[4096];
+					while (socket.Available > 0)
+					{
+						socket.Receive(discard, 0, discard.Length, SocketFlags.None);
+					}
+				}
+				catch (Exception)
+				{
+					// The connection is closed anyway.
+				}
 			}
 			socket.Close();
 		}
