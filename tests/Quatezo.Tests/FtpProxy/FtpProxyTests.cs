@@ -27,9 +27,9 @@ namespace Quatezo.Tests.FtpProxy
 			int[] passive = FtpsServer.FreePorts(3);
 			using var server = new FtpsServer("--passive-ports", string.Join(",", passive));
 			File.WriteAllBytes(Path.Combine(server.Root, "a.bin"), Content);
-			using var proxy = ProxyServer.TinyProxy(passive.Append(server.Port).ToArray());
+			using var proxy = ProxyServer.TinyProxy("proxyuser proxypass", passive.Append(server.Port).ToArray());
 			using var ftp = new FtpClient { Timeout = 15000 };
-			ftp.Proxy = new Quatezo.Net.FtpProxy { ProxyType = FtpProxyType.HttpConnect, Server = "127.0.0.1", Port = proxy.Port };
+			ftp.Proxy = new Quatezo.Net.FtpProxy { ProxyType = FtpProxyType.HttpConnect, Server = "127.0.0.1", Port = proxy.Port, UserName = "proxyuser", Password = "proxypass" };
 
 			ftp.Connect("127.0.0.1", server.Port, SecurityMode.None);
 			ListAndDownload(ftp, server);
@@ -66,8 +66,8 @@ namespace Quatezo.Tests.FtpProxy
 				Assert.Equal(ProxySocketExceptionStatus.ConnectionFailed, Assert.IsType<ProxySocketException>(ex.InnerException).Status);
 			}
 
-			// tinyproxy allows CONNECT to another port only.
-			using var proxy = ProxyServer.TinyProxy(server.Port + 1);
+			// tinyproxy allows CONNECT to another port only; then it wants credentials.
+			using (var proxy = ProxyServer.TinyProxy(null, server.Port + 1))
 			using (var ftp = new FtpClient { Timeout = 15000 })
 			{
 				ftp.Proxy = new Quatezo.Net.FtpProxy { ProxyType = FtpProxyType.HttpConnect, Server = "127.0.0.1", Port = proxy.Port };
@@ -75,6 +75,13 @@ namespace Quatezo.Tests.FtpProxy
 				var inner = Assert.IsType<ProxySocketException>(ex.InnerException);
 				Assert.Equal(ProxySocketExceptionStatus.ProtocolError, inner.Status);
 				Assert.Contains("403", inner.Message);
+			}
+			using (var proxy = ProxyServer.TinyProxy("proxyuser proxypass", server.Port))
+			using (var ftp = new FtpClient { Timeout = 15000 })
+			{
+				ftp.Proxy = new Quatezo.Net.FtpProxy { ProxyType = FtpProxyType.HttpConnect, Server = "127.0.0.1", Port = proxy.Port };
+				var ex = Assert.Throws<FtpException>(() => ftp.Connect("127.0.0.1", server.Port, SecurityMode.None));
+				Assert.Contains("407", ex.InnerException.Message);
 			}
 		}
 	}

@@ -24,12 +24,14 @@ namespace Quatezo.Tests.FtpProxy
 		}
 
 		/// <summary>
-		/// tinyproxy that allows CONNECT to the given ports only.
+		/// tinyproxy that allows CONNECT to the given ports only, with "user password" for Basic
+		/// authentication if not null.
 		/// </summary>
-		public static ProxyServer TinyProxy(params int[] connectPorts)
+		public static ProxyServer TinyProxy(string basicAuth, params int[] connectPorts)
 		{
 			return new ProxyServer("/usr/bin/tinyproxy", (port, dir) =>
 				"Port " + port + "\nListen 127.0.0.1\nTimeout 60\nLogFile \"" + Path.Combine(dir, "proxy.log") + "\"\nLogLevel Connect\nMaxClients 20\nAllow 127.0.0.1\n"
+				+ (basicAuth != null ? "BasicAuth " + basicAuth + "\n" : "")
 				+ string.Concat(connectPorts.Select(p => "ConnectPort " + p + "\n")),
 				conf => new[] { "-d", "-c", conf });
 		}
