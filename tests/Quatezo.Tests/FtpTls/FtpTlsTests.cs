@@ -70,6 +70,24 @@ namespace Quatezo.Tests.FtpTls
 			ftp.Disconnect();
 		}
 
+		// Active mode: the server connects to our listening socket, then TLS starts on the
+		// accepted connection.
+		[Fact]
+		public void ActiveMode_ProtectedDataChannelOnAcceptedConnection()
+		{
+			using var server = new FtpsServer("--require-tls");
+			using var ftp = Connect(server, SecurityMode.Explicit);
+			ftp.Passive = false;
+			ftp.Authenticate(FtpsServer.User, FtpsServer.Password);
+
+			ftp.UploadFile(new MemoryStream(Content), "active.bin");
+			var downloaded = new MemoryStream();
+			ftp.DownloadFile("active.bin", downloaded);
+
+			Assert.Equal(Content, File.ReadAllBytes(Path.Combine(server.Root, "active.bin")));
+			Assert.Equal(Content, downloaded.ToArray());
+		}
+
 		[Fact]
 		public void ServerCertificate_RejectedEndsConnection_AcceptedLetsSessionGoOn()
 		{
