@@ -58,7 +58,7 @@ namespace Quatezo.Net
 
 		/// <summary>
 		/// Name the server certificate must be issued to; it is also sent as the server name
-		/// (SNI).
+		/// (SNI). When null or empty, the certificate's name is not checked.
 		/// </summary>
 		public string TargetHost
 		{

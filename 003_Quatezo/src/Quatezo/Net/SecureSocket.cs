@@ -136,6 +136,12 @@ namespace Quatezo.Net
 
 		private bool ValidateServerCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
 		{
+			// Without a target name (a data connection before the server name is known) there is
+			// no name to check the certificate against.
+			if (string.IsNullOrEmpty(settings.TargetHost))
+			{
+				sslPolicyErrors &= ~SslPolicyErrors.RemoteCertificateNameMismatch;
+			}
 			bool accept = sslPolicyErrors == SslPolicyErrors.None;
 			CertificateReceivedEventRelay relay = settings.CertificateReceivedHandler;
 			if (relay != null && certificate != null)
