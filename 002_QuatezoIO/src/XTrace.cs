@@ -13,14 +13,6 @@ namespace Quatezo.Diagnostics
 		private static readonly TraceSource source = new TraceSource("Quatezo", SourceLevels.Off);
 
 		/// <summary>
-		/// Gets the trace source that receives the messages (add listeners and set its switch to trace).
-		/// </summary>
-		public static TraceSource Source
-		{
-			get { return source; }
-		}
-
-		/// <summary>
 		/// Writes a message.
 		/// </summary>
 		public static void WriteLine(object context, object sender, TraceEventType eventType, int id, string message, string category)

@@ -16,7 +16,7 @@ public class SftpDirectoryTests(SshdFixture server)
         sftp.CommandResponse += (s, e) => log.Add(e.Command ?? e.Response);
 
         sftp.CreateDirectory(dir + "/made");
-        Assert.Equal(new[] { "SSH_FXP_MKDIR " + dir + "/made", "SSH_FX_OK" }, log);
+        Assert.Equal(new[] { "SSH_FXP_MKDIR " + dir + "/made" }, log);
         Assert.True(Directory.Exists(dir + "/made"));
         sftp.Rename(dir + "/old.txt", dir + "/made/new.txt");
         Assert.Equal("x", File.ReadAllText(dir + "/made/new.txt"));
@@ -28,6 +28,7 @@ public class SftpDirectoryTests(SshdFixture server)
 
         var missing = Assert.Throws<FileOperationException>(() => sftp.DeleteFile(dir + "/nothing"));
         Assert.Equal(FileOperationExceptionStatus.FileOrDirectoryNotFound, missing.Status);
+        Assert.Equal(missing.Message, log[^1]);
     }
 
     [Fact]

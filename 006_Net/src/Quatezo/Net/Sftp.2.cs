@@ -109,7 +109,7 @@ namespace Quatezo.Net
 		}
 
 		/// <summary>
-		/// Occurs when an SFTP request is sent and when its outcome arrives.
+		/// Occurs when an SFTP request is sent, and when the server refuses it (with its error).
 		/// </summary>
 		public event CommandResponseEventHandler CommandResponse
 		{
@@ -182,7 +182,6 @@ namespace Quatezo.Net
 				transport.Probe();
 				_sshTransport = transport;
 				_remoteProtocolVersion = transport.ServerIdentification;
-				_remoteServerOs = _remoteProtocolVersion.IndexOf("Windows", StringComparison.OrdinalIgnoreCase) >= 0 ? RemoteServerOs.Windows : RemoteServerOs.Unix;
 				_funcParams1 = new object[] { serverName, port };
 				_connectionEstablished = true;
 				_isClosed = false;

@@ -463,7 +463,7 @@ namespace Quatezo.Net
 		public bool Matches(string pattern)
 		{
 			// This overload always ignores case.
-			return StringHelper.IsMatch(pattern, this.Name, true);
+			return FileSystem.IsWildcardMatch(pattern, this.Name, true);
 		}
 
 		/// <summary>
@@ -471,7 +471,7 @@ namespace Quatezo.Net
 		/// </summary>
 		public bool Matches(string pattern, bool ignoreCase)
 		{
-			return StringHelper.IsMatch(pattern, this.Name, ignoreCase);
+			return FileSystem.IsWildcardMatch(pattern, this.Name, ignoreCase);
 		}
 
 		/// <summary>

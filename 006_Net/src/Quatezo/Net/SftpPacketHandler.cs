@@ -9,8 +9,9 @@ using RenciAttributes = Renci.SshNet.Sftp.SftpFileAttributes;
 namespace Quatezo.Net
 {
     /// <summary>
-    /// The SFTP requests Sftp sends over the session. Each request and its outcome is reported
-    /// to the log callback (command, then response). Attributes cross to and from the wire form
+    /// The SFTP requests Sftp sends over the session. Each request is reported to the log
+    /// callback as a command, and a failure as a response with the server's error. The client
+    /// does not pass on the replies themselves, so a success reports no response. Attributes cross to and from the wire form
     /// of SFTP version 3 through SshDataWriter and SftpPayload.
     /// </summary>
     internal class SftpPacketHandler
@@ -36,20 +37,13 @@ namespace Quatezo.Net
             }
         }
 
-        internal int ProtocolVersion
-        {
-            get { return Client.ProtocolVersion; }
-        }
-
         private T Run<T>(string command, Func<SftpClient, T> request)
         {
             SftpClient client = Client;
             _log(command, null);
             try
             {
-                T result = request(client);
-                _log(null, "SSH_FX_OK");
-                return result;
+                return request(client);
             }
             catch (Exception x)
             {

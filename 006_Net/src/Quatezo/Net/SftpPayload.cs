@@ -13,15 +13,9 @@ namespace Quatezo.Net
         private int _position;
 
         internal SftpPayload(byte[] buffer)
-            : this(buffer, 0, buffer.Length)
-        {
-        }
-
-        internal SftpPayload(byte[] buffer, int offset, int count)
         {
             _buffer = buffer;
-            _position = offset;
-            _end = offset + count;
+            _end = buffer.Length;
         }
 
         /// <summary>

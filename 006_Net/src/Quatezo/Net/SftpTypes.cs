@@ -86,13 +86,11 @@ namespace Quatezo.Net
     }
 
     /// <summary>
-    /// Operating system of the server, taken from its identification string.
+    /// Operating system of the server.
     /// </summary>
     internal enum RemoteServerOs
     {
-        Unknown,
-        Unix,
-        Windows
+        Unknown
     }
 
     /// <summary>

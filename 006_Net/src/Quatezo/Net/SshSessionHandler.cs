@@ -49,11 +49,6 @@ namespace Quatezo.Net
             _client = client;
         }
 
-        internal string ServerVersion
-        {
-            get { return _client == null ? null : _client.ConnectionInfo.ServerVersion; }
-        }
-
         internal void Close()
         {
             SftpClient client = _client;

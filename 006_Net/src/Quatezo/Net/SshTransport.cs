@@ -24,16 +24,6 @@ namespace Quatezo.Net
             _timeout = timeout;
         }
 
-        internal string ServerName
-        {
-            get { return _serverName; }
-        }
-
-        internal int Port
-        {
-            get { return _port; }
-        }
-
         /// <summary>
         /// The identification line the server sent, for example SSH-2.0-OpenSSH_9.2p1.
         /// </summary>
