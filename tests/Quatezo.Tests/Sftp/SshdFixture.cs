@@ -18,11 +18,14 @@ public sealed class SshdFixture : IDisposable
 
     private readonly Process _sshd;
     private readonly System.Text.StringBuilder _log = new();
+    private readonly List<string> _remoteDirs = new();
 
     public string Dir { get; } = Directory.CreateTempSubdirectory("quatezo-sshd-").FullName;
     public int Port { get; }
     public string Home => "/home/" + User;
     public string ClientKey => Path.Combine(Dir, "client_ed25519");
+    // Each fixture has its own key file, so runs side by side do not replace each other's key.
+    private string AuthorizedKeys => Home + "/.ssh/authorized_keys-" + Path.GetFileName(Dir);
 
     public SshdFixture()
     {
@@ -33,7 +36,7 @@ public sealed class SshdFixture : IDisposable
         Run("ssh-keygen", "-q -t ed25519 -N \"\" -f " + Path.Combine(Dir, "host_ed25519"));
         Run("ssh-keygen", "-q -t ed25519 -N \"\" -f " + ClientKey);
         Run("install", "-d -m 700 -o " + User + " -g " + User + " " + Home + "/.ssh");
-        Run("install", "-m 600 -o " + User + " -g " + User + " " + ClientKey + ".pub " + Home + "/.ssh/authorized_keys");
+        Run("install", "-m 600 -o " + User + " -g " + User + " " + ClientKey + ".pub " + AuthorizedKeys);
         File.WriteAllText(Path.Combine(Dir, "banner"), BannerText + "\n");
 
         var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -49,6 +52,7 @@ public sealed class SshdFixture : IDisposable
             "PidFile " + Path.Combine(Dir, "sshd.pid"),
             "UsePAM no",
             "PasswordAuthentication yes",
+            "AuthorizedKeysFile " + AuthorizedKeys,
             "AllowUsers " + User,
             "Banner " + Path.Combine(Dir, "banner"),
             "Subsystem sftp internal-sftp", ""));
@@ -91,9 +95,10 @@ public sealed class SshdFixture : IDisposable
     /// <summary>A fresh directory in the test user's home; its path is the same on the server and here.</summary>
     public string NewRemoteDir()
     {
-        string dir = Path.Combine(Home, "t-" + Guid.NewGuid().ToString("N")[..8]);
+        string dir = Path.Combine(Home, "d-" + Guid.NewGuid().ToString("N")[..8]);
         Directory.CreateDirectory(dir);
         Chown(dir);
+        lock (_remoteDirs) _remoteDirs.Add(dir);
         return dir;
     }
 
@@ -123,7 +128,8 @@ public sealed class SshdFixture : IDisposable
     {
         try { _sshd.Kill(); _sshd.WaitForExit(5000); } catch (InvalidOperationException) { }
         try { Directory.Delete(Dir, true); } catch (IOException) { }
-        foreach (string d in Directory.GetDirectories(Home, "t-*"))
+        File.Delete(AuthorizedKeys);
+        foreach (string d in _remoteDirs)
             try { Directory.Delete(d, true); } catch (IOException) { }
     }
 }
