@@ -1,12 +1,10 @@
 /// <summary>
-/// How UploadFileInternal writes the remote file: from the start (replacing it), appended to its
-/// end, or resumed after the bytes the remote file already has.
+/// How UploadFileInternal writes the remote file: at the given offset (from the start it replaces
+/// it), or resumed after the bytes the remote file already has.
 /// </summary>
 internal enum UploadMode
 {
     Upload,
-
-    Append,
 
     Resume
 }

@@ -35,7 +35,6 @@ namespace Quatezo.Net
 		public Sftp()
 		{
 			_state = RemoteFileSystemState.Disconnected;
-			_transferMode = SftpTransferMode.Binary;
 			_sshSessionHandler = new SshSessionHandler();
 			_sftpPacketHandler = new SftpPacketHandler(_sshSessionHandler, OnCommandResponse);
 			_authenticationHandler = new AuthenticationHandler();
@@ -1039,8 +1038,8 @@ namespace Quatezo.Net
 		/// <summary>
 		/// Copies length bytes (all when negative) of sourceStream, from its current position,
 		/// into the remote file. Upload writes at remoteOffset (0 creates or replaces the file),
-		/// Append writes at the end, Resume skips as many source bytes as the remote file has and
-		/// appends the rest. sourceOffset is the position reported in progress events.
+		/// Resume skips as many source bytes as the remote file has and appends the rest.
+		/// sourceOffset is the position reported in progress events.
 		/// </summary>
 		internal long UploadFileInternal(UploadMode mode, object userState, string remotePath, FileSystem sourceFileSystem, string sourcePath, Stream sourceStream, long remoteOffset, long sourceOffset, long length, bool raiseStreamEvents)
 		{
@@ -1049,12 +1048,7 @@ namespace Quatezo.Net
 			try
 			{
 				FileMode remoteMode = remoteOffset > 0 ? FileMode.OpenOrCreate : FileMode.Create;
-				if (mode == UploadMode.Append)
-				{
-					remoteMode = FileMode.Append;
-					remoteOffset = 0;
-				}
-				else if (mode == UploadMode.Resume)
+				if (mode == UploadMode.Resume)
 				{
 					SftpFileAttributes existing = _sftpPacketHandler.Stat(remotePath);
 					long skip = existing == null ? 0 : existing.Size;
