@@ -656,15 +656,15 @@ namespace Quatezo.Net
 		public override bool DirectoryExists(string directoryPath)
 		{
 			FileSystemPath.ValidateRemotePath(directoryPath, "directoryPath");
-			SftpFileAttributes attributes = Stat(directoryPath);
-			return attributes != null && (attributes.Permissions & 0xF000u) == 0x4000u;
+			IFileInfo info = GetFileInfo(directoryPath);
+			return info != null && info.IsDirectory;
 		}
 
 		public override bool FileExists(string filePath)
 		{
 			FileSystemPath.ValidateRemotePath(filePath, "filePath");
-			SftpFileAttributes attributes = Stat(filePath);
-			return attributes != null && (attributes.Permissions & 0xF000u) == 0x8000u;
+			IFileInfo info = GetFileInfo(filePath);
+			return info != null && info.IsFile;
 		}
 
 		/// <summary>
