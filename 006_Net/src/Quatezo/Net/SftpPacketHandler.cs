@@ -11,8 +11,8 @@ namespace Quatezo.Net
     /// <summary>
     /// The SFTP requests Sftp sends over the session. Each request is reported to the log
     /// callback as a command, and a failure as a response with the server's error. The client
-    /// does not pass on the replies themselves, so a success reports no response. Attributes cross to and from the wire form
-    /// of SFTP version 3 through SshDataWriter and SftpPayload.
+    /// does not pass on the replies themselves, so a success reports no response. Attributes
+    /// cross to and from the wire form of SFTP version 3 through SshDataWriter and SftpPayload.
     /// </summary>
     internal class SftpPacketHandler
     {
