@@ -35,7 +35,6 @@ namespace Quatezo.Net
 		public Sftp()
 		{
 			_state = RemoteFileSystemState.Disconnected;
-			_transferMode = SftpTransferMode.Binary;
 			_sshSessionHandler = new SshSessionHandler();
 			_sftpPacketHandler = new SftpPacketHandler(_sshSessionHandler, OnCommandResponse);
 			_authenticationHandler = new AuthenticationHandler();
@@ -109,7 +108,7 @@ namespace Quatezo.Net
 		}
 
 		/// <summary>
-		/// Occurs when an SFTP request is sent and when its outcome arrives.
+		/// Occurs when an SFTP request is sent, and when the server refuses it (with its error).
 		/// </summary>
 		public event CommandResponseEventHandler CommandResponse
 		{
@@ -182,7 +181,6 @@ namespace Quatezo.Net
 				transport.Probe();
 				_sshTransport = transport;
 				_remoteProtocolVersion = transport.ServerIdentification;
-				_remoteServerOs = _remoteProtocolVersion.IndexOf("Windows", StringComparison.OrdinalIgnoreCase) >= 0 ? RemoteServerOs.Windows : RemoteServerOs.Unix;
 				_funcParams1 = new object[] { serverName, port };
 				_connectionEstablished = true;
 				_isClosed = false;
@@ -658,15 +656,15 @@ namespace Quatezo.Net
 		public override bool DirectoryExists(string directoryPath)
 		{
 			FileSystemPath.ValidateRemotePath(directoryPath, "directoryPath");
-			SftpFileAttributes attributes = Stat(directoryPath);
-			return attributes != null && (attributes.Permissions & 0xF000u) == 0x4000u;
+			IFileInfo info = GetFileInfo(directoryPath);
+			return info != null && info.IsDirectory;
 		}
 
 		public override bool FileExists(string filePath)
 		{
 			FileSystemPath.ValidateRemotePath(filePath, "filePath");
-			SftpFileAttributes attributes = Stat(filePath);
-			return attributes != null && (attributes.Permissions & 0xF000u) == 0x8000u;
+			IFileInfo info = GetFileInfo(filePath);
+			return info != null && info.IsFile;
 		}
 
 		/// <summary>
@@ -1040,8 +1038,8 @@ namespace Quatezo.Net
 		/// <summary>
 		/// Copies length bytes (all when negative) of sourceStream, from its current position,
 		/// into the remote file. Upload writes at remoteOffset (0 creates or replaces the file),
-		/// Append writes at the end, Resume skips as many source bytes as the remote file has and
-		/// appends the rest. sourceOffset is the position reported in progress events.
+		/// Resume skips as many source bytes as the remote file has and appends the rest.
+		/// sourceOffset is the position reported in progress events.
 		/// </summary>
 		internal long UploadFileInternal(UploadMode mode, object userState, string remotePath, FileSystem sourceFileSystem, string sourcePath, Stream sourceStream, long remoteOffset, long sourceOffset, long length, bool raiseStreamEvents)
 		{
@@ -1050,12 +1048,7 @@ namespace Quatezo.Net
 			try
 			{
 				FileMode remoteMode = remoteOffset > 0 ? FileMode.OpenOrCreate : FileMode.Create;
-				if (mode == UploadMode.Append)
-				{
-					remoteMode = FileMode.Append;
-					remoteOffset = 0;
-				}
-				else if (mode == UploadMode.Resume)
+				if (mode == UploadMode.Resume)
 				{
 					SftpFileAttributes existing = _sftpPacketHandler.Stat(remotePath);
 					long skip = existing == null ? 0 : existing.Size;
