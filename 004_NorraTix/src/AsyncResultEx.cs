@@ -29,12 +29,6 @@ namespace NorraTix
             _args = args;
         }
 
-        /// <summary>Gets the method this operation runs.</summary>
-        public MethodInfo Method
-        {
-            get { return _method; }
-        }
-
         /// <summary>Gets the worker thread, set before the thread starts.</summary>
         internal Thread AsyncThread
         {

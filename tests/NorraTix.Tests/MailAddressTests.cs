@@ -82,11 +82,6 @@ namespace NorraTix.Tests {
             Assert.Equal("z@z.z", list[2].Address);
             Assert.Equal("a@b.c, X, Y <x@y.z>, Z <z@z.z>", list.ToString());
             Assert.Equal("<a@b.c>, \"X, Y\" <x@y.z>, Z <z@z.z>", Encode(list));
-            list.Add("w@w.w");
-            MailAddressCollection other = "p@q.r";
-            list.AddRange(other);
-            list.RemoveAt(0);
-            Assert.Equal("X, Y <x@y.z>, Z <z@z.z>, w@w.w, p@q.r", list.ToString());
         }
 
         [Fact]

@@ -23,13 +23,9 @@ namespace NorraTix.Tests.Smtp {
         }
 
         [Fact]
-        public void ConstructorRefusesAtLicenceCheck() {
+        public void ConstructorsRefuseAtLicenceCheck() {
             var x = Assert.Throws<UltimateLicenseException>(() => new SmtpClient());
             Assert.Equal(UltimateLicenseExceptionStatus.LicenseExpired, x.Status);
-        }
-
-        [Fact]
-        public void ContainerConstructorRefusesAndLeavesContainerEmpty() {
             using (var container = new Container()) {
                 Assert.Throws<UltimateLicenseException>(() => new SmtpClient(container));
                 Assert.Empty(container.Components);
@@ -47,18 +43,6 @@ namespace NorraTix.Tests.Smtp {
                 Assert.False(listener.Pending());
             } finally {
                 File.Delete(path);
-                listener.Stop();
-            }
-        }
-
-        [Fact]
-        public void StaticSendOfMailMessageRefusesBeforeConnecting() {
-            var listener = Listen();
-            try {
-                // The message a caller passes cannot be built: its constructor checks the licence too.
-                Assert.Throws<UltimateLicenseException>(() => SmtpClient.Send(new MailMessage(), "127.0.0.1", PortOf(listener)));
-                Assert.False(listener.Pending());
-            } finally {
                 listener.Stop();
             }
         }

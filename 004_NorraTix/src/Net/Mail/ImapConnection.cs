@@ -65,7 +65,8 @@ namespace NorraTix.Net.Mail {
 	/// was never assigned reads as Empty rather than as either identifier.
 	/// </summary>
 	internal enum ImapIdentificationMethod {
-		None,
+		Empty,
+		None = Empty,
 		SequenceNumber,
 		MessageId
 	}

@@ -45,13 +45,6 @@ namespace NorraTix.Net.Mail {
         }
 
         /// <summary>
-        /// Gets the time in the local time zone of this machine.
-        /// </summary>
-        public DateTime LocalTime {
-            get { return _universalTime.ToLocalTime(); }
-        }
-
-        /// <summary>
         /// Gets the offset from UTC the date was written with.
         /// </summary>
         public TimeSpan TimeZone {

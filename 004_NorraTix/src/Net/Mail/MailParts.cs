@@ -29,41 +29,6 @@ namespace NorraTix.Net.Mail {
         }
 
         /// <summary>
-        /// Creates an attachment from a file; it is sent base64 encoded as application/octet-stream.
-        /// </summary>
-        public Attachment(string fileName)
-            : this(File.ReadAllBytes(fileName), Path.GetFileName(fileName)) {
-        }
-
-        /// <summary>
-        /// Creates an attachment from the rest of a stream, under the given file name.
-        /// </summary>
-        public Attachment(Stream content, string fileName)
-            : this(ReadAll(content), fileName) {
-        }
-
-        private Attachment(byte[] content, string fileName) {
-            if (fileName == null) {
-                throw new ArgumentNullException("fileName");
-            }
-            ContentType type = new ContentType(ApplicationTypeNames.Octet);
-            type.IntParameters["name"] = fileName;
-            _entity = new MimeEntity();
-            _entity.SetContent(content, type, TransferEncoding.Base64);
-            _entity.Headers.Add(new MailHeader("Content-Disposition", "attachment"));
-            _entity.ContentDisposition.IntParameters["filename"] = fileName;
-        }
-
-        private static byte[] ReadAll(Stream content) {
-            if (content == null) {
-                throw new ArgumentNullException("content");
-            }
-            MemoryStream ms = new MemoryStream();
-            content.CopyTo(ms);
-            return ms.ToArray();
-        }
-
-        /// <summary>
         /// Gets the file name, from Content-Disposition or else from the Content-Type name.
         /// </summary>
         public string FileName {
@@ -87,11 +52,6 @@ namespace NorraTix.Net.Mail {
 
         internal MimeEntity Entity {
             get { return _entity; }
-        }
-
-        internal AttachmentCollection Owner {
-            get { return _owner; }
-            set { _owner = value; }
         }
 
         internal MimeEntity GetMimeEntityClone() {
@@ -135,7 +95,6 @@ namespace NorraTix.Net.Mail {
                 throw new ArgumentNullException("attachment");
             }
             MailPartList.CheckWritable(_readOnly);
-            attachment.Owner = this;
             return _items.Add(attachment);
         }
 
@@ -250,16 +209,6 @@ namespace NorraTix.Net.Mail {
 
         public ContentType ContentType {
             get { return _entity.ContentType; }
-        }
-
-        /// <summary>
-        /// Gets the Content-ID the HTML body refers to with "cid:", or null.
-        /// </summary>
-        public string ContentId {
-            get {
-                string id = _entity.Headers.GetRaw("Content-ID");
-                return id == null ? null : id.Trim().TrimStart('<').TrimEnd('>');
-            }
         }
 
         internal MimeEntity Entity {

@@ -581,16 +581,6 @@ namespace NorraTix.Net.Mime {
         #region Content
 
         /// <summary>
-        /// Returns a read-only stream over the decoded body; close it when done.
-        /// </summary>
-        internal Stream GetContentStream() {
-            if (_body == null) {
-                _body = new BodyStream(ContentBytes);
-            }
-            return _body.ToStream(false);
-        }
-
-        /// <summary>
         /// Makes this a leaf entity holding the given bytes, labelled with the media type.
         /// </summary>
         internal void SetContent(byte[] content, ContentType type, TransferEncoding encoding) {

@@ -104,16 +104,6 @@ namespace NorraTix.Security.Certificates {
             get { return new CertificateValidationSettings(); }
         }
 
-        public X509RevocationMode RevocationMode {
-            get { return _revocationMode; }
-            set { _revocationMode = value; }
-        }
-
-        public X509VerificationFlags VerificationFlags {
-            get { return _flags; }
-            set { _flags = value; }
-        }
-
         /// <summary>
         /// Builds the chain of a certificate and returns its status flags.
         /// </summary>
