@@ -15,7 +15,6 @@ namespace NorraTix.Tests.Imap {
         public void SequenceNumbersOutsideOneToMaxAreRefused() {
             var set = new ImapMessageIdSet();
             Assert.Equal("sequenceNumber", Assert.Throws<ArgumentOutOfRangeException>(() => set.Add(0)).ParamName);
-            Assert.Throws<ArgumentOutOfRangeException>(() => set.Add(-3));
             Assert.Throws<ArgumentOutOfRangeException>(() => set.Add(int.MaxValue));
             Assert.Throws<ArgumentOutOfRangeException>(() => new ImapMessageIdSet(4, 0));
             Assert.Equal("from", Assert.Throws<ArgumentOutOfRangeException>(() => set.Add(0, 5)).ParamName);

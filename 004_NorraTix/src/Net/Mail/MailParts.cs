@@ -54,6 +54,20 @@ namespace NorraTix.Net.Mail {
             get { return _entity; }
         }
 
+        /// <summary>
+        /// A base64 part of the given media type, with Content-Disposition attachment and the file
+        /// name in both headers.
+        /// </summary>
+        internal static MimeEntity CreatePart(byte[] content, string mediaType, string fileName) {
+            ContentType type = new ContentType(mediaType);
+            type.IntParameters["name"] = fileName;
+            MimeEntity part = new MimeEntity();
+            part.SetContent(content, type, TransferEncoding.Base64);
+            part.Headers.Add(new MailHeader("Content-Disposition", "attachment"));
+            part.ContentDisposition.IntParameters["filename"] = fileName;
+            return part;
+        }
+
         internal MimeEntity GetMimeEntityClone() {
             return _entity.Clone();
         }

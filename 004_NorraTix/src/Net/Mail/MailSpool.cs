@@ -11,11 +11,6 @@ namespace NorraTix.Net.Mail
     {
         public static void Send(MailServerType server, MailMessage message)
         {
-            if (message == null)
-            {
-                throw new ArgumentNullException("message");
-            }
-
             string pickup = GetPickupDirectory(server);
             if (pickup == null)
             {

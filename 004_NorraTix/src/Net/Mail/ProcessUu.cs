@@ -43,14 +43,7 @@ namespace NorraTix.Net.Mail {
                 for (int j = i + 1; j < close; j++) {
                     DecodeLine(lines[j], data);
                 }
-                string name = m.Groups[1].Value.Trim();
-                ContentType type = new ContentType(ApplicationTypeNames.Octet);
-                type.IntParameters["name"] = name;
-                MimeEntity part = new MimeEntity();
-                part.SetContent(data.ToArray(), type, TransferEncoding.Base64);
-                part.Headers.Add(new MailHeader("Content-Disposition", "attachment"));
-                part.ContentDisposition.IntParameters["filename"] = name;
-                found.Add(part);
+                found.Add(Attachment.CreatePart(data.ToArray(), ApplicationTypeNames.Octet, m.Groups[1].Value.Trim()));
                 i = close;
             }
             if (found.Count > 0) {

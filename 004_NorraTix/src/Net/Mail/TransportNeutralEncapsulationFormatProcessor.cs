@@ -47,13 +47,7 @@ namespace NorraTix.Net.Mail {
 
         private static MimeEntity CreatePart(TnefReader.TnefAttachment file) {
             string title = string.IsNullOrEmpty(file.FileName) ? "attachment.dat" : file.FileName;
-            ContentType type = new ContentType(string.IsNullOrEmpty(file.MediaType) ? ApplicationTypeNames.Octet : file.MediaType);
-            type.IntParameters["name"] = title;
-            MimeEntity part = new MimeEntity();
-            part.SetContent(file.Data, type, TransferEncoding.Base64);
-            part.Headers.Add(new MailHeader("Content-Disposition", "attachment"));
-            part.ContentDisposition.IntParameters["filename"] = title;
-            return part;
+            return Attachment.CreatePart(file.Data, string.IsNullOrEmpty(file.MediaType) ? ApplicationTypeNames.Octet : file.MediaType, title);
         }
     }
 }
