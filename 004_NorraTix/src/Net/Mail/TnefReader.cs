@@ -5,8 +5,8 @@ using System.Text;
 
 namespace NorraTix.Net.Mail {
 	/// <summary>
-	/// Reads a TNEF stream (winmail.dat, application/ms-tnef, MS-OXTNEF): the message's subject and
-	/// bodies and its attachments with their names, media types and data.
+	/// Reads a TNEF stream (winmail.dat, application/ms-tnef, MS-OXTNEF): the message's bodies and
+	/// its attachments with their names, media types and data.
 	/// </summary>
 	internal class TnefReader {
 		internal class TnefAttachment {
@@ -19,7 +19,6 @@ namespace NorraTix.Net.Mail {
 		private const int LevelMessage = 1;
 		private const int LevelAttachment = 2;
 
-		private const uint AttSubject = 0x00018004;
 		private const uint AttBody = 0x0002800C;
 		private const uint AttMsgProps = 0x00069003;
 		private const uint AttOemCodepage = 0x00069007;
@@ -28,7 +27,6 @@ namespace NorraTix.Net.Mail {
 		private const uint AttAttachData = 0x0006800F;
 		private const uint AttAttachment = 0x00069005;
 
-		private const int PrSubject = 0x0037;
 		private const int PrBody = 0x1000;
 		private const int PrBodyHtml = 0x1013;
 		private const int PrAttachDataBin = 0x3701;
@@ -38,7 +36,6 @@ namespace NorraTix.Net.Mail {
 
 		private readonly List<TnefAttachment> _attachments = new List<TnefAttachment>();
 		private Encoding _encoding = Encoding.GetEncoding(1252);
-		private string _subject;
 		private string _body;
 		private string _bodyHtml;
 
@@ -71,9 +68,6 @@ namespace NorraTix.Net.Mail {
 					case AttOemCodepage:
 						_encoding = Encoding.GetEncoding(BitConverter.ToInt32(value, 0));
 						break;
-					case AttSubject:
-						_subject = ToText(value);
-						break;
 					case AttBody:
 						_body = ToText(value);
 						break;
@@ -103,7 +97,6 @@ namespace NorraTix.Net.Mail {
 			}
 		}
 
-		public string Subject { get { return _subject; } }
 		public string Body { get { return _body; } }
 		public string BodyHtml { get { return _bodyHtml; } }
 		public IList<TnefAttachment> Attachments { get { return _attachments; } }
@@ -117,7 +110,7 @@ namespace NorraTix.Net.Mail {
 
 		/// <summary>
 		/// Reads a MAPI property list (MS-OXTNEF 2.1.3.5) and keeps the properties that carry the
-		/// subject, bodies, file names, media types and data.
+		/// bodies, file names, media types and data.
 		/// </summary>
 		private void ReadProperties(byte[] data, TnefAttachment attachment) {
 			BinaryReader reader = new BinaryReader(new MemoryStream(data, false));
@@ -154,9 +147,7 @@ namespace NorraTix.Net.Mail {
 					else if (type == 0x001E)
 						text = ToText(value);
 					if (attachment == null) {
-						if (id == PrSubject && text != null)
-							_subject = text;
-						else if (id == PrBody && text != null)
+						if (id == PrBody && text != null)
 							_body = text;
 						else if (id == PrBodyHtml)
 							_bodyHtml = text ?? ToText(value);
