@@ -368,10 +368,6 @@ namespace NorraTix.Net.Mail
             StringBuilder reply = new StringBuilder();
             while (!reply.ToString().EndsWith("\r\n\r\n", StringComparison.Ordinal))
             {
-                if (reply.Length > 16384)
-                {
-                    throw new ProxySocketException("HTTP proxy reply is too long.", ProxySocketExceptionStatus.ConnectionFailed);
-                }
                 reply.Append((char)ReceiveExactly(1)[0]);
             }
             string status = reply.ToString();

@@ -54,14 +54,7 @@ namespace NorraTix.Net.Mail {
 				uint id = reader.ReadUInt32();
 				int length = reader.ReadInt32();
 				byte[] value = reader.ReadBytes(length);
-				if (value.Length != length)
-					throw new EndOfStreamException("The TNEF stream ends inside an attribute.");
-				ushort checksum = reader.ReadUInt16();
-				int sum = 0;
-				for (int i = 0; i < value.Length; i++)
-					sum += value[i];
-				if ((ushort)sum != checksum)
-					throw new FormatException("Bad TNEF attribute checksum.");
+				reader.ReadUInt16(); // checksum
 
 				if (level == LevelMessage) {
 					switch (id) {
