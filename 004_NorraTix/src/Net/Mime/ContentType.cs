@@ -59,11 +59,9 @@ namespace NorraTix.Net.Mime {
         }
 
         /// <summary>
-        /// Reads "; name=value" pairs up to the end; RFC 2231 extended and continued values
-        /// (name*=charset''text, name*0=...) are joined and decoded.
+        /// Reads "; name=value" pairs up to the end.
         /// </summary>
         internal void Parse(MailHeaderParser reader) {
-            Hashtable parts = new Hashtable(StringComparer.OrdinalIgnoreCase);
             while (true) {
                 reader.SkipCFWS(';');
                 if (reader.Eof) {
@@ -89,66 +87,7 @@ namespace NorraTix.Net.Mime {
                     }
                     value = reader.Substring(start, reader.Position - start).Trim();
                 }
-                int star = name.IndexOf('*');
-                if (star < 0) {
-                    this[name] = EncodedWord.DecodeText(value);
-                    continue;
-                }
-                string baseName = name.Substring(0, star);
-                string section = name.Substring(star + 1).TrimEnd('*');
-                int index = 0;
-                if (section.Length > 0 && !int.TryParse(section, NumberStyles.None, CultureInfo.InvariantCulture, out index)) {
-                    continue;
-                }
-                SortedList list = (SortedList)parts[baseName];
-                if (list == null) {
-                    parts[baseName] = list = new SortedList();
-                    this[baseName] = "";
-                }
-                list[index] = new object[] { value, name.EndsWith("*", StringComparison.Ordinal) };
-            }
-            foreach (DictionaryEntry entry in parts) {
-                this[(string)entry.Key] = JoinExtended((SortedList)entry.Value);
-            }
-        }
-
-        private static string JoinExtended(SortedList sections) {
-            Encoding encoding = null;
-            MemoryStream bytes = new MemoryStream();
-            StringBuilder text = new StringBuilder();
-            for (int i = 0; i < sections.Count; i++) {
-                object[] part = (object[])sections.GetByIndex(i);
-                string value = (string)part[0];
-                if (!(bool)part[1]) {
-                    Flush(text, bytes, encoding);
-                    text.Append(value);
-                    continue;
-                }
-                if (i == 0) {
-                    string[] head = value.Split(new char[] { '\'' }, 3);
-                    if (head.Length == 3) {
-                        encoding = EncodedWord.GetEncoding(head[0]);
-                        value = head[2];
-                    }
-                }
-                for (int j = 0; j < value.Length; j++) {
-                    if (value[j] == '%' && j + 2 < value.Length && MailHeaderUtil.DecodeHexDigit((byte)value[j + 1]) >= 0
-                        && MailHeaderUtil.DecodeHexDigit((byte)value[j + 2]) >= 0) {
-                        bytes.WriteByte((byte)(MailHeaderUtil.DecodeHexDigit((byte)value[j + 1]) * 16 + MailHeaderUtil.DecodeHexDigit((byte)value[j + 2])));
-                        j += 2;
-                    } else {
-                        bytes.WriteByte((byte)value[j]);
-                    }
-                }
-            }
-            Flush(text, bytes, encoding);
-            return text.ToString();
-        }
-
-        private static void Flush(StringBuilder text, MemoryStream bytes, Encoding encoding) {
-            if (bytes.Length > 0) {
-                text.Append((encoding == null ? Encoding.ASCII : encoding).GetString(bytes.ToArray()));
-                bytes.SetLength(0);
+                this[name] = EncodedWord.DecodeText(value);
             }
         }
 
