@@ -50,19 +50,13 @@ namespace NorraTix.Net.Mime {
             MailHeaderValueParser mailbox = new MailHeaderValueParser(MailAddressCollection.ParseMailbox);
             MailHeaderValueParser address = new MailHeaderValueParser(MailAddressCollection.ParseAddress);
             table["From"] = mailbox;
-            table["Resent-From"] = mailbox;
-            foreach (string name in new string[] { "To", "Cc", "Bcc", "Reply-To", "Resent-To", "Resent-Cc", "Resent-Bcc", "Resent-Reply-To", "Disposition-Notification-To" }) {
+            foreach (string name in new string[] { "To", "Cc", "Bcc", "Reply-To" }) {
                 table[name] = address;
             }
             table["Sender"] = new MailHeaderValueParser(MailAddress.Parse);
-            table["Resent-Sender"] = table["Sender"];
             table["Message-ID"] = new MailHeaderValueParser(MessageIdentifier.Parse);
-            table["Resent-Message-ID"] = table["Message-ID"];
-            table["Content-ID"] = table["Message-ID"];
             table["In-Reply-To"] = new MailHeaderValueParser(MessageIdentifierCollection.Parse);
-            table["References"] = table["In-Reply-To"];
             table["Date"] = new MailHeaderValueParser(MailDateTime.Parse);
-            table["Resent-Date"] = table["Date"];
             table["Content-Type"] = new MailHeaderValueParser(ContentType.Parse);
             table["Content-Disposition"] = new MailHeaderValueParser(ContentDisposition.Parse);
             return table;
