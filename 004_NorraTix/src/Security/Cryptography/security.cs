@@ -103,8 +103,8 @@ namespace NorraTix.Security.Cryptography {
 		}
 
 		/// <summary>
-		/// Frees the context; the finalizer also comes here, and leaves the context to its own
-		/// finalizer.
+		/// Frees the context before the credentials; the finalizer also comes here, so each handle
+		/// is zeroed after release so it is freed only once.
 		/// </summary>
 		private void Dispose(bool disposing) {
 			if (disposing && this._context != null) {
