@@ -1,4 +1,5 @@
 #pragma warning disable CA1416 // File.GetUnixFileMode: the tests run on Linux
+using Quatezo.IO;
 using Quatezo.Net;
 using Xunit;
 using FtpClient = Quatezo.Net.Ftp;
@@ -37,5 +38,96 @@ public class FtpAsyncTests(FtpServerFixture server)
 
         ftp.EndDisconnect(ftp.BeginDisconnect(null, null));
         Assert.False(ftp.IsConnected);
+    }
+
+    [Fact]
+    public void CompletedEvents_CarryTheirResults_AndASecondEndIsRefused()
+    {
+        string dir = server.NewFolder("async2");
+        byte[] data = Enumerable.Range(0, 70000).Select(i => (byte)i).ToArray();
+        File.WriteAllBytes(server.Local(dir + "/d.bin"), data);
+        string local = Path.Combine(server.Root, "async2-d.bin");
+        using var ftp = new FtpClient { Timeout = 15000 };
+        using var done = new AutoResetEvent(false);
+        long downloaded = -1, appended = -1;
+        ftp.ConnectCompleted += (s, e) => { ftp.EndConnect(e.AsyncResult); done.Set(); };
+        ftp.DownloadFileCompleted += (s, e) => { downloaded = ftp.EndDownloadFile(e.AsyncResult); done.Set(); };
+        ftp.AppendFileCompleted += (s, e) => { appended = ftp.EndAppendFile(e.AsyncResult); done.Set(); };
+
+        IAsyncResult connect = ftp.BeginConnect(server.Host, server.Port);
+        Assert.True(done.WaitOne(15000));
+        Assert.True(ftp.IsConnected);
+        ftp.Authenticate(FtpServerFixture.User, FtpServerFixture.Password);
+
+        IAsyncResult download = ftp.BeginDownloadFile(dir + "/d.bin", local);
+        Assert.True(done.WaitOne(15000));
+        Assert.Equal(data.Length, downloaded);
+        Assert.Equal(data, File.ReadAllBytes(local));
+
+        ftp.BeginAppendFile(new MemoryStream("xyz"u8.ToArray()), dir + "/d.bin");
+        Assert.True(done.WaitOne(15000));
+        Assert.Equal(3, appended);
+        Assert.Equal(data.Length + 3, new FileInfo(server.Local(dir + "/d.bin")).Length);
+
+        // The text is the library's own (internal) constant, formatted with the method name.
+        string once = (string)typeof(FtpClient).Assembly.GetType("Quatezo.IO.StringsNoLoc")!
+            .GetField("EndCalledMoreThanOnce")!.GetRawConstantValue()!;
+        Assert.Equal(string.Format(once, "Connect"), Assert.Throws<InvalidOperationException>(() => ftp.EndConnect(connect)).Message);
+        Assert.Equal(string.Format(once, "DownloadFile"), Assert.Throws<InvalidOperationException>(() => ftp.EndDownloadFile(download)).Message);
+    }
+
+    [Fact]
+    public void Cancel_StopsTransfersInProgress_AndTheConnectionStaysUsable()
+    {
+        string dir = server.NewFolder("async3");
+        File.WriteAllBytes(server.Local(dir + "/big.bin"), new byte[16 << 20]);
+        string local = Path.Combine(server.Root, "async3-big.bin");
+        using var ftp = server.Login();
+        TransferState holdAt = TransferState.None;
+        using var held = new ManualResetEventSlim();
+        using var cancelled = new ManualResetEventSlim();
+        ftp.Progress += (s, e) =>
+        {
+            if (e.State != holdAt || held.IsSet)
+                return;
+            // Hold the transfer at its first block until the test thread has called Cancel.
+            held.Set();
+            cancelled.Wait(15000);
+        };
+        void CancelWhenHeld()
+        {
+            Assert.True(held.Wait(15000));
+            ftp.Cancel();
+            cancelled.Set();
+        }
+
+        holdAt = TransferState.Receiving;
+        IAsyncResult download = ftp.BeginDownloadFile(dir + "/big.bin", local, null, null);
+        CancelWhenHeld();
+        var x = Assert.Throws<FileOperationException>(() => ftp.EndDownloadFile(download));
+        Assert.Equal(FileOperationExceptionStatus.OperationCancelled, x.Status);
+        Assert.InRange(new FileInfo(local).Length, 1, (16 << 20) - 1);
+
+        held.Reset();
+        cancelled.Reset();
+        holdAt = TransferState.Sending;
+        IAsyncResult append = ftp.BeginAppendFile(new MemoryStream(new byte[16 << 20]), dir + "/up.bin", null, null);
+        CancelWhenHeld();
+        x = Assert.Throws<FileOperationException>(() => ftp.EndAppendFile(append));
+        Assert.Equal(FileOperationExceptionStatus.OperationCancelled, x.Status);
+        Assert.InRange(new FileInfo(server.Local(dir + "/up.bin")).Length, 1, (16 << 20) - 1);
+
+        // The cancel applied to those transfers only: the next one runs whole on the same connection.
+        holdAt = TransferState.None;
+        Assert.Equal(16L << 20, ftp.DownloadFile(dir + "/big.bin", local));
+    }
+
+    [Fact]
+    public void ValidateMethods_FindsEveryMethodOfTheList()
+    {
+        // Ftp's Begin/End pairs inherited from FileSystem run the methods of the internal
+        // FileSystemMethods list; FileSystem.ValidateMethods is the library's own check of it.
+        var validate = typeof(FileSystem).GetMethod("ValidateMethods", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+        Assert.Equal("", validate.Invoke(null, null));
     }
 }

@@ -208,6 +208,20 @@ namespace Quatezo.Net
 			return $"{"Ftp"}, Unique Id:{UniqueId}, Thread Id:{ThreadId}";
 		}
 
+		/// <summary>
+		/// Cancels a pending background operation; a transfer in progress stops after its current
+		/// buffer (the transfer loops read the cancel flag under the same lock).
+		/// </summary>
+		public override void Cancel()
+		{
+			lock (syncRoot)
+			{
+				if (dataStream != null)
+					abortRequested = true;
+			}
+			base.Cancel();
+		}
+
 		internal void AbortTransfer(DownloadStream dataConnection, long bytesTransferred)
 		{
 			if (remoteFileSystemState != RemoteFileSystemState.Disposed)
@@ -908,6 +922,7 @@ namespace Quatezo.Net
 						networkDataChannel = null;
 					}
 					dataStream = null;
+					abortRequested = false;
 					SetTransferState(false, false, TransferState.Querying, null, null, null, null, 0L, 0L, 0L, null);
 				}
 				finally
