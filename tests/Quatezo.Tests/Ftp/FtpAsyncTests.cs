@@ -50,22 +50,32 @@ public class FtpAsyncTests(FtpServerFixture server)
         using var ftp = new FtpClient { Timeout = 15000 };
         using var done = new AutoResetEvent(false);
         long downloaded = -1, appended = -1;
-        ftp.ConnectCompleted += (s, e) => { ftp.EndConnect(e.AsyncResult); done.Set(); };
-        ftp.DownloadFileCompleted += (s, e) => { downloaded = ftp.EndDownloadFile(e.AsyncResult); done.Set(); };
-        ftp.AppendFileCompleted += (s, e) => { appended = ftp.EndAppendFile(e.AsyncResult); done.Set(); };
+        Exception error = null;
+        // The events run on the worker thread: an End that throws there fails the test, not the test host.
+        void End(Action end)
+        {
+            try { end(); } catch (Exception x) { error = x; }
+            done.Set();
+        }
+        ftp.ConnectCompleted += (s, e) => End(() => ftp.EndConnect(e.AsyncResult));
+        ftp.DownloadFileCompleted += (s, e) => End(() => downloaded = ftp.EndDownloadFile(e.AsyncResult));
+        ftp.AppendFileCompleted += (s, e) => End(() => appended = ftp.EndAppendFile(e.AsyncResult));
 
         IAsyncResult connect = ftp.BeginConnect(server.Host, server.Port);
         Assert.True(done.WaitOne(15000));
+        Assert.Null(error);
         Assert.True(ftp.IsConnected);
         ftp.Authenticate(FtpServerFixture.User, FtpServerFixture.Password);
 
         IAsyncResult download = ftp.BeginDownloadFile(dir + "/d.bin", local);
         Assert.True(done.WaitOne(15000));
+        Assert.Null(error);
         Assert.Equal(data.Length, downloaded);
         Assert.Equal(data, File.ReadAllBytes(local));
 
         ftp.BeginAppendFile(new MemoryStream("xyz"u8.ToArray()), dir + "/d.bin");
         Assert.True(done.WaitOne(15000));
+        Assert.Null(error);
         Assert.Equal(3, appended);
         Assert.Equal(data.Length + 3, new FileInfo(server.Local(dir + "/d.bin")).Length);
 
