@@ -26,6 +26,9 @@ public class FtpAsyncTests(FtpServerFixture server)
         ftp.EndSetFilePermissions(ftp.BeginSetFilePermissions(dir + "/a.txt", FtpFilePermissions.OwnerRead | FtpFilePermissions.OwnerWrite | FtpFilePermissions.GroupRead, null, null));
         Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.GroupRead, File.GetUnixFileMode(server.Local(dir + "/a.txt")));
 
+        ftp.EndSendCommand(ftp.BeginSendCommand("NOOP", null, null));
+        Assert.Equal(200, ftp.ReadResponse().Code);
+
         ftp.SetCurrentDirectory(dir);
         TimeSpan difference = ftp.EndGetServerTimeDifference(ftp.BeginGetServerTimeDifference(null, null));
         Assert.InRange(difference.TotalSeconds, -2, 2);

@@ -12,6 +12,11 @@ namespace Quatezo.Net
     {
         #region Public Members
 
+        public IAsyncResult BeginSendCommand(string command, AsyncCallback callback, object state)
+        {
+            return BeginMethod(callback, state, GetType().GetMethod("SendCommand", new[] {typeof (string)}), command);
+        }
+
         public void EndSendCommand(IAsyncResult asyncResult)
         {
             // The method is looked up by name and parameter types, so renaming SendCommand or
