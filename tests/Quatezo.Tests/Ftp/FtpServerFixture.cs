@@ -39,7 +39,15 @@ public sealed class FtpServerFixture : IDisposable
         process.ErrorDataReceived += (_, _) => { };
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
-        WaitForServer();
+        try
+        {
+            WaitForServer();
+        }
+        catch (Exception)
+        {
+            Dispose();
+            throw;
+        }
     }
 
     /// <summary>A new Ftp object connected and logged in.</summary>

@@ -20,7 +20,15 @@ namespace Quatezo.Tests.FtpProxy
 			string conf = Path.Combine(Dir, "proxy.conf");
 			File.WriteAllText(conf, config(Port, Dir));
 			process = FtpsServer.Start(file, args(conf));
-			WaitForPort(Port);
+			try
+			{
+				WaitForPort(Port);
+			}
+			catch (InvalidOperationException)
+			{
+				Dispose();
+				throw;
+			}
 		}
 
 		/// <summary>

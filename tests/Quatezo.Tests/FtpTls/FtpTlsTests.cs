@@ -128,6 +128,7 @@ namespace Quatezo.Tests.FtpTls
 			string clientPem = FtpsServer.MakeCertificate(dir, "client", "quatezo-client");
 			using var server = new FtpsServer("--client-ca", clientPem);
 			var clientCertificate = X509Certificate2.CreateFromPemFile(clientPem);
+			Directory.Delete(dir, true);
 
 			// Without a certificate the server ends the session.
 			using (var refused = new FtpClient { Timeout = 15000 })
@@ -145,7 +146,6 @@ namespace Quatezo.Tests.FtpTls
 			ftp.Authenticate(FtpsServer.User, FtpsServer.Password);
 
 			Assert.Equal("/", ftp.GetCurrentDirectory());
-			Directory.Delete(dir, true);
 		}
 
 		[Fact]

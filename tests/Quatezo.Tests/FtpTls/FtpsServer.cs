@@ -30,7 +30,11 @@ namespace Quatezo.Tests.FtpTls
 			process = Start("/usr/bin/python3", args);
 			string line = ReadLine(process, 15000);
 			if (line == null || !line.StartsWith("PORT "))
-				throw new InvalidOperationException("FTPS server did not start: " + line + " " + process.StandardError.ReadToEnd());
+			{
+				string error = process.HasExited ? process.StandardError.ReadToEnd() : "";
+				Dispose();
+				throw new InvalidOperationException("FTPS server did not start: " + line + " " + error);
+			}
 			Port = int.Parse(line.Substring(5));
 		}
 
