@@ -41,6 +41,20 @@ public class FtpTransferTests(FtpServerFixture server) : IDisposable
     }
 
     [Fact]
+    public void DownloadFile_WithOffset_ThenListDirectory()
+    {
+        string dir = server.NewFolder("down4");
+        File.WriteAllText(server.Local(dir + "/r.txt"), "0123456789");
+        using var ftp = server.Login();
+
+        var ms = new MemoryStream();
+        ftp.DownloadFile(dir + "/r.txt", ms, 4);
+        Assert.Equal("456789"u8.ToArray(), ms.ToArray());
+        // The transfer cleared the server's offset, so no REST 0 (refused in ASCII mode) precedes the listing.
+        Assert.Equal("r.txt", Assert.Single(ftp.ListDirectory(dir).Cast<Quatezo.IO.IFileInfo>()).Name);
+    }
+
+    [Fact]
     public void GetDownloadStream_ReadsFromOffset_ThenConnectionIsReady()
     {
         string dir = server.NewFolder("down2");

@@ -1036,6 +1036,7 @@ namespace Quatezo.Net
                     SetRestartOffset(initialCommand, restartOffset);
                     SetTransferState(isDownload, raiseEvents, transferState, remotePath, stream, otherFileSystem, otherPath, restartOffset, otherOffset, totalBytes, otherStream);
                     Write(initialCommand);
+                    this.restartOffset = 0;
                     lastResponse = GetResponse(0);
                     if (lastResponse.ReplyClass != 1 && lastResponse.ReplyClass != 2)
                     {
@@ -1075,6 +1076,7 @@ namespace Quatezo.Net
                         }
 
                         Write(initialCommand);
+                        this.restartOffset = 0;
                         lastResponse = GetResponse(0);
                         if (lastResponse.ReplyClass != 1 && lastResponse.ReplyClass != 2)
                         {
@@ -1089,6 +1091,7 @@ namespace Quatezo.Net
 
                         SetRestartOffset(initialCommand, restartOffset);
                         Write(initialCommand);
+                        this.restartOffset = 0;
 
                         try
                         {
