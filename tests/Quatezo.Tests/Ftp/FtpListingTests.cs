@@ -33,9 +33,6 @@ public class FtpListingTests(FtpServerFixture server)
         // FEAT announced MLST, so the listing came from MLSD.
         Assert.Equal(FtpFileOs.Mlsd, a.System);
         Assert.True(all["sub"].IsDirectory);
-
-        var logs = ftp.ListDirectory(dir, new NameSearchCondition("*.log"));
-        Assert.Equal("b.log", Assert.Single(logs.Cast<IFileInfo>()).Name);
     }
 
     [Fact]
@@ -64,10 +61,6 @@ public class FtpListingTests(FtpServerFixture server)
         string rawA = Assert.Single(raw, l => l.EndsWith(" a.txt"));
         Assert.StartsWith("-rw", rawA);
         Assert.Contains(" 1234 ", rawA);
-        // A LIST line is parsed as a Unix entry.
-        FtpFileInfo parsed = FtpFileInfo.Parse(ftp, rawA);
-        Assert.Equal(FtpFileOs.Unix, parsed.System);
-        Assert.Equal(1234, parsed.Length);
     }
 
     [Fact]

@@ -26,6 +26,25 @@ public class FtpBulkTests(FtpServerFixture server) : IDisposable
             .OrderBy(s => s, StringComparer.Ordinal).ToArray();
 
     [Fact]
+    public void UploadFilesThenDownloadFiles_CopyTheTree()
+    {
+        string dir = server.NewFolder("bulk1");
+        string src = Path.Combine(local, "src");
+        Write(Path.Combine(src, "top.txt"), "top");
+        Write(Path.Combine(src, "d1", "mid.txt"), "mid");
+        Write(Path.Combine(src, "d1", "d2", "deep.txt"), "deep");
+        using var ftp = server.Login();
+
+        ftp.UploadFiles(src, dir, new TransferOptions(true, true, true, (SearchCondition)null, FileExistsResolveAction.OverwriteAll, SymlinksResolveAction.Skip));
+        Assert.Equal(Tree(src), Tree(server.Local(dir)));
+
+        string back = Path.Combine(local, "back");
+        Directory.CreateDirectory(back);
+        ftp.DownloadFiles(dir, back, new TransferOptions(true, true, true, (SearchCondition)null, FileExistsResolveAction.OverwriteAll, SymlinksResolveAction.Skip));
+        Assert.Equal(Tree(src), Tree(back));
+    }
+
+    [Fact]
     public void DownloadDirectory_FiltersAndSkipsExisting_UploadDirectory_Overwrites()
     {
         string dir = server.NewFolder("bulkdir");
