@@ -37,7 +37,7 @@ namespace Quatezo.Net
 		private EventHandler<AsyncMethodCompletedEventArgs> _appendFileCompletedEventHandler;
 
 		private bool ftpServerIsWindows;
-		public FtpProxy Proxy;
+		internal FtpProxy Proxy;
 		private FtpTransferMode activeTransferMode;
 		private int activeTransferModePort;
 		private string activePortRangeMin;
