@@ -1,41 +1,24 @@
-using System.Net;
+using Quatezo.IO;
 using Quatezo.Net;
 using Quatezo.Tests.FtpTls;
 using Xunit;
+using FtpClient = Quatezo.Net.Ftp;
 
 namespace Quatezo.Tests.FtpProxy
 {
-	/// <summary>
-	/// A caller hands the proxy to the connection through FtpWebRequest.Proxy.
-	/// </summary>
 	public class FtpProxyTests
 	{
 		private static readonly byte[] Content = Enumerable.Range(0, 50000).Select(i => (byte)(i * 13)).ToArray();
 
-		private static WebRequest Request(FtpsServer server, Quatezo.Net.FtpProxy proxy)
+		private static void ListAndDownload(FtpClient ftp, FtpsServer server)
 		{
-			WebRequest request = Quatezo.Net.FtpWebRequest.Creator.Create(new Uri("ftp://127.0.0.1:" + server.Port + "/a.bin"));
-			request.Credentials = new NetworkCredential(FtpsServer.User, FtpsServer.Password);
-			request.Timeout = 15000;
-			request.Proxy = proxy;
-			return request;
-		}
-
-		private static void Download(FtpsServer server, Quatezo.Net.FtpProxy proxy)
-		{
+			ftp.Authenticate(FtpsServer.User, FtpsServer.Password);
+			var names = ftp.ListDirectory().Cast<IFileInfo>().Select(f => f.Name).ToList();
 			var downloaded = new MemoryStream();
-			using (WebResponse response = Request(server, proxy).GetResponse())
-				response.GetResponseStream().CopyTo(downloaded);
+			ftp.DownloadFile("a.bin", downloaded);
+			Assert.Equal(new[] { "a.bin" }, names);
 			Assert.Equal(Content, downloaded.ToArray());
-		}
-
-		/// <summary>
-		/// The FtpException the connection failed with.
-		/// </summary>
-		private static FtpException Refused(FtpsServer server, Quatezo.Net.FtpProxy proxy)
-		{
-			var ex = Assert.Throws<WebException>(() => Request(server, proxy).GetResponse());
-			return Assert.IsType<FtpException>(ex.InnerException);
+			ftp.Disconnect();
 		}
 
 		[Fact]
@@ -45,8 +28,11 @@ namespace Quatezo.Tests.FtpProxy
 			using var server = new FtpsServer("--passive-ports", string.Join(",", passive));
 			File.WriteAllBytes(Path.Combine(server.Root, "a.bin"), Content);
 			using var proxy = ProxyServer.TinyProxy("proxyuser proxypass", passive.Append(server.Port).ToArray());
+			using var ftp = new FtpClient { Timeout = 15000 };
+			ftp.Proxy = new Quatezo.Net.FtpProxy { ProxyType = FtpProxyType.HttpConnect, Server = "127.0.0.1", Port = proxy.Port, UserName = "proxyuser", Password = "proxypass" };
 
-			Download(server, new Quatezo.Net.FtpProxy { ProxyType = FtpProxyType.HttpConnect, Server = "127.0.0.1", Port = proxy.Port, UserName = "proxyuser", Password = "proxypass" });
+			ftp.Connect("127.0.0.1", server.Port, SecurityMode.None);
+			ListAndDownload(ftp, server);
 
 			string log = proxy.Log();
 			Assert.Contains("CONNECT 127.0.0.1:" + server.Port + " ", log);
@@ -59,8 +45,11 @@ namespace Quatezo.Tests.FtpProxy
 			using var server = new FtpsServer();
 			File.WriteAllBytes(Path.Combine(server.Root, "a.bin"), Content);
 			using var proxy = ProxyServer.FtpProxyDaemon();
+			using var ftp = new FtpClient { Timeout = 15000 };
+			ftp.Proxy = new Quatezo.Net.FtpProxy { ProxyType = FtpProxyType.User, Server = "127.0.0.1", Port = proxy.Port };
 
-			Download(server, new Quatezo.Net.FtpProxy { ProxyType = FtpProxyType.User, Server = "127.0.0.1", Port = proxy.Port });
+			ftp.Connect("127.0.0.1", server.Port, SecurityMode.None);
+			ListAndDownload(ftp, server);
 
 			Assert.Contains("'USER test' dest 127.0.0.1:" + server.Port, proxy.Log());
 		}
@@ -69,19 +58,31 @@ namespace Quatezo.Tests.FtpProxy
 		public void UnreachableOrRefusingProxy_FailsWithProxySocketException()
 		{
 			using var server = new FtpsServer();
-			FtpException unreachable = Refused(server, new Quatezo.Net.FtpProxy { ProxyType = FtpProxyType.HttpConnect, Server = "127.0.0.1", Port = FtpsServer.FreePorts(1)[0] });
-			Assert.Equal(FtpExceptionStatus.ConnectionFailed, unreachable.Status);
-			Assert.Equal(ProxySocketExceptionStatus.ConnectionFailed, Assert.IsType<ProxySocketException>(unreachable.InnerException).Status);
+			using (var ftp = new FtpClient { Timeout = 15000 })
+			{
+				ftp.Proxy = new Quatezo.Net.FtpProxy { ProxyType = FtpProxyType.HttpConnect, Server = "127.0.0.1", Port = FtpsServer.FreePorts(1)[0] };
+				var ex = Assert.Throws<FtpException>(() => ftp.Connect("127.0.0.1", server.Port, SecurityMode.None));
+				Assert.Equal(FtpExceptionStatus.ConnectionFailed, ex.Status);
+				Assert.Equal(ProxySocketExceptionStatus.ConnectionFailed, Assert.IsType<ProxySocketException>(ex.InnerException).Status);
+			}
 
 			// tinyproxy allows CONNECT to another port only; then it wants credentials.
 			using (var proxy = ProxyServer.TinyProxy(null, server.Port + 1))
+			using (var ftp = new FtpClient { Timeout = 15000 })
 			{
-				var inner = Assert.IsType<ProxySocketException>(Refused(server, new Quatezo.Net.FtpProxy { ProxyType = FtpProxyType.HttpConnect, Server = "127.0.0.1", Port = proxy.Port }).InnerException);
+				ftp.Proxy = new Quatezo.Net.FtpProxy { ProxyType = FtpProxyType.HttpConnect, Server = "127.0.0.1", Port = proxy.Port };
+				var ex = Assert.Throws<FtpException>(() => ftp.Connect("127.0.0.1", server.Port, SecurityMode.None));
+				var inner = Assert.IsType<ProxySocketException>(ex.InnerException);
 				Assert.Equal(ProxySocketExceptionStatus.ProtocolError, inner.Status);
 				Assert.Contains("403", inner.Message);
 			}
 			using (var proxy = ProxyServer.TinyProxy("proxyuser proxypass", server.Port))
-				Assert.Contains("407", Refused(server, new Quatezo.Net.FtpProxy { ProxyType = FtpProxyType.HttpConnect, Server = "127.0.0.1", Port = proxy.Port }).InnerException.Message);
+			using (var ftp = new FtpClient { Timeout = 15000 })
+			{
+				ftp.Proxy = new Quatezo.Net.FtpProxy { ProxyType = FtpProxyType.HttpConnect, Server = "127.0.0.1", Port = proxy.Port };
+				var ex = Assert.Throws<FtpException>(() => ftp.Connect("127.0.0.1", server.Port, SecurityMode.None));
+				Assert.Contains("407", ex.InnerException.Message);
+			}
 		}
 	}
 }

@@ -37,7 +37,7 @@ namespace Quatezo.Net
 		private EventHandler<AsyncMethodCompletedEventArgs> _appendFileCompletedEventHandler;
 
 		private bool ftpServerIsWindows;
-		internal FtpProxy Proxy;
+		public FtpProxy Proxy;
 		private FtpTransferMode activeTransferMode;
 		private int activeTransferModePort;
 		private string activePortRangeMin;
