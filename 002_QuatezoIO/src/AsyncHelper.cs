@@ -11,35 +11,32 @@ namespace Quatezo.IO
 	internal static class AsyncHelper
 	{
 		/// <summary>
-		/// The state of one asynchronous call.
+		/// Runs a call on a thread-pool thread and keeps what it returned, or the exception it
+		/// threw, as the value End returns.
 		/// </summary>
-		internal class AsynchronousResult : IAsyncResult
+		internal abstract class WorkerResult : IAsyncResult
 		{
-			private readonly FileSystem owner;
-			private readonly MethodInfo method;
 			private readonly AsyncCallback callback;
 			private readonly object asyncState;
-			private readonly object[] arguments;
 			private readonly ManualResetEvent waitHandle = new ManualResetEvent(false);
 			private volatile bool completed;
-			private bool ended;
 			private object result;
 
-			public AsynchronousResult(FileSystem owner, MethodInfo method, AsyncCallback callback, object state, object[] arguments)
+			protected WorkerResult(AsyncCallback callback, object state)
 			{
-				if (method == null)
-					throw new ArgumentNullException("method", string.Format(CultureInfo.InvariantCulture, StringsNoLoc.AsyncMethodNotFound, string.Empty));
-				this.owner = owner;
-				this.method = method;
 				this.callback = callback;
 				this.asyncState = state;
-				this.arguments = arguments;
 			}
 
 			/// <summary>
-			/// Starts the method on a thread-pool thread.
+			/// The call; an exception it throws becomes the result.
 			/// </summary>
-			public void BeginMethod()
+			protected abstract object Call();
+
+			/// <summary>
+			/// Starts the call on a thread-pool thread.
+			/// </summary>
+			protected void Start()
 			{
 				ThreadPool.QueueUserWorkItem(Run);
 			}
@@ -48,11 +45,7 @@ namespace Quatezo.IO
 			{
 				try
 				{
-					result = method.Invoke(owner, arguments);
-				}
-				catch (TargetInvocationException x)
-				{
-					result = x.InnerException ?? x;
+					result = Call();
 				}
 				catch (Exception x)
 				{
@@ -65,18 +58,10 @@ namespace Quatezo.IO
 			}
 
 			/// <summary>
-			/// Waits for the method and returns its result, or the exception it threw as a value.
+			/// Waits for the call and returns its result, or the exception it threw as a value.
 			/// </summary>
-			public object EndMethod(FileSystem owner, MethodInfo method)
+			protected object WaitForResult()
 			{
-				if (!object.ReferenceEquals(owner, this.owner) || method.Name != this.method.Name)
-					throw new ArgumentException(string.Format(CultureInfo.InvariantCulture, StringsNoLoc.InvalidAsyncResult, method.Name), "asyncResult");
-				lock (this)
-				{
-					if (ended)
-						throw new InvalidOperationException(string.Format(CultureInfo.InvariantCulture, StringsNoLoc.EndCalledMoreThanOnce, method.Name));
-					ended = true;
-				}
 				waitHandle.WaitOne();
 				return result;
 			}
@@ -99,6 +84,63 @@ namespace Quatezo.IO
 			public bool IsCompleted
 			{
 				get { return completed; }
+			}
+		}
+
+		/// <summary>
+		/// The state of one asynchronous call.
+		/// </summary>
+		internal class AsynchronousResult : WorkerResult
+		{
+			private readonly FileSystem owner;
+			private readonly MethodInfo method;
+			private readonly object[] arguments;
+			private bool ended;
+
+			public AsynchronousResult(FileSystem owner, MethodInfo method, AsyncCallback callback, object state, object[] arguments)
+				: base(callback, state)
+			{
+				if (method == null)
+					throw new ArgumentNullException("method", string.Format(CultureInfo.InvariantCulture, StringsNoLoc.AsyncMethodNotFound, string.Empty));
+				this.owner = owner;
+				this.method = method;
+				this.arguments = arguments;
+			}
+
+			/// <summary>
+			/// Starts the method on a thread-pool thread.
+			/// </summary>
+			public void BeginMethod()
+			{
+				Start();
+			}
+
+			protected override object Call()
+			{
+				try
+				{
+					return method.Invoke(owner, arguments);
+				}
+				catch (TargetInvocationException x)
+				{
+					return x.InnerException ?? x;
+				}
+			}
+
+			/// <summary>
+			/// Waits for the method and returns its result, or the exception it threw as a value.
+			/// </summary>
+			public object EndMethod(FileSystem owner, MethodInfo method)
+			{
+				if (!object.ReferenceEquals(owner, this.owner) || method.Name != this.method.Name)
+					throw new ArgumentException(string.Format(CultureInfo.InvariantCulture, StringsNoLoc.InvalidAsyncResult, method.Name), "asyncResult");
+				lock (this)
+				{
+					if (ended)
+						throw new InvalidOperationException(string.Format(CultureInfo.InvariantCulture, StringsNoLoc.EndCalledMoreThanOnce, method.Name));
+					ended = true;
+				}
+				return WaitForResult();
 			}
 		}
 	}

@@ -1,6 +1,6 @@
 using System;
 using System.Net;
-using System.Threading;
+using Quatezo.IO;
 
 namespace Quatezo.Net
 {
@@ -17,24 +17,16 @@ namespace Quatezo.Net
 	/// Runs GetRequestStream or GetResponse of an <see cref="FtpWebRequest"/> on a worker thread
 	/// for its Begin/End methods.
 	/// </summary>
-	internal class FtpAsyncResult : IAsyncResult
+	internal class FtpAsyncResult : AsyncHelper.WorkerResult
 	{
 		private readonly FtpWebRequest request;
 		private readonly FtpAsyncState state;
-		private readonly AsyncCallback callback;
-		private readonly object asyncState;
-		private readonly object[] arguments;
-		private readonly ManualResetEvent waitHandle = new ManualResetEvent(false);
-		private volatile bool completed;
-		private object result;
 
 		public FtpAsyncResult(FtpWebRequest request, FtpAsyncState state, AsyncCallback callback, object asyncState, object[] arguments)
+			: base(callback, asyncState)
 		{
 			this.request = request;
 			this.state = state;
-			this.callback = callback;
-			this.asyncState = asyncState;
-			this.arguments = arguments;
 		}
 
 		/// <summary>
@@ -42,32 +34,23 @@ namespace Quatezo.Net
 		/// </summary>
 		public void Process()
 		{
-			ThreadPool.QueueUserWorkItem(Run);
+			Start();
 		}
 
-		private void Run(object unused)
+		protected override object Call()
 		{
 			try
 			{
 				if (state == FtpAsyncState.GetStream)
-					result = request.GetRequestStream();
-				else
-					result = request.GetResponse();
+					return request.GetRequestStream();
+				return request.GetResponse();
 			}
 			catch (WebException x)
 			{
 				// The synchronous call wraps the error it met; End rethrows that error as its own
 				// WebException.
-				result = x.InnerException ?? x;
+				return x.InnerException ?? x;
 			}
-			catch (Exception x)
-			{
-				result = x;
-			}
-			completed = true;
-			waitHandle.Set();
-			if (callback != null)
-				callback(this);
 		}
 
 		/// <summary>
@@ -77,28 +60,7 @@ namespace Quatezo.Net
 		{
 			if (!object.ReferenceEquals(request, this.request) || state != this.state)
 				throw new ArgumentException("The IAsyncResult object was not returned from the corresponding Begin method.", "asyncResult");
-			waitHandle.WaitOne();
-			return result;
-		}
-
-		public object AsyncState
-		{
-			get { return asyncState; }
-		}
-
-		public WaitHandle AsyncWaitHandle
-		{
-			get { return waitHandle; }
-		}
-
-		public bool CompletedSynchronously
-		{
-			get { return false; }
-		}
-
-		public bool IsCompleted
-		{
-			get { return completed; }
+			return WaitForResult();
 		}
 	}
 }
