@@ -147,22 +147,7 @@ namespace UltimateFtpInternal
 
 		public override int Read(byte[] buffer, int offset, int count)
 		{
-			if (buffer == null)
-			{
-				throw new ArgumentNullException("buffer", "Buffer cannot be null.");
-			}
-			if (offset < 0)
-			{
-				throw new ArgumentOutOfRangeException("offset", (object)offset, "Argument is out of range of valid values.");
-			}
-			if (count < 0)
-			{
-				throw new ArgumentOutOfRangeException("count", (object)count, "Argument is out of range of valid values.");
-			}
-			if (buffer.Length - offset < count)
-			{
-				throw new ArgumentException("Invalid offset.");
-			}
+			CheckBufferArguments(buffer, offset, count);
 			if (count == 0)
 			{
 				return 0;

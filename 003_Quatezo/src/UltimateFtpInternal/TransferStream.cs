@@ -175,6 +175,29 @@ namespace UltimateFtpInternal
 			throw new NotSupportedException("This stream does not support seek operations.");
 		}
 
+		/// <summary>
+		/// The argument checks of Read and Write.
+		/// </summary>
+		protected static void CheckBufferArguments(byte[] buffer, int offset, int count)
+		{
+			if (buffer == null)
+			{
+				throw new ArgumentNullException("buffer", "Buffer cannot be null.");
+			}
+			if (offset < 0)
+			{
+				throw new ArgumentOutOfRangeException("offset", (object)offset, "Argument is out of range of valid values.");
+			}
+			if (count < 0)
+			{
+				throw new ArgumentOutOfRangeException("count", (object)count, "Argument is out of range of valid values.");
+			}
+			if (buffer.Length - offset < count)
+			{
+				throw new ArgumentException("Invalid offset.");
+			}
+		}
+
 		internal void SetResponse(FtpResponse value)
 		{
 			response = value;
