@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using System.IO;
 using System.Text;
 using NorraTix.Net.Mime;
 
@@ -11,11 +10,9 @@ namespace NorraTix.Net.Mail {
     [Serializable]
     public class Attachment {
         private readonly MimeEntity _entity;
-        private AttachmentCollection _owner;
 
         internal Attachment(MimeEntity entity, AttachmentCollection owner) {
             _entity = entity;
-            _owner = owner;
         }
 
         /// <summary>

@@ -71,8 +71,6 @@ namespace NorraTix.Net.Mime {
     /// </summary>
     [Serializable]
     internal class MimeEntity {
-        private static readonly byte[] CRLF = new byte[] { 13, 10 };
-
         private MailHeaderCollection _headers = new MailHeaderCollection();
         private BodyStream _body;
         private byte[] _rawBody;
