@@ -98,7 +98,7 @@ namespace NorraTix.Net.Mail
 		/// <param name="offset">Start offsetlocation.</param>
 		/// <param name="count">Max. number of bytes to search.</param>
 		/// <returns>Index after the CRLF pair if present, -1 otherwise.</returns>
-		private static int SearchCflr(byte[] buffer, int offset, int count)
+		internal static int SearchCflr(byte[] buffer, int offset, int count)
 		{
 			count += offset;
 			for (int i = offset + 1; i < count; i++) {

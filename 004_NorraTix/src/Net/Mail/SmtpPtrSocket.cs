@@ -112,7 +112,7 @@ namespace NorraTix.Net.Mail
 			StringBuilder raw = new StringBuilder();
 			StringBuilder text = new StringBuilder();
 			while (true) {
-				int end = SearchCrlf(_data, start, _dataLength - start);
+				int end = PtrSocket.SearchCflr(_data, start, _dataLength - start);
 				if (end < 0)
 					return null;
 
@@ -146,18 +146,6 @@ namespace NorraTix.Net.Mail
 		{
 			_dataLength -= count;
 			Array.Copy(_data, count, _data, 0, _dataLength);
-		}
-
-		/// <summary>Tries to find a CRLF sequence in the buffer.</summary>
-		/// <returns>Index after the CRLF pair if present, -1 otherwise.</returns>
-		private static int SearchCrlf(byte[] buffer, int offset, int count)
-		{
-			count += offset;
-			for (int i = offset + 1; i < count; i++) {
-				if (buffer[i] == 10 && buffer[i - 1] == 13)
-					return i + 1;
-			}
-			return -1;
 		}
 
 		/// <summary>Sends the whole of the given bytes.</summary>
