@@ -6,8 +6,8 @@ using System.IO;
 namespace Quatezo.IO
 {
 	/// <summary>
-	/// The local disk as a <see cref="FileSystem"/>. Relative paths are resolved against the
-	/// current directory of the process, as TransferFiles does for disk paths.
+	/// The local disk as a <see cref="FileSystem"/>. Each instance keeps its own current directory,
+	/// which is the process's until it is set; relative paths are resolved against it.
 	/// </summary>
 	[ToolboxItem(false)]
 	public class DiskFileSystem : FileSystem, IDiskCompatibleFileSystem
@@ -18,6 +18,7 @@ namespace Quatezo.IO
 
 		private bool changeDirectoryBeforeListing;
 		private bool changeDirectoryBeforeFileOperation;
+		private string currentDirectory;
 
 		/// <summary>
 		/// Gets the shared instance used by the local-path overloads of the remote file systems.
@@ -27,11 +28,11 @@ namespace Quatezo.IO
 			get { return defaultFileSystem; }
 		}
 
-		private static string GetFullPath(string path)
+		private string GetFullPath(string path)
 		{
 			if (string.IsNullOrEmpty(path))
-				return Directory.GetCurrentDirectory();
-			return Path.GetFullPath(path);
+				return GetCurrentDirectory();
+			return Path.GetFullPath(path, GetCurrentDirectory());
 		}
 
 		#region Properties
@@ -93,14 +94,17 @@ namespace Quatezo.IO
 		/// <inheritdoc/>
 		public override string GetCurrentDirectory()
 		{
-			return Directory.GetCurrentDirectory();
+			return currentDirectory ?? Directory.GetCurrentDirectory();
 		}
 
 		/// <inheritdoc/>
 		public override void SetCurrentDirectory(string path)
 		{
 			FileSystemPath.ValidateLocalPath(path, "path");
-			Directory.SetCurrentDirectory(GetFullPath(path));
+			string full = GetFullPath(path);
+			if (!Directory.Exists(full))
+				throw new DirectoryNotFoundException(full);
+			currentDirectory = full;
 		}
 
 		/// <inheritdoc/>
@@ -247,7 +251,9 @@ namespace Quatezo.IO
 			string full = GetFullPath(path);
 			if (Directory.Exists(full))
 				return Directory.GetLastWriteTime(full);
-			return new FileInfo(full).LastWriteTime;
+			if (!File.Exists(full))
+				throw new FileNotFoundException(null, full);
+			return File.GetLastWriteTime(full);
 		}
 
 		/// <inheritdoc/>
@@ -439,6 +445,13 @@ namespace Quatezo.IO
 					OnProgress(new FileSystemProgressEventArgs(null, state, total, read, sourceFileSystem, sourceFile != null ? sourceFile.FullName : null, sourceFile,
 						destinationFileSystem, destinationFile != null ? destinationFile.FullName : null, destinationFile, source, sourceOffset, destinationOffset, totalSize, destination));
 			}
+			// A whole file copied from disk to disk keeps its time: TransferFiles sets none between disk file systems.
+			FileStream from = source as FileStream, to = destination as FileStream;
+			if (sourceOffset == 0 && from != null && to != null && from.Position == from.Length && sourceFileSystem is IDiskCompatibleFileSystem && destinationFileSystem is IDiskCompatibleFileSystem)
+			{
+				to.Flush();
+				File.SetLastWriteTimeUtc(to.SafeFileHandle, File.GetLastWriteTimeUtc(from.SafeFileHandle));
+			}
 			return total;
 		}
 
@@ -452,6 +465,7 @@ namespace Quatezo.IO
 			DiskFileSystem clone = new DiskFileSystem();
 			clone.changeDirectoryBeforeListing = changeDirectoryBeforeListing;
 			clone.changeDirectoryBeforeFileOperation = changeDirectoryBeforeFileOperation;
+			clone.currentDirectory = currentDirectory;
 			CopyMembersToOtherSystem(clone);
 			return clone;
 		}

@@ -45,4 +45,12 @@ public class DiskListingTests
         Assert.Equal(new[] { "lower.txt" }, Names(disk.ListDirectory(tmp.Path, new NameSearchCondition(":*.txt", SearchConditionFileTypes.Any))));
         Assert.Equal(new[] { "Upper.TXT", "c.bak", "lower.txt" }, Names(disk.ListDirectory(tmp.Path, new NameSearchCondition("*.txt;*.bak"))));
     }
+
+    [Fact]
+    public void GetLastWriteTime_MissingFile_Throws()
+    {
+        using var tmp = new TempFolder();
+
+        Assert.Throws<FileNotFoundException>(() => new DiskFileSystem().GetLastWriteTime(tmp.Combine("missing.txt")));
+    }
 }

@@ -60,6 +60,23 @@ public class SyncAndDirectoryTests
     }
 
     [Fact]
+    public void Synchronize_TwoInstancesChangingDirectory_LeavesMasterAndFillsMirror()
+    {
+        using var master = new TempFolder();
+        using var mirror = new TempFolder();
+        master.Write(Path.Combine("both", "m_only.txt"), "master");
+        mirror.Write(Path.Combine("both", "x.txt"), "x");
+        var a = new DiskFileSystem { ChangeDirectoryBeforeListing = true, ChangeDirectoryBeforeFileOperation = true };
+        var b = new DiskFileSystem { ChangeDirectoryBeforeListing = true, ChangeDirectoryBeforeFileOperation = true };
+
+        FileSystem.Synchronize(a, b, master.Path, mirror.Path, true, new SyncOptions());
+
+        Assert.Equal("master", master.Read(Path.Combine("both", "m_only.txt")));
+        Assert.Equal("master", mirror.Read(Path.Combine("both", "m_only.txt")));
+        Assert.False(File.Exists(mirror.Combine("both", "x.txt")));
+    }
+
+    [Fact]
     public void GetDirectorySize_SumsFilesRecursivelyAndByCondition()
     {
         using var tmp = new TempFolder();

@@ -106,6 +106,19 @@ public class TransferTests
     }
 
     [Fact]
+    public void TransferFiles_DiskToDiskWithSetFileDateTime_KeepsTheSourceTime()
+    {
+        using var src = SourceTree();
+        using var dst = new TempFolder();
+        var time = new DateTime(2001, 2, 3, 4, 5, 6);
+        File.SetLastWriteTime(src.Combine("d", "e", "c.txt"), time);
+
+        FileSystem.TransferFiles(new DiskFileSystem(), src.Path, (IFileInfo[])null, new DiskFileSystem(), dst.Path, new TransferOptions { SetFileDateTime = true });
+
+        Assert.Equal(time, File.GetLastWriteTime(dst.Combine("d", "e", "c.txt")));
+    }
+
+    [Fact]
     public void CopyTo_WithOffsets_ResumesAPartialFile()
     {
         using var src = new TempFolder();

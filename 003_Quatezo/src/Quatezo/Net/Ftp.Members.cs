@@ -69,7 +69,7 @@ namespace Quatezo.Net
 
 		public Ftp()
 		{
-			instanceId = Interlocked.Increment(ref instances);
+			UniqueId = instanceId = Interlocked.Increment(ref instances);
 			Proxy = new FtpProxy();
 			config = new FtpOptions();
 			enabledFeatures = FtpFeatures.All;
