@@ -251,9 +251,10 @@ namespace Quatezo.IO
 			string full = GetFullPath(path);
 			if (Directory.Exists(full))
 				return Directory.GetLastWriteTime(full);
-			if (!File.Exists(full))
+			FileInfo info = new FileInfo(full);
+			if (!info.Exists)
 				throw new FileNotFoundException(null, full);
-			return File.GetLastWriteTime(full);
+			return info.LastWriteTime;
 		}
 
 		/// <inheritdoc/>
