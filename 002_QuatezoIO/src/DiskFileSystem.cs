@@ -253,7 +253,7 @@ namespace Quatezo.IO
 				return Directory.GetLastWriteTime(full);
 			FileInfo info = new FileInfo(full);
 			if (!info.Exists)
-				throw new FileNotFoundException(null, full);
+				throw new FileNotFoundException(string.Format(StringsNoLoc.FileOrDirectoryNotFound, full), full);
 			return info.LastWriteTime;
 		}
 

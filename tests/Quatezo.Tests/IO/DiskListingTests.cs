@@ -51,6 +51,8 @@ public class DiskListingTests
     {
         using var tmp = new TempFolder();
 
-        Assert.Throws<FileNotFoundException>(() => new DiskFileSystem().GetLastWriteTime(tmp.Combine("missing.txt")));
+        var x = Assert.Throws<FileNotFoundException>(() => new DiskFileSystem().GetLastWriteTime(tmp.Combine("missing.txt")));
+        Assert.Contains(tmp.Combine("missing.txt"), x.Message);
+        Assert.DoesNotContain("assembly", x.Message);
     }
 }
