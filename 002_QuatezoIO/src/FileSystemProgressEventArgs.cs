@@ -217,12 +217,11 @@ namespace Quatezo.IO
 		/// </summary>
 		public TimeSpan RemainingTime
 		{
-			// Reads the cached field, not the BytesPerSecond property, so this is zero until
-			// BytesPerSecond has been read once on this instance. Example: length 10,000,000,
-			// 4,000,000 transferred, 2,000,000 B/s gives 3,000 ms.
+			// Reads the BytesPerSecond property, which computes the rate on first use. Example:
+			// length 10,000,000, 4,000,000 transferred, 2,000,000 B/s gives 3,000 ms.
 			get { return new TimeSpan(0, 0, 0, 0,
-			                          bytesPerSecond > 0
-			                          	? (int)((length - bytesTransferred) * 1000 / bytesPerSecond)
+			                          BytesPerSecond > 0
+			                          	? (int)((length - bytesTransferred) * 1000 / BytesPerSecond)
 			                          	: 0); }
 		}
 
@@ -234,13 +233,12 @@ namespace Quatezo.IO
 		{
 			// Uses the totalBytesTransferred field, which leaves out the current file's
 			// bytesTransferred that the TotalBytesTransferred property adds. Example: TotalSize
-			// 50,000,000, 20,000,000 done, 1,000,000 B/s gives 30,000 ms. Zero until
-			// BytesPerSecond has been read.
+			// 50,000,000, 20,000,000 done, 1,000,000 B/s gives 30,000 ms.
 			get { return new TimeSpan(0, 0, 0, 0,
-			                          bytesPerSecond > 0
+			                          BytesPerSecond > 0
 			                          	? (int)
 			                            ((TotalSize - totalBytesTransferred) * 1000 /
-			                             bytesPerSecond)
+			                             BytesPerSecond)
 			                          	: 0); }
 		}
 

@@ -47,6 +47,26 @@ public class TransferTests
     }
 
     [Fact]
+    public void Progress_RemainingTime_IsEstimatedWhenTheRateWasNotReadFirst()
+    {
+        using var src = new TempFolder();
+        using var dst = new TempFolder();
+        File.WriteAllBytes(src.Combine("big.bin"), new byte[1 << 20]);
+        var srcFs = new DiskFileSystem();
+        TimeSpan longest = TimeSpan.Zero;
+        srcFs.Progress += (s, e) =>
+        {
+            if (e.State != TransferState.Downloading) return;
+            if (e.RemainingTime > longest) longest = e.RemainingTime;
+            Thread.Sleep(60);
+        };
+
+        FileSystem.TransferFiles(srcFs, src.Path, (IFileInfo[])null, new DiskFileSystem(), dst.Path, new TransferOptions());
+
+        Assert.True(longest > TimeSpan.Zero);
+    }
+
+    [Fact]
     public void TransferFiles_ConfirmAsksHandler_WhoseAnswerDecides()
     {
         using var src = SourceTree();
