@@ -266,7 +266,7 @@ sealed class FtpListingParser
             type = FtpFileType.Directory;
             // A non-numeric size column such as "<DIR>" is taken as a directory. The name is
             // expected after a fixed gap of 10 characters, not located by token.
-            name = line.Substring(i + 10);
+            name = line.Substring(Math.Min(i + 10, line.Length));
         }
         else
         {
@@ -303,7 +303,7 @@ sealed class FtpListingParser
                         type = FtpFileType.File;
                         break;
                     case 's':
-                        a = ParseInt(line.Substring(i + 1, e - i - 1));
+                        a = ParseLong(line.Substring(i + 1, e - i - 1));
                         break;
                     case 'm':
                         try
@@ -522,7 +522,7 @@ sealed class FtpListingParser
                 case "modify":
                     try
                     {
-                        modified = DateTime.ParseExact(value, "yyyyMMddHHmmss", CultureInfo.InvariantCulture).ToLocalTime();
+                        modified = DateTime.ParseExact(value, new[] { "yyyyMMddHHmmss", "yyyyMMddHHmmss.f", "yyyyMMddHHmmss.ff", "yyyyMMddHHmmss.fff", "yyyyMMddHHmmss.ffff", "yyyyMMddHHmmss.fffff", "yyyyMMddHHmmss.ffffff", "yyyyMMddHHmmss.fffffff" }, CultureInfo.InvariantCulture, DateTimeStyles.None).ToLocalTime();
                     }
                     catch (FormatException)
                     {

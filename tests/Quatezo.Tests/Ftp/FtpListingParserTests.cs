@@ -22,5 +22,12 @@ public class FtpListingParserTests
         Assert.True(mlsd.IsDirectory);
         Assert.Equal("sub", mlsd.Name);
         Assert.Null(FtpFileInfo.Parse(null, "type=cdir;modify=20200101000000; .", FtpListingCommand.Mlsd));
+
+        // Fractional seconds are allowed in an MLSD modify fact; sizes of 2 GiB and more in EPLF.
+        FtpFileInfo fraction = FtpFileInfo.Parse(null, "type=file;size=5;modify=20200102030405.123; f", FtpListingCommand.Mlsd);
+        Assert.Equal(new DateTime(2020, 1, 2, 3, 4, 5, 123, DateTimeKind.Utc).ToLocalTime(), fraction.LastWriteTime);
+        Assert.Equal(3000000000, FtpFileInfo.Parse(null, "+i8388621.48594,m825718503,r,s3000000000,\tbig.iso").Length);
+        // A DOS directory line that ends before the usual gap after <DIR> does not throw.
+        Assert.Null(Record.Exception(() => FtpFileInfo.Parse(null, "01-15-19  03:04PM       <DIR>  sub")));
     }
 }
