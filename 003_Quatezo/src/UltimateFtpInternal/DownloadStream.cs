@@ -16,6 +16,7 @@ namespace UltimateFtpInternal
 		private bool isClosed;
 		private int lastResponseCheck;
 		private int blockRemaining;
+		private bool lastBlock;
 
 		public DownloadStream(Ftp client, TransferStream previous, string path, long offset, long size)
 			: base(client, previous, path, offset, size, null)
@@ -224,16 +225,20 @@ namespace UltimateFtpInternal
 						// bytes 0, 1, 0 give 256.
 						blockRemaining = header[1] * 256 + header[2];
 						// Only descriptor 0 (data) and 64 (end of data) are accepted; a 64 block's
-						// length is ignored and nothing more is read.
+						// payload is read before the stream ends.
 						if (descriptor != 0 && descriptor != 64)
 						{
 							throw new FtpException("Unsupported block descriptor.", FtpExceptionStatus.InvalidResponse);
 						}
 						if (descriptor == 64)
 						{
-							endOfData = true;
-							lastUsedTime = Environment.TickCount;
-							return 0;
+							if (blockRemaining == 0)
+							{
+								endOfData = true;
+								lastUsedTime = Environment.TickCount;
+								return 0;
+							}
+							lastBlock = true;
 						}
 					}
 					// Reads never cross a block boundary, so the next call sees the next header.
@@ -254,6 +259,11 @@ namespace UltimateFtpInternal
 				if (transferMode == FtpTransferMode.Block)
 				{
 					blockRemaining -= count;
+					if (lastBlock && blockRemaining == 0)
+					{
+						endOfData = true;
+						lastUsedTime = Environment.TickCount;
+					}
 				}
 				bytesTransferred += count;
 				if (count == 0)
