@@ -249,6 +249,7 @@ namespace UltimateFtpInternal
 			if (secureSocket != null)
 			{
 				secureSocket.Close();
+				secureSocket = null;
 				socket = null;
 			}
 			else if (socket != null)
