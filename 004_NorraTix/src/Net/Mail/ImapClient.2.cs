@@ -427,9 +427,10 @@ namespace NorraTix.Net.Mail
                             throw new ArgumentException("The specified criteria contains characters that cannot be encoded using the current encoding.", "parameters");
                     }
                 }
-                // When every criterion is null or has no tokens, nothing is sent to the server and
-                // an empty collection is returned.
-                if (paramCount == 0) return new ImapMessageCollection();
+                // When every criterion is null or has no tokens, the search uses ALL so that every
+                // message in the set is matched.
+                bool searchAll = paramCount == 0;
+                if (searchAll) paramCount++;
                 // A non-ASCII criterion needs two extra tokens in front of the criteria, the word
                 // CHARSET and the encoding name.
                 if (!isAscii) paramCount += 2;
@@ -459,6 +460,7 @@ namespace NorraTix.Net.Mail
                 for (int i = 0; i < parameters.Length; i++)
                     if (parameters[i] != null)
                         currPos += parameters[i].OptionsCopyTo(c, currPos);
+                if (searchAll) c[currPos++] = "ALL";
                 ImapResponse response = (idMethod == ImapIdentificationMethod.MessageId) ? RunCommand("UID SEARCH", null, c) : RunCommand("SEARCH", null, c);
                 ImapMessageCollection coll = new ImapMessageCollection();
                 ArrayList idSets = new ArrayList();
