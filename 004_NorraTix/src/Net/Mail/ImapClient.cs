@@ -485,7 +485,7 @@ namespace NorraTix.Net.Mail {
 
 					// Only an OK or PREAUTH greeting is accepted; PREAUTH is checked below after
 					// OK.
-					ImapResponseLine line = response.GetImapResponseInLine("OK");
+					ImapResponseLine line = response.GetImapResponseInLine("OK") ?? response.GetImapResponseInLine("PREAUTH");
 					if (line == null) {
 						_ptrSocket.Dispose();
 						_ptrSocket = null;
