@@ -242,6 +242,10 @@ namespace NorraTix.Net.Mail {
 
             if (_state != State.SignedEncrypted && _state != State.SignedEncryptedSigned) {
                 _enveloped = (MimeEntity)info.GetValue("enveloped", typeof(MimeEntity));
+
+                if (_outer == null) {
+                    _outer = _enveloped;
+                }
             }
             else {
                 // The enveloped part is nested inside the signed content
@@ -253,7 +257,7 @@ namespace NorraTix.Net.Mail {
                 while (inner.EncryptedData == null);
 
                 _enveloped = inner;
-                _outer = _enveloped;
+                _outer = _signed;
             }
 
             _recipients = (SubjectInfoCollection)info.GetValue("recipients", typeof(SubjectInfoCollection));
@@ -407,6 +411,7 @@ namespace NorraTix.Net.Mail {
             clone._options = _options;
             clone._defaultEncoding = _defaultEncoding;
             clone._report = _report;
+            clone._raw = _raw == null ? null : _raw.Clone();
             clone._headers = _headers.ToMessage();
             clone._attachments = _attachments.Clone();
             clone._attachments.Parent = clone;
@@ -423,6 +428,8 @@ namespace NorraTix.Net.Mail {
                 clone._signed = _signed;
             }
 
+            clone._outer = _outer == _enveloped && clone._enveloped != null ? clone._enveloped : _outer;
+
             clone._recipients = _recipients;
             clone._signers = _signers;
             clone._silent = _silent;
@@ -438,7 +445,7 @@ namespace NorraTix.Net.Mail {
         /// <param name="dst">The destination to copy the headers to.</param>
         /// <param name="skipContentHeaders">If true, content headers will be removed from dst.</param>
         private static void CopyHeaders(MimeEntity src, MimeEntity dst, bool skipContentHeaders) {
-            for (int i = 0; i < dst.Headers.Count; i++) {
+            for (int i = 0; skipContentHeaders && i < dst.Headers.Count; i++) {
                 MailHeader header = dst.Headers[i];
 
                 if (header.Name.ToLower(CultureInfo.InvariantCulture).StartsWith("content-")) {
@@ -535,7 +542,8 @@ namespace NorraTix.Net.Mail {
                 to.AddRange(From);
             }
 
-            MailAddressCollection cc = Cc;
+            MailAddressCollection cc = new MailAddressCollection();
+            cc.AddRange(Cc);
             string email = sender.Address.ToLower(CultureInfo.InvariantCulture);
 
             for (int i = 0; i < to.Count; i++) {
@@ -1345,7 +1353,10 @@ namespace NorraTix.Net.Mail {
         /// </summary>
         private MimeEntity ToMimeEntity(Type type, bool smime) {
             if (_raw != null) {
-                return _raw;
+                if (type == typeof(MimeMessage)) {
+                    return _raw.ToMessage();
+                }
+                return _raw.Clone();
             }
 
             if (_attachments.Count > 0) {
