@@ -232,7 +232,7 @@ namespace NorraTix.Net.Mail
 					break;
 
 				case "EXPUNGE":
-					if (ImapComUtil.ConvertToInt32(val, int.MaxValue) < _messages)
+					if (ImapComUtil.ConvertToInt32(val, int.MaxValue) <= _messages)
 					{
 						_messages--;
 					}
