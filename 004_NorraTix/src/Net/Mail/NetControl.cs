@@ -172,7 +172,7 @@ namespace NorraTix.Net.Mail
                 // the end flag is cleared and reading continues.
                 if (DataPoll(10000))
                 {
-                    if (_netsocket.Available == 0)
+                    if ((_secSocket != null ? _secSocket.Available : _netsocket.Available) == 0)
                     {
                         _client.TraceLog(TraceEventType.Verbose, LogCategory.Info, "The server has closed the connection.");
                         throw new Pop3Exception("The server has closed the connection.", MailClientExceptionStatus.ConnectionClosed);
