@@ -779,7 +779,7 @@ namespace NorraTix.Net.Mail
 				if (sizeList == null) {
 					for (int i = 0; i < uidList.Count; i++) {
 						Pop3Message pop3 = (Pop3Message)uidList[i];
-						pop3 = new Pop3Message(pop3.SequenceNumber, pop3.UniqueId, pop3.Size);
+						pop3 = (fields & Pop3MessageListOption.Headers) == Pop3MessageListOption.Headers ? this.DownloadMessageHeaders(pop3.SequenceNumber, pop3.UniqueId, pop3.Size) : new Pop3Message(pop3.SequenceNumber, pop3.UniqueId, pop3.Size);
 						pop3.ApplyFields(fields);
 						list.AddInternal(pop3, allowDuplicates);
 					} // for
@@ -887,7 +887,7 @@ namespace NorraTix.Net.Mail
 				
 
 				// Log into the server.
-				ActualLogin(null, null, MailClientAuthenticationMethod.SaslKerberosGssApi, null);
+				ActualLogin(userName, password, MailClientAuthenticationMethod.SaslKerberosGssApi, GssApiAuthenticationInfo.Create(SspiAuthenticationMethod.Pop3GssApi, null, userName, password, domainName));
 			} catch (Exception ex) {
 				HandleException(ex);
 				throw;
@@ -3474,7 +3474,7 @@ namespace NorraTix.Net.Mail
 				}
 				if (value == 0) {
 					value = -1;
-				} else if (value < 1000) {
+				} else if (value > 0 && value < 1000) {
 					value = 1000;
 				}
 
