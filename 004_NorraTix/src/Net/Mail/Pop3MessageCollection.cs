@@ -78,7 +78,6 @@ namespace NorraTix.Net.Mail
 					{
 						throw new ArgumentException(String.Format(CultureInfo.InvariantCulture, "Pop3MessageCollection already contains message with unique ID '{0}'.", item.UniqueId), "item");
 					}
-					this._uidTable.Add(item.UniqueId, item);
 				}
 				if (item.SequenceNumber != 0)
 				{
@@ -87,6 +86,10 @@ namespace NorraTix.Net.Mail
 						throw new ArgumentException(String.Format(CultureInfo.InvariantCulture, "Pop3MessageCollection already contains message with sequence number '{0}'.", item.SequenceNumber), "item");
 					}
 					this._numTable.Add(item.SequenceNumber, item);
+				}
+				if (item.UniqueId != null)
+				{
+					this._uidTable.Add(item.UniqueId, item);
 				}
 				this._list.Add(item);
 			}
