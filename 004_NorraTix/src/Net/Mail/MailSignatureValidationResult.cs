@@ -33,7 +33,7 @@ namespace NorraTix.Net.Mail {
 			}
 
 			if (missingSignatures.Length > 0) {
-				_status |= SignatureStatus.MissingSender;
+				_status |= SignatureStatus.SenderSignatureMissing;
 			}
 		}
 

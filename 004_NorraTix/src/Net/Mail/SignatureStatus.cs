@@ -2,8 +2,7 @@ using System;
 
 namespace NorraTix.Net.Mail {
 	/// <summary>
-	/// Flags that combine bitwise. MissingSender and SenderSignatureMissing share the value 8, so a
-	/// test for either one matches both.
+	/// Flags that combine bitwise. Each status has its own bit, so a test for one matches only that status.
 	/// </summary>
 	[Flags]
 	internal enum SignatureStatus {
@@ -11,7 +10,7 @@ namespace NorraTix.Net.Mail {
 		CertificateNotAvailable = 2,
 		CertificateNotValid = 1,
 		MissingSender = 8,
-		SenderSignatureMissing = 8,
+		SenderSignatureMissing = 16,
 		SignatureNotValid = 4,
 	}
 }
