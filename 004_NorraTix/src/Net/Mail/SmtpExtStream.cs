@@ -101,8 +101,9 @@ namespace NorraTix.Net.Mail {
 			}
 			// One byte is read ahead after the request is filled, so IsEof turns true together
 			// with the last data rather than one call later.
-			this._next = this._inner.ReadByte();
 			if (this._next < 0)
+				this._next = this._inner.ReadByte();
+			if ((this._next < 0) && (this._offset >= this._buffer.Length))
 				this._isEof = true;
 			return read;
 		}
