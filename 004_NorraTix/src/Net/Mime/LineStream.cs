@@ -40,11 +40,15 @@ namespace NorraTix.Net.Mime {
 					_buffer.Write(buffer, index, count);
 				else {
 					// Fill up.
-					int c = _maxLineLength - (int)_buffer.Length;
-					_buffer.Write(buffer, index, c);
-					Process(false);
+					while ( count + _buffer.Length >= _maxLineLength ) {
+						int c = _maxLineLength - (int)_buffer.Length;
+						_buffer.Write(buffer, index, c);
+						Process(false);
+						index += c;
+						count -= c;
+						}
 					// Add remaining data.
-					_buffer.Write(buffer, index + c, count - c);
+					_buffer.Write(buffer, index, count);
 					}
 
 				_lastByte = buffer[index + count - 1];
@@ -89,7 +93,7 @@ namespace NorraTix.Net.Mime {
 
 			// Completes a CR-LF split across two calls: the CR already appended is removed and the
 			// line is emitted as terminated.
-			if ( _lastByte == '\r' && buffer[index] == '\n' ) {
+			if ( _lastByte == '\r' && _buffer.Length > 0 && buffer[index] == '\n' ) {
 				// Remove the CR.
 				_buffer.SetLength(_buffer.Length - 1);
 				Process(true);
@@ -210,7 +214,7 @@ namespace NorraTix.Net.Mime {
 
 				count -= 2;
 
-				string bone = Encoding.Default.GetString(buffer, offset + 2, count - 2);
+				string bone = Encoding.Default.GetString(buffer, offset + 2, count);
 
 				if (!_boundaries.Contains(bone)) {
 					_boundaries[bone] = typeof(object);
