@@ -43,7 +43,7 @@ namespace NorraTix.Net.Mime
         public int Read(byte[] buffer, int offset, int count)
         {
             int sum = 0;
-            while (sum < count)
+            while (count > 0)
             {
                 int bytes = _buffer.Read(buffer, offset, count);
                 sum += bytes;
