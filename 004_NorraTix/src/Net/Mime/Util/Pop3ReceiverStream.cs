@@ -90,7 +90,7 @@ namespace NorraTix.Net.Mime.Util
 			{
 				// Handles a CRLF split across writes: the buffered CR is dropped and the line ends
 				// as terminated.
-				if (this._lastByte == 13 && buffer[index] == 10)
+				if (this._lastByte == 13 && buffer[index] == 10 && this._buffer.Length > 0L)
 				{
 					this._buffer.SetLength(this._buffer.Length - 1L);
 					this.Process(true);
