@@ -29,8 +29,8 @@ namespace NorraTix.Security.Cryptography {
 			// same bytes.
 			byte[] narrow = Convert.FromBase64String(data);
 			_digestChallenge = ConvertToWide(narrow);
-			// Splitting on every comma breaks quoted values that contain commas.
-			_digestData = _digestChallenge.Split(',');
+			// Entries are split on commas outside quoted values.
+			_digestData = SplitChallenge(_digestChallenge);
 			_service = service;
 
 			_md5 = MD5.Create();
@@ -189,7 +189,7 @@ namespace NorraTix.Security.Cryptography {
 
 		/// <summary>
 		/// Text that survives a Latin-1 round trip is used as bytes widened into chars; other text
-		/// is allowed only when the server offered a charset, and then goes through unchanged.
+		/// is allowed only when the server offered a charset, and then its UTF-8 bytes are widened into chars.
 		/// </summary>
 		private string ValidateEClientData(string s) {
 			Text.Encoding encoding = Text.Encoding.GetEncoding("iso-8859-1");
@@ -200,17 +200,17 @@ namespace NorraTix.Security.Cryptography {
 			if (GetDigestValue("charset").Length <= 0) {
 				throw new CryptographicException(InsufficientEncoding);
 			}
-			return s;
+			return ConvertToWide(Text.Encoding.UTF8.GetBytes(s));
 		}
 
 		private string GetProtectionQua() {
-			// Qop values are separated by whitespace; an empty result means no qop, while values
+			// Qop values are separated by commas or whitespace; an empty result means no qop, while values
 			// that are present but all unknown throw.
 			string digestValue = GetDigestValue("qop");
 			if (digestValue.Length == 0) {
 				return digestValue;
 			}
-			char[] separator = new char[] { ' ', '\t', '\r', '\n' };
+			char[] separator = new char[] { ',', ' ', '\t', '\r', '\n' };
 			string[] values = digestValue.Split(separator);
 			string best = "";
 			int bestLevel = 0;
@@ -231,6 +231,25 @@ namespace NorraTix.Security.Cryptography {
 				throw new CryptographicException(NoQopValueRecognized);
 			}
 			return best;
+		}
+
+		private static string[] SplitChallenge(string challenge) {
+			Collections.ArrayList parts = new Collections.ArrayList();
+			bool quoted = false;
+			int start = 0;
+			for (int i = 0; i < challenge.Length; i++) {
+				char c = challenge[i];
+				if (quoted && c == '\\') {
+					i++;
+				} else if (c == '"') {
+					quoted = !quoted;
+				} else if (c == ',' && !quoted) {
+					parts.Add(challenge.Substring(start, i - start));
+					start = i + 1;
+				}
+			}
+			parts.Add(challenge.Substring(start));
+			return (string[])parts.ToArray(typeof(string));
 		}
 
 		private static string ConvertToHex(byte[] bytes) {
