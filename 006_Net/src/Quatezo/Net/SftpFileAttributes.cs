@@ -60,9 +60,9 @@ namespace Quatezo.Net
 		{
 			// Read flags field
 			uint flag = payload.ReadUInt32();
-			// Only the low four flag bits and the top bit are kept, so every later check of any
-			// other flag sees zero.
-			flags = (SftpFlags)(flag & 0x8000000Fu);
+			// Only the flag bits defined for the protocol version and the top bit are kept, so
+			// every later check of any other flag sees zero.
+			flags = (SftpFlags)(flag & (protocolVersion >= 4 ? 0x800000FFu : 0x8000000Fu));
 
 			if (protocolVersion >= 4)
 			{
