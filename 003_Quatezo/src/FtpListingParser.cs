@@ -313,7 +313,7 @@ sealed class FtpListingParser
                             // year 1: 62135596800 is the number of seconds between the two epochs.
                             // For example, 0 becomes midnight on 1 January 1970 UTC, which is then
                             // converted to local time.
-                            l = (l + (long)62135596800) * (long)TimeSpan.TicksPerSecond;
+                            l = (l + 62135596800) * TimeSpan.TicksPerSecond;
                             modified = new System.DateTime(l).ToLocalTime();
                         }
                         catch

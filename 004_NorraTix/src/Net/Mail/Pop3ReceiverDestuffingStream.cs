@@ -77,7 +77,7 @@ namespace NorraTix.Net.Mail
 				// Terminated lines always end in CRLF, so bare-LF input is written out as CRLF.
 				_inner.WriteByte((byte)'\x000d');
 				_inner.WriteByte((byte)'\n');
-				_written += (long)2L;
+				_written += 2;
 			}
 		}
 
