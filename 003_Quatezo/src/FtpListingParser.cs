@@ -16,6 +16,13 @@ sealed class FtpListingParser
         null, null, null, null, "mei", null, null, "ag", null, null, null, "des"
     };
 
+    // An MLSD time is 14 digits, optionally followed by a fraction of a second.
+    private static readonly string[] s_mlsdTimeFormats =
+    {
+        "yyyyMMddHHmmss", "yyyyMMddHHmmss.f", "yyyyMMddHHmmss.ff", "yyyyMMddHHmmss.fff", "yyyyMMddHHmmss.ffff",
+        "yyyyMMddHHmmss.fffff", "yyyyMMddHHmmss.ffffff", "yyyyMMddHHmmss.fffffff"
+    };
+
     private static FtpFileInfo CreateFileInfo(Ftp client, string rawLine, FtpFileOs os, string name, long size, FtpFileType type, DateTime modified,
             string symlinkTarget, string permissions, string group, string owner)
     { 
@@ -522,7 +529,7 @@ sealed class FtpListingParser
                 case "modify":
                     try
                     {
-                        modified = DateTime.ParseExact(value, new[] { "yyyyMMddHHmmss", "yyyyMMddHHmmss.f", "yyyyMMddHHmmss.ff", "yyyyMMddHHmmss.fff", "yyyyMMddHHmmss.ffff", "yyyyMMddHHmmss.fffff", "yyyyMMddHHmmss.ffffff", "yyyyMMddHHmmss.fffffff" }, CultureInfo.InvariantCulture, DateTimeStyles.None).ToLocalTime();
+                        modified = DateTime.ParseExact(value, s_mlsdTimeFormats, CultureInfo.InvariantCulture, DateTimeStyles.None).ToLocalTime();
                     }
                     catch (FormatException)
                     {
