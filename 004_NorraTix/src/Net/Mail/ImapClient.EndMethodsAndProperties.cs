@@ -396,8 +396,6 @@ namespace NorraTix.Net.Mail
 		{
 			if(_certificateReceived != null)
 				_certificateReceived(this, e);
-			else
-				e.Accept = true;
 		}
 
 		/// <summary>Occurs when a client certificate is required by the IMAP server, or the one provided was not accepted.</summary>

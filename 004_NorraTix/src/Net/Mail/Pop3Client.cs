@@ -3307,8 +3307,6 @@ namespace NorraTix.Net.Mail
 		protected virtual void OnCertificateReceived(object sender, CertificateReceivedEventArgs e) {
 			if (this.CertificateReceived != null) {
 				this.CertificateReceived(this, e);
-			} else {
-				e.Accept = true;
 			}
 		}
 		
