@@ -26,13 +26,8 @@ namespace NorraTix.Net.Mail
 		internal Pop3ProgressEventArgs(MailClientTransferState state, long bytesTransferred, int lastBytesTransferred)
 		{
 			this._state = state;
-			// In the Completed state both byte counts stay 0, so CalculatePercentage returns 0 for
-			// a completed event.
-			if (state != MailClientTransferState.Completed)
-			{
-				this._bytesTransferred = bytesTransferred;
-				this._lastBytesTransferred = lastBytesTransferred;
-			}
+			this._bytesTransferred = bytesTransferred;
+			this._lastBytesTransferred = lastBytesTransferred;
 		}
 
 
