@@ -38,10 +38,10 @@ internal abstract class RandomHelper
             {
                 if (rng == null)
                 {
-                    rng = System.Security.Cryptography.RandomNumberGenerator.Create();
-                    // The buffer is created together with rng under the same lock, so any thread
-                    // that sees rng non-null can also use buffer.
+                    // The buffer is created before rng is published, so any thread that sees rng
+                    // non-null can also use buffer.
                     buffer = new byte[1024];
+                    rng = System.Security.Cryptography.RandomNumberGenerator.Create();
                 }
             }
             finally
