@@ -2336,9 +2336,9 @@ namespace Quatezo.IO
 
 			public AsynchronousDirectoryDeleter TryGetNext()
 			{
-				// Items may be added by other threads while this one reads. The list lock protects
-				// both the index and the count check.
-				lock (VisitedDirectoryList)
+				// Items may be added by other threads while this one reads. They add under the
+				// transferer's lock, which protects both the index and the count check here too.
+				lock (this)
 				{
 					if (m_ItemIndex >= VisitedDirectoryList.Count)
 						return null;
@@ -2415,7 +2415,8 @@ namespace Quatezo.IO
 								{
 									currentSrcFileSystem.threadState = ThreadState.Running;
 									currentDstFileSystem.threadState = ThreadState.Running;
-									Transferer.IdleThreads--;
+									lock (Transferer)
+										Transferer.IdleThreads--;
 								}
 								try
 								{
@@ -2681,7 +2682,10 @@ namespace Quatezo.IO
 													// directory, it changes into the parent and creates
 													// the directory by its last segment.
 													if (path.Length > 0 && path != dstCurDir)
-														currentDstFileSystem.SetCurrentDirectory(path);
+													{
+														dstCurDir = path;
+														currentDstFileSystem.SetCurrentDirectory(dstCurDir);
+													}
 													currentDstFileSystem.CreateDirectory(vitem.finfo, name);
 												}
 												else
@@ -3346,8 +3350,10 @@ namespace Quatezo.IO
         private static void OnSyncSkippedChange(SyncChangeType changeType, FileSystem sourceFileSystem, FileSystem destinationFileSystem, IFileInfo sourceFile, IFileInfo destinationFile)
         {
             SyncSkippedChangeEventArgs e = new SyncSkippedChangeEventArgs(changeType, sourceFile, destinationFile);
-            sourceFileSystem.OnSyncSkippedChange(e);
-            destinationFileSystem.OnSyncSkippedChange(e);
+            if (sourceFileSystem != null)
+                sourceFileSystem.OnSyncSkippedChange(e);
+            if (destinationFileSystem != null)
+                destinationFileSystem.OnSyncSkippedChange(e);
         }
 
         private static void SynchronizeInternal(FileSystem sourceFileSystem, FileSystem destinationFileSystem, string oldSrcDir, string sourceDirectory, string oldDestDir, string destDirectoryFullPath, SyncOptions options)

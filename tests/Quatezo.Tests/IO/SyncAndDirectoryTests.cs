@@ -47,16 +47,19 @@ public class SyncAndDirectoryTests
         using var src = new TempFolder();
         using var dst = new TempFolder();
         dst.Write("keep.txt", "keep");
+        dst.Write(Path.Combine("gone", "x.txt"), "x");
         var srcFs = new DiskFileSystem();
         var dstFs = new DiskFileSystem();
         var skipped = new List<SyncChangeType>();
-        dstFs.SyncApplyingChange += (s, e) => e.SkipChange = true;
+        // The folder's delete goes ahead; the skip of the file inside it keeps both.
+        dstFs.SyncApplyingChange += (s, e) => e.SkipChange = (e.NewFile ?? e.CurrentFile).Name != "gone";
         dstFs.SyncSkippedChange += (s, e) => skipped.Add(e.ChangeType);
 
         FileSystem.Synchronize(srcFs, dstFs, src.Path, dst.Path, true, new SyncOptions());
 
         Assert.Equal("keep", dst.Read("keep.txt"));
-        Assert.Equal(new[] { SyncChangeType.Delete }, skipped);
+        Assert.Equal("x", dst.Read(Path.Combine("gone", "x.txt")));
+        Assert.Equal(new[] { SyncChangeType.Delete, SyncChangeType.Delete }, skipped);
     }
 
     [Fact]

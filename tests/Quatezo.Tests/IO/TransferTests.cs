@@ -111,6 +111,24 @@ public class TransferTests
     }
 
     [Fact]
+    public void TransferFiles_DestinationWorkingInItsCurrentFolder_CreatesEachFolderInItsParent()
+    {
+        using var src = new TempFolder();
+        using var dst = new TempFolder();
+        src.Write("a.txt", "a");
+        Directory.CreateDirectory(src.Combine("s1", "t"));
+        Directory.CreateDirectory(src.Combine("s2", "t"));
+        var dstFs = new DiskFileSystem { ChangeDirectoryBeforeFileOperation = true };
+        var options = new TransferOptions(true, true, true, null, FileExistsResolveAction.OverwriteAll, SymlinksResolveAction.Skip);
+
+        FileSystem.TransferFiles(new DiskFileSystem(), src.Path, (IFileInfo[])null, dstFs, dst.Path, options);
+
+        Assert.Equal("a", dst.Read("a.txt"));
+        Assert.True(Directory.Exists(dst.Combine("s1", "t")));
+        Assert.True(Directory.Exists(dst.Combine("s2", "t")));
+    }
+
+    [Fact]
     public void TransferFiles_MoveWithinOneFileSystem_RenamesAndRemovesEmptiedFolders()
     {
         using var src = SourceTree();
