@@ -29,5 +29,15 @@ public class FtpListingParserTests
         Assert.Equal(3000000000, FtpFileInfo.Parse(null, "+i8388621.48594,m825718503,r,s3000000000,\tbig.iso").Length);
         // A DOS directory line that ends before the usual gap after <DIR> does not throw.
         Assert.Null(Record.Exception(() => FtpFileInfo.Parse(null, "01-15-19  03:04PM       <DIR>  sub")));
+
+        // The in-memory listing writer (internal) keeps a last line that it held back, here an
+        // unknown server's name with a ';'.
+        var collection = new FtpFileInfoCollection();
+        Type writerType = typeof(FtpFileInfo).Assembly.GetType("Quatezo.Net.FtpFileInfoCollectionWriter")!;
+        var writer = (Stream)Activator.CreateInstance(writerType, collection, FtpListingCommand.List)!;
+        writer.Write(System.Text.Encoding.ASCII.GetBytes("a.txt\r\nb.txt;1\r\n"));
+        writer.Close();
+        writerType.GetMethod("GetCollection")!.Invoke(writer, null);
+        Assert.Equal(new[] { "a.txt", "b.txt;1" }, collection.Select(f => f.Name));
     }
 }

@@ -32,11 +32,12 @@ namespace Quatezo.Net
 				
 			this.directoryPath = directoryPath;
 
-			// With no connection the encoding stays null, and decoding lines will then fail. The
-			// collection-writer constructor that passes null is used with data that never reaches
-			// the byte path.
+			// With no connection, as for the in-memory collection writer, lines are decoded with
+			// the default encoding that a new Ftp object starts with.
 			if(this.ftp != null)
 				encoding = ftp.GetEncoding();
+			else
+				encoding = Encoding.Default;
 
 			this.onListing += onListing;
 
@@ -362,6 +363,10 @@ namespace Quatezo.Net
 		/// </summary>
 		public FtpFileInfoCollection GetCollection()
 		{
+			// A line held back for the next one has no next line left, so it is emitted alone.
+			if(this.entryLine != null)
+				OutputStream(this.entryLine, this.ftpFileInfo);
+
 			// UnfilteredCount reflects every entry passed to OutputStream, which may exceed the number of
 			// items added.
 			fileInfoCollection.UnfilteredCount = count;
