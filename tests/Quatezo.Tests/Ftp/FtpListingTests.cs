@@ -84,6 +84,15 @@ public class FtpListingTests(FtpServerFixture server)
 
         Assert.Equal(5, ftp.GetFileLength(dir + "/b.log"));
         Assert.Equal(new DateTime(2020, 5, 17, 10, 20, 30, DateTimeKind.Utc), ftp.GetLastWriteTime(dir + "/a.txt").ToUniversalTime());
+
+        // Without MLST, and with MDTM and SIZE that answer for files only, a listing decides.
+        using var noMlst = new FtpTls.FtpsServer("--no-mlst");
+        Directory.CreateDirectory(Path.Combine(noMlst.Root, "sub"));
+        using var old = new Quatezo.Net.Ftp { Timeout = 15000 };
+        old.Connect("127.0.0.1", noMlst.Port);
+        old.Authenticate(FtpTls.FtpsServer.User, FtpTls.FtpsServer.Password);
+        Assert.True(old.GetFileInfo("/sub").IsDirectory);
+        Assert.Null(old.GetFileInfo("/missing"));
     }
 
     [Fact]

@@ -1,7 +1,7 @@
 """FTPS test server for the Quatezo tests (pyftpdlib with TLS, 127.0.0.1 only).
 
 usage: ftps_server.py ROOT CERTFILE [--implicit] [--require-tls] [--client-ca CAFILE]
-                      [--passive-ports P1,P2,...]
+                      [--passive-ports P1,P2,...] [--no-mlst]
 Prints "PORT <n>" once listening; user "test", password "secret".
 """
 import sys
@@ -68,6 +68,9 @@ authorizer.add_user("test", "secret", root, perm="elradfmwMT")
 handler.authorizer = authorizer
 if "--passive-ports" in args:
     handler.passive_ports = [int(p) for p in args[args.index("--passive-ports") + 1].split(",")]
+if "--no-mlst" in args:
+    for command in ("MLST", "MLSD"):
+        del handler.proto_cmds[command]
 server = FTPServer(("127.0.0.1", 0), handler)
 print("PORT %d" % server.address[1], flush=True)
 server.serve_forever()

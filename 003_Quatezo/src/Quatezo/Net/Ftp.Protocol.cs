@@ -236,12 +236,12 @@ namespace Quatezo.Net
                         break;
                     }
 
-                    // Not a file and never seen as existing by SIZE or MDTM; treated as absent
-                    // without listing.
+                    // Not a file and never seen as existing by SIZE or MDTM, which answer for files
+                    // only: a directory or absent, so the listing decides.
                     if (isFile == TriState.No)
                     {
-                        exists = TriState.No;
-                        break;
+                        listDirectory = true;
+                        continue;
                     }
 
                     // Seen to exist and not known to be a directory; treated as a file without
